@@ -1,0 +1,536 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Security.AccessControl;
+using System.Security.Principal;
+using System.Runtime.Serialization.Formatters.Binary;
+using System.Threading;
+using System.Diagnostics;
+using System.Collections;
+
+using BiClusteringCommon;
+using EnsembleBiclustering;
+using Common;
+using NMFs;
+using AspectAnalyzerCommon.Tools;
+using AspectAnalyzerCommon.Experimental;
+
+namespace AspectAnalyzerCommon
+{
+    public class ComputingEngine
+    {
+        public delegate void UpdateLabelDelegate(string Running, string InQueue);
+        public delegate void UpdateProgressDelegate(int Percentage);
+
+        private int alive;
+        private Queue<BiclusteringTask> ResultsToWrite;
+        private Queue<ComputeItem> queue;
+        private bool CalculationsInProgress = false;
+
+        // listener
+        private TCPModule listiner = new TCPModule();
+
+        private bool ExitApp = false;
+
+        //threading
+        private int running;
+        private int inqueue;
+
+        private Thread[] ThreadArray;
+        public static DBTools DB { get; private set; }
+        bool AbortThread = false;
+
+        public Matrix CurrentVmatrix { get; set; }
+
+        public UpdateLabelDelegate UpdateLabel;
+        public UpdateProgressDelegate UpdateProgress;
+        private NodeType Node;
+
+        private int AllSteps;
+        private int PrecessedSteps;
+        private int Percentage;
+
+        public ComputingEngine(NodeType Node)
+        {
+            switch(Globals.DbMode)
+            {
+                case SQLMode.SQL:
+                {
+                    DB = new DBTools(Globals.SDFConnectionString);  
+                    break;
+                }
+                case SQLMode.NormalSQL:
+                {
+                    DB = new DBTools(Globals.source, Globals.DBName, Globals.user, Globals.password, Globals.timeout);
+                    break;
+                }
+
+            }
+
+            this.Node = Node;
+
+            ResultsToWrite = new Queue<BiclusteringTask>();
+        }
+
+        public static void SetNewDB()
+        {
+            switch (Globals.DbMode)
+            {
+                case SQLMode.SQL:
+                    {
+                        DB = new DBTools(Globals.SDFConnectionString);
+                        break;
+                    }
+                case SQLMode.NormalSQL:
+                    {
+                        DB = new DBTools(Globals.source, Globals.DBName, Globals.user, Globals.password, Globals.timeout);
+                        break;
+                    }
+
+            }
+        }
+        public bool WriteResults()
+        { 
+            bool b = true;
+            int c = 0;
+            int count = 0;
+
+            if (DB.ISConnectionProper())
+            {
+                if (ResultsToWrite != null && ResultsToWrite.Count > 0)
+                {
+                    count = ResultsToWrite.Count;
+                    while (ResultsToWrite.Count > 0)
+                    {
+                        var res = ResultsToWrite.Dequeue();
+                        if (DB.SaveResult(res) != null)
+                        {
+                            c++;
+                        }
+                    }
+
+                    Logger.Log(String.Format("{0} results - Sucessfully write {1} results", count, c), LogTypes.Log, Globals.logfilename);
+                }
+            }
+            else
+            {
+                b = false;
+            }
+            return b;
+        }
+
+        private void AddResult(BiclusteringTask item)
+        {
+            if (item == null)
+                return;
+            if(ResultsToWrite == null)
+                ResultsToWrite = new Queue<BiclusteringTask>();
+            ResultsToWrite.Enqueue(item);
+        }
+
+        public void StopApplication()
+        {
+            ExitApp = true;
+
+            if(ThreadArray != null)
+            {
+                for (int i = 0; i < running; ++i)
+                {
+                    if (ThreadArray[i] != null && ThreadArray[i].IsAlive)
+                    {
+                        ThreadArray[i].Abort();
+                    }
+                }
+            }
+
+            listiner.StopListner();
+        }
+
+        private void CheckDataToWrite()
+        {
+            if (ResultsToWrite != null)
+            {
+                while (ResultsToWrite.Count > 0)
+                {
+                    WriteResults();
+                    if(ResultsToWrite.Count > 0)//trzeba poczekać aż wróci połączenie
+                    {
+                        int mm = 60;
+                        for (int k = 0; k < mm; ++k)
+                        {
+                            Thread.Sleep(1000);
+                        }
+                    }
+                }
+            }
+        }
+
+        public void ReceiveProgress(int Value)
+        {
+            PrecessedSteps += Value;
+            int p = (int)(((double)PrecessedSteps / (double)AllSteps) * 100.0);
+            
+            if(UpdateProgress != null && p > Percentage)
+            {
+                Percentage = p;
+                UpdateProgress(Percentage);
+            }
+        }
+
+        public void ServeQueue()
+        {
+            int NumThreads = Globals.ThreadNumber;
+
+            CalculationsInProgress = true;
+            try
+            {
+                
+
+                if (queue == null)
+                    queue = new Queue<ComputeItem>();
+
+                running = 0;
+                ThreadArray = new Thread[NumThreads];
+                alive = 0;
+
+                bool iterate = true;
+
+                PrecessedSteps = 0;
+                Percentage = 0;
+
+                if(UpdateProgress != null)
+                    UpdateProgress(Percentage);
+
+                while ((queue.Count > 0 || iterate) && !ExitApp)
+                {
+                    inqueue = queue.Count;
+                    if (ResultsToWrite != null && ResultsToWrite.Count >= Globals.NumberOfCachedResults)
+                    {
+                        Logger.Log("Checking write", LogTypes.Log, Globals.logfilename);
+                        CheckDataToWrite();
+                    }
+
+                    if (running < NumThreads && queue.Count > 0 && !ExitApp)
+                    {
+                        ComputeItem task = queue.Dequeue();
+
+                        StartSingleThread(ref ThreadArray[running], task, running);
+                        ++running;
+                        ++alive;
+                    }
+                    else
+                    {
+                        int s = 0;
+                        iterate = false;
+
+                        for (int k = 0; k < NumThreads && k < running; ++k)
+                        {
+                            if (queue.Count > 0 && (ThreadArray[k] == null || !ThreadArray[k].IsAlive) && !ExitApp)
+                            {
+                                ComputeItem task = queue.Dequeue();
+                                StartSingleThread(ref ThreadArray[k], task, k);
+                                ++s;
+                            }
+                            else if (ThreadArray[k] != null && ThreadArray[k].IsAlive && !ExitApp)
+                            {
+                                iterate = true;
+                                ++s;
+                            }
+                        }
+                        alive = s;
+                        Thread.Sleep(Globals.MilisecondsOfWait);
+                    }
+
+                    if(AbortThread)
+                    {
+                        StopApplication();
+                        AbortThread = false;
+                    }
+
+                    UpdateGUI();
+                }
+            }
+            catch (Exception e)
+            {
+                Logger.Log(String.Format("Error in Serve Queue. Message: {0}, Stack Trace: {1}", e.Message, e.StackTrace), LogTypes.Error, Globals.logfilename);
+            }
+
+            //czekanie na spoczecie się wątków
+            bool runsignal = false;
+            while (!runsignal)
+            {
+                runsignal = true;
+                
+                running = 0;
+                for (int i = 0; i < NumThreads; ++i)
+                {
+                    if (ThreadArray[i] != null && ThreadArray[i].IsAlive)
+                    {
+                        ++running;
+                        runsignal = false;
+                    }
+
+                }
+                UpdateGUI();
+                Thread.Sleep(1000);
+            }
+
+            if (ResultsToWrite != null && ResultsToWrite.Count > 0)
+            {
+                CheckDataToWrite();
+            }
+
+            alive = 0;
+            ResultsToWrite = null;
+            queue = null;
+            inqueue = 0;
+            ThreadArray = null;
+            running = 0;
+            Percentage = 0;
+
+            UpdateGUI();
+
+            if (UpdateProgress != null)
+                UpdateProgress(0);
+
+            CalculationsInProgress = false;
+        }
+
+
+        public void LoadCurrentMatrix(int ID)
+        {
+            CurrentVmatrix = DB.GetMatrix(ID);
+        }
+
+        public bool getCalculationsInProgress()
+        {
+            return CalculationsInProgress;
+        }
+
+        public void StartSingleThread(ref Thread item, ComputeItem task, int TaskNum)
+        {
+            try
+            {               
+
+
+                switch (task.type)
+                {
+                    case ComputeItemsTypes.BiClustering:
+                        {
+                            if (task.method == Methods.ENSEMBLE || task.method == Methods.DENSE_ENSEMBLE)
+                            {
+                                EnsembleTask taskObject = (EnsembleTask)task.taskObject;
+                                item = new Thread(() => AddResult(taskObject.Compute()));
+
+                                item.Priority = ThreadPriority.BelowNormal;
+                                item.Start();
+                            }
+                            else
+                            {
+                                NMF taskObject = (NMF)task.taskObject;
+                                item = new Thread(() => AddResult(taskObject.Compute((List<Tuple<MethodsParameters, object>>)null)));
+
+                                item.Priority = ThreadPriority.BelowNormal;
+                                item.Start();
+                            }
+
+                            Thread.Sleep(100);
+                            break;
+                        }
+                    case ComputeItemsTypes.GetBiclusters:
+                        {
+                           
+                            BiclusteringTask taskObject = (BiclusteringTask)task.taskObject;
+                            item = new Thread(() => AddResult(Custom.GetBiclusters(taskObject)));
+
+                            item.Priority = ThreadPriority.BelowNormal;
+                            item.Start();
+
+                            break;
+                        }
+
+                    case ComputeItemsTypes.SIMILARITY_JACCARD:
+                        {
+                            break;
+                        }
+                }
+
+            }
+            catch(Exception e)
+            {
+                Logger.Log(String.Format("Error in executing task. Task: {0}. Message: {1}", task.type, e.Message), LogTypes.Error, Globals.logfilename); 
+            }
+        }
+
+        public void AddTaskToQueue(Methods method, int AspectsNb, int Vmatrix, List<Tuple<MethodsParameters, object>> Params)
+        {
+            if (queue == null)
+                queue = new Queue<ComputeItem>();
+            switch (method)
+            {                
+                case Methods.ALS_BASED:
+                case Methods.BAYESIAN:
+                case Methods.BRUNET:
+                case Methods.GBR_NMF:
+                {
+                    NMF nmf = NMF.GetNMFByMethod(method, DB.GetMatrix(Vmatrix));
+                    nmf.ParseParameters(Params);
+                    nmf.Features.Add(new FeatureResult(FetureType.ASPECTS_NB, AspectsNb));
+
+                    ComputeItem item = new ComputeItem(nmf, ComputeItemsTypes.BiClustering);
+                    item.UC = false;
+
+                    queue.Enqueue(item);
+
+                    inqueue = queue.Count;
+
+                    UpdateGUI();
+
+                    break;
+                }
+ 
+                default:
+                    break;
+            }
+        }
+
+        public void AddBiclusteringResultToQueue(BiclusteringTask task, ComputeItemsTypes type, Methods method)
+        {
+            if (queue == null)
+                queue = new Queue<ComputeItem>();
+
+            ComputeItem item = new ComputeItem(task, type) { method = method };
+            queue.Enqueue(item);
+
+            inqueue = queue.Count;
+            UpdateGUI();
+        }
+
+        public void ClearQueue()
+        {
+            if (queue != null)
+            {
+                queue.Clear();
+                inqueue = queue.Count;
+            }
+
+            UpdateGUI();
+        }
+
+        private void UpdateGUI()
+        {
+            if(UpdateLabel != null)
+            {
+                UpdateLabel(String.Format("{0} tasks running", alive), String.Format("{0} tasks in queue",inqueue));
+            }
+        }
+
+        public void InitializeQueues()
+        {
+            Thread network = new Thread(() => StatusSender());
+
+            network.Start();
+
+            listiner.StartReceive(queue_ReceiveCompleted, Globals.TaskPort);
+            
+        }
+
+        private void StatusSender()
+        {
+            MSMQ SlaveManagerq = new MSMQ();
+
+            while (!ExitApp)
+            {
+                BiClusteringUtils.SendTCPMessage(new MessageStatus() { Timestamp = DateTime.Now, NodeName = Globals.NodeName, type = MessageType.STATUS_SEND, CalculationInProgress = getCalculationsInProgress(), InQueue = inqueue, Running = alive, Percentage = Percentage, Node = Node }, Globals.MasterIP, Globals.SlaveManagerPort);
+
+                Thread.Sleep(5000);
+            }
+        }
+
+        private void queue_ReceiveCompleted(byte[] data, string RemoteAddr)
+        {
+            try
+            {
+                if (data != null && data.Length != 0)
+                {
+                    BinaryFormatter rdr = new BinaryFormatter();
+                    MemoryStream stream = new MemoryStream(data);
+                    MessageValue Msq = (MessageValue)rdr.Deserialize(stream);
+                    CEChanged(Msq);
+                }
+            }
+            catch (Exception ex)
+            {
+                Common.Logger.Log(ex.Message, LogTypes.Error, Globals.logfilename);
+            }
+        }
+
+        private void CEChanged(MessageValue Msq)
+        {
+            switch (Msq.type)
+            {
+                case MessageType.COMPUTE_REQUEST:
+                    {
+                        MessageTask mt = Msq as MessageTask;
+
+                        AddBiclusteringResultToQueue(mt.taskToCompute, mt.TaskType, mt.Method);
+                        
+                        break;
+                    }
+                case MessageType.RUN:
+                    {
+
+                        if (!getCalculationsInProgress())
+                        {
+                            Thread srv = new Thread(() => ServeQueue());
+                            srv.Start();
+                        }
+                        break;
+                    }
+                    
+                case MessageType.ABORT:
+                    {
+                        ClearQueue();
+                    }
+                    break;
+
+                case MessageType.STATUS_REQUEST:
+                    {
+                        BiClusteringUtils.SendTCPMessage(new MessageConfig() { LogFile = Globals.logfilename, MasterIP = Globals.MasterIP, NumOfCachedRes = Globals.NumberOfCachedResults, DBSource = Globals.source, DBName = Globals.DBName, Timestamp = DateTime.Now, type = MessageType.CONFIG, NodeName = Globals.NodeName }, Globals.MasterIP, Globals.SlaveManagerPort);
+                        break;
+                    }
+                case MessageType.SHUTDOWN:
+                    {
+                        Process.Start("shutdown", "/s /t 0");
+                        break;
+                    }
+                case MessageType.REBOOT:
+                    {
+                        Process.Start("shutdown", "/r /t 0");
+                        break;
+                    }
+                case MessageType.CONFIG:
+                    {
+                        MessageConfig Mv = Msq as MessageConfig;
+                        Globals.logfilename = Mv.LogFile;
+                        Globals.MasterIP = Mv.MasterIP;
+                        Globals.NumberOfCachedResults = Mv.NumOfCachedRes;
+                        Globals.source = Mv.DBSource;
+                        Globals.DBName = Mv.DBName;
+                        break;
+                    }
+                default:
+                {
+                    break;
+                }
+            }
+        }
+ 
+        public void AddItemToCompute(ComputeItem NewTask)
+        {
+            queue.Enqueue(NewTask);
+            inqueue = queue.Count;
+            UpdateGUI();
+        }
+    }
+}

@@ -1,0 +1,14 @@
+namespace BiClusteringCommon
+{
+    using Common;
+    using BiClusteringCommon;
+
+    public class ResultSet
+    {
+        public ResultSet()
+        {
+
+        }
+    }
+
+}

@@ -1,0 +1,10 @@
+using System.Runtime.Serialization.Formatters.Binary;
+
+namespace EnsembleBiclustering
+{
+    public enum MergeType
+    {
+        Standard,
+        ByACV,
+    }
+}

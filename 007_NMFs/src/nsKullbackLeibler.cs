@@ -1,0 +1,80 @@
+namespace NMFs
+{
+    using System;
+    using ILNumerics;
+    using System.Linq;
+    using BiClusteringCommon;
+    [Serializable]
+    public class nsKullbackLeibler : NMF
+    {
+
+        private ILArray<double> Smatrix;
+        protected override void UpdateStep()
+        {
+            #region Update H
+
+            ILArray<double> WSHMatrix;
+
+            WSHMatrix = ILMath.multiply(ILMath.multiply(Wmatrix, Smatrix), Hmatrix);
+
+            for (int iteratorPosition = 0; iteratorPosition < this.ExpectedBiClusterCount; iteratorPosition++)
+            {
+                ILArray<double> denumenator = ILMath.multiply(ILMath.multiply(Wmatrix, Smatrix)[$":;{iteratorPosition}"].T, Vmatrix / (WSHMatrix + 1e-15));
+                Hmatrix[$"{iteratorPosition};:"] = ILMath.multiplyElem(Hmatrix[$"{iteratorPosition};:"], denumenator / (ILMath.sum(ILMath.multiply(Wmatrix, Smatrix)[$":;{iteratorPosition}"], -1) + 1e-15));
+            }
+            #endregion
+
+            #region Update W
+
+            WSHMatrix = ILMath.multiply(ILMath.multiply(Wmatrix, Smatrix), Hmatrix);
+
+            for (int iteratorPosition = 0; iteratorPosition < this.ExpectedBiClusterCount; iteratorPosition++)
+            {
+                ILArray<double> UpdateW = ILMath.multiply(ILMath.multiply(Smatrix, Hmatrix)[$"{iteratorPosition};:"], (Vmatrix / (WSHMatrix + 1e-15)).T);
+
+                Wmatrix[$":;{iteratorPosition}"] = ILMath.multiplyElem(Wmatrix[$":;{iteratorPosition}"], UpdateW / (ILMath.sum(ILMath.multiply(Smatrix, Hmatrix)[$"{iteratorPosition};:"], -1) + 1e-15));
+            }
+
+            ILArray<double> NormalizingArray = ILMath.sum(Wmatrix, 0);
+            Wmatrix = Wmatrix / NormalizingArray;
+            #endregion
+        }
+
+        protected override double DivernegceValue()
+        {
+            ILArray<double> WHMatrix;
+
+            WHMatrix = ILMath.multiply(ILMath.multiply(Wmatrix, Smatrix), Hmatrix);
+
+            ILArray<double> GOldComponents = ILMath.sumall(ILMath.multiplyElem(Vmatrix, ILMath.log(ILMath.divide(Vmatrix, (WHMatrix + 1e-15)) + 1e-15)) - Vmatrix + WHMatrix);
+
+            return ((System.Collections.Generic.IEnumerable<double>)GOldComponents).Sum();
+        }
+
+        private void InitializeSmatrix()
+        {
+            Smatrix = new double[this.ExpectedBiClusterCount,this.ExpectedBiClusterCount];
+
+            var second_theta = 1 - theta;
+            var third_theta = theta/this.ExpectedBiClusterCount;
+
+            for (int row = 0; row < this.ExpectedBiClusterCount; row++)
+                for (int col = 0; col < this.ExpectedBiClusterCount; col++)
+                    if(row == col)
+                        Smatrix[row, col] = second_theta + third_theta;
+                    else
+                        Smatrix[row, col] = third_theta;
+        }
+        protected override void PreProcessing()
+        {
+            InitializeSmatrix();
+        }
+
+        public nsKullbackLeibler(Matrix MatrixData)
+            : base(MatrixData, Methods.NsKullbackLeibler)
+        {   
+            this.theta = this.theta;
+            this.Method = Methods.NsKullbackLeibler;
+        }
+    }
+}
