@@ -48,7 +48,7 @@ namespace AspectAnalyzerCommon
 
         public static string SDFConnectionString = "Data Source=|DataDirectory|\\Data\\AspectAnalyzer.sdf; Max Database Size=4091";
 
-        public static SQLMode DbMode = SQLMode.NormalSQL;
+        public static SQLMode DbMode = SQLMode.MSSQL;
 
         public static int LogPort = 5000;
 

@@ -54,12 +54,12 @@ namespace AspectAnalyzerCommon
         {
             switch(Globals.DbMode)
             {
-                case SQLMode.SQL:
+                case SQLMode.SDF:
                 {
                     DB = new DBTools(Globals.SDFConnectionString);  
                     break;
                 }
-                case SQLMode.NormalSQL:
+                case SQLMode.MSSQL:
                 {
                     DB = new DBTools(Globals.source, Globals.DBName, Globals.user, Globals.password, Globals.timeout);
                     break;
@@ -76,12 +76,12 @@ namespace AspectAnalyzerCommon
         {
             switch (Globals.DbMode)
             {
-                case SQLMode.SQL:
+                case SQLMode.SDF:
                     {
                         DB = new DBTools(Globals.SDFConnectionString);
                         break;
                     }
-                case SQLMode.NormalSQL:
+                case SQLMode.MSSQL:
                     {
                         DB = new DBTools(Globals.source, Globals.DBName, Globals.user, Globals.password, Globals.timeout);
                         break;
@@ -109,7 +109,7 @@ namespace AspectAnalyzerCommon
                         }
                     }
 
-                    Logger.Log(String.Format("{0} results - Sucessfully write {1} results", count, c), LogTypes.Log, Globals.logfilename);
+                    Logger.Log(String.Format("{0} results - Sucessfully write {1} results", count, c), LogTypes.Info, Globals.logfilename);
                 }
             }
             else
@@ -206,7 +206,7 @@ namespace AspectAnalyzerCommon
                     inqueue = queue.Count;
                     if (ResultsToWrite != null && ResultsToWrite.Count >= Globals.NumberOfCachedResults)
                     {
-                        Logger.Log("Checking write", LogTypes.Log, Globals.logfilename);
+                        Logger.Log("Checking write", LogTypes.Info, Globals.logfilename);
                         CheckDataToWrite();
                     }
 
@@ -317,7 +317,7 @@ namespace AspectAnalyzerCommon
                 {
                     case ComputeItemsTypes.BiClustering:
                         {
-                            if (task.method == Methods.ENSEMBLE || task.method == Methods.DENSE_ENSEMBLE)
+                            if (task.method == Methods.CONSENSUS || task.method == Methods.TRICLUSTERING)
                             {
                                 EnsembleTask taskObject = (EnsembleTask)task.taskObject;
                                 item = new Thread(() => AddResult(taskObject.Compute()));
@@ -368,14 +368,15 @@ namespace AspectAnalyzerCommon
                 queue = new Queue<ComputeItem>();
             switch (method)
             {                
-                case Methods.ALS_BASED:
-                case Methods.BAYESIAN:
-                case Methods.BRUNET:
-                case Methods.GBR_NMF:
+                case Methods.LEAST_SQUARE_ERROR:
+                case Methods.PLSA:
+                case Methods.KULLBACK_LIEBER:
+                case Methods.NonSmooth_KULLBACK_LIEBER:
+                case Methods.FABIA:
                 {
                     NMF nmf = NMF.GetNMFByMethod(method, DB.GetMatrix(Vmatrix));
                     nmf.ParseParameters(Params);
-                    nmf.Features.Add(new FeatureResult(FetureType.ASPECTS_NB, AspectsNb));
+                    nmf.Features.Add(new FeatureResult(FetureType.BiclusterCount, AspectsNb));
 
                     ComputeItem item = new ComputeItem(nmf, ComputeItemsTypes.BiClustering);
                     item.UC = false;
@@ -441,7 +442,7 @@ namespace AspectAnalyzerCommon
 
             while (!ExitApp)
             {
-                BiClusteringUtils.SendTCPMessage(new MessageStatus() { Timestamp = DateTime.Now, NodeName = Globals.NodeName, type = MessageType.STATUS_SEND, CalculationInProgress = getCalculationsInProgress(), InQueue = inqueue, Running = alive, Percentage = Percentage, Node = Node }, Globals.MasterIP, Globals.SlaveManagerPort);
+                BiClusteringUtils.SendTCPMessage(new MessageStatus() { Timestamp = DateTime.Now, NodeName = Globals.NodeName, type = MessageType.Status, CalculationInProgress = getCalculationsInProgress(), InQueue = inqueue, Running = alive, Percentage = Percentage, Node = Node }, Globals.MasterIP, Globals.SlaveManagerPort);
 
                 Thread.Sleep(5000);
             }
@@ -469,7 +470,7 @@ namespace AspectAnalyzerCommon
         {
             switch (Msq.type)
             {
-                case MessageType.COMPUTE_REQUEST:
+                case MessageType.AddQueue:
                     {
                         MessageTask mt = Msq as MessageTask;
 
@@ -477,7 +478,7 @@ namespace AspectAnalyzerCommon
                         
                         break;
                     }
-                case MessageType.RUN:
+                case MessageType.Run:
                     {
 
                         if (!getCalculationsInProgress())
@@ -488,28 +489,28 @@ namespace AspectAnalyzerCommon
                         break;
                     }
                     
-                case MessageType.ABORT:
+                case MessageType.Clear:
                     {
                         ClearQueue();
                     }
                     break;
 
-                case MessageType.STATUS_REQUEST:
+                case MessageType.GetConfig:
                     {
-                        BiClusteringUtils.SendTCPMessage(new MessageConfig() { LogFile = Globals.logfilename, MasterIP = Globals.MasterIP, NumOfCachedRes = Globals.NumberOfCachedResults, DBSource = Globals.source, DBName = Globals.DBName, Timestamp = DateTime.Now, type = MessageType.CONFIG, NodeName = Globals.NodeName }, Globals.MasterIP, Globals.SlaveManagerPort);
+                        BiClusteringUtils.SendTCPMessage(new MessageConfig() { LogFile = Globals.logfilename, MasterIP = Globals.MasterIP, NumOfCachedRes = Globals.NumberOfCachedResults, DBSource = Globals.source, DBName = Globals.DBName, Timestamp = DateTime.Now, type = MessageType.Config, NodeName = Globals.NodeName }, Globals.MasterIP, Globals.SlaveManagerPort);
                         break;
                     }
-                case MessageType.SHUTDOWN:
+                case MessageType.Shutdown:
                     {
                         Process.Start("shutdown", "/s /t 0");
                         break;
                     }
-                case MessageType.REBOOT:
+                case MessageType.Restart:
                     {
                         Process.Start("shutdown", "/r /t 0");
                         break;
                     }
-                case MessageType.CONFIG:
+                case MessageType.Config:
                     {
                         MessageConfig Mv = Msq as MessageConfig;
                         Globals.logfilename = Mv.LogFile;

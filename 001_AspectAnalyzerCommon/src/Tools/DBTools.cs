@@ -82,7 +82,7 @@ namespace AspectAnalyzerCommon.Tools
                 try
                 {
                     DbDataReader reader = comm.ExecuteReader();
-                    if (Mode == SQLMode.SQLServerCompactionEdition || reader.HasRows)
+                    if (Mode == SQLMode.SDF || reader.HasRows)
                     {
                         while (reader.Read())
                         {
@@ -127,7 +127,7 @@ namespace AspectAnalyzerCommon.Tools
                 try
                 {
                     DbDataReader reader = comm.ExecuteReader();
-                    if (Mode == SQLMode.SQLServerCompactionEdition || reader.HasRows)
+                    if (Mode == SQLMode.SDF || reader.HasRows)
                     {
                         while (reader.Read())
                         {
@@ -167,17 +167,17 @@ namespace AspectAnalyzerCommon.Tools
             DbConnection conn = GetConnection();
             if (conn != null)
             {
-                string command = "SELECT m.id_matrix, dim1, dim2, name, [group], ( SELECT COUNT(r.id_result) FROM RESULT r WHERE r.id_matrix = m.id_matrix ) as results FROM MATRIX m WHERE id_matrix_type = " + (int)MatrixType.Data;
-                if (Mode == SQLMode.SQLServer)
-                    command = "SELECT m.id_matrix, dim1, dim2, name, [group], ( SELECT COUNT(r.id_result) FROM RESULT r WHERE r.id_matrix = m.id_matrix ) as results FROM MATRIX m WHERE id_matrix_type = " + (int)MatrixType.Data;
+                string command = "SELECT m.id_matrix, dim1, dim2, name, [group], ( SELECT COUNT(r.id_result) FROM RESULT r WHERE r.id_matrix = m.id_matrix ) as results FROM MATRIX m WHERE id_matrix_type = " + (int)MatrixType.V;
+                if (Mode == SQLMode.MSSQL)
+                    command = "SELECT m.id_matrix, dim1, dim2, name, [group], ( SELECT COUNT(r.id_result) FROM RESULT r WHERE r.id_matrix = m.id_matrix ) as results FROM MATRIX m WHERE id_matrix_type = " + (int)MatrixType.V;
                 else
-                    command = "SELECT m.id_matrix, dim1, dim2, name, [group] FROM MATRIX m WHERE id_matrix_type = " + (int)MatrixType.Data;
+                    command = "SELECT m.id_matrix, dim1, dim2, name, [group] FROM MATRIX m WHERE id_matrix_type = " + (int)MatrixType.V;
                 DbCommand comm = GetCommand(command, conn);
                 
                 try
                 {
                     DbDataReader reader = comm.ExecuteReader();
-                    if (Mode == SQLMode.SQLServerCompactionEdition || reader.HasRows)
+                    if (Mode == SQLMode.SDF || reader.HasRows)
                     {
                         while (reader.Read())
                         {
@@ -187,7 +187,7 @@ namespace AspectAnalyzerCommon.Tools
                             string name = Convert.ToString(reader["name"]);
                             string group = Convert.ToString(reader["group"]);
                             int resultsCNT = 0;
-                            if(Mode == SQLMode.SQLServer)
+                            if(Mode == SQLMode.MSSQL)
                                 resultsCNT = Convert.ToInt32(reader["results"]);
                             else
                             {
@@ -234,7 +234,7 @@ namespace AspectAnalyzerCommon.Tools
                 try
                 {
                     DbDataReader reader = comm.ExecuteReader();
-                    if (Mode == SQLMode.SQLServerCompactionEdition || reader.HasRows)
+                    if (Mode == SQLMode.SDF || reader.HasRows)
                     {
                         while (reader.Read())
                         {
@@ -256,7 +256,7 @@ namespace AspectAnalyzerCommon.Tools
                 }
                 if (id_h.HasValue && id_w.HasValue)
                 {
-                    result = new NMFs.NMF(GetMatrix(Vmatrix), Methods.None);
+                    result = new NMFs.NMF(GetMatrix(Vmatrix), Methods.Unknown);
                     result.AddHmatrix(GetMatrixData(id_h.Value));
                     result.AddWmatrix(GetMatrixData(id_w.Value));
                 }
@@ -282,7 +282,7 @@ namespace AspectAnalyzerCommon.Tools
                 try
                 {
                     DbDataReader reader = comm.ExecuteReader(CommandBehavior.SingleResult);
-                    if (Mode == SQLMode.SQLServerCompactionEdition || reader.HasRows)
+                    if (Mode == SQLMode.SDF || reader.HasRows)
                     {
                         while (reader.Read())
                         {
@@ -361,7 +361,7 @@ namespace AspectAnalyzerCommon.Tools
                     if (newResult == null)
                     {
                         newResult = new NMFs.NMF(GetMatrix(id_matrix), id_method);
-                        (newResult as NMFs.NMF).ParseParameters(new List<Tuple<MethodsParameters,object>>() {new Tuple<MethodsParameters,object>(MethodsParameters.AspectNumber,GetNumberOfBiclusters(id_matrix).Value)});
+                        (newResult as NMFs.NMF).ParseParameters(new List<Tuple<MethodsParameters,object>>() {new Tuple<MethodsParameters,object>(MethodsParameters.NumberOfBiClusters,GetNumberOfBiclusters(id_matrix).Value)});
                         newResult.IdResult = id_result;
                     }
                     if (reader.Rows[i]["value"] != DBNull.Value)
@@ -475,7 +475,7 @@ namespace AspectAnalyzerCommon.Tools
                     if (Features[i].IdFeature.HasValue)
                         command = "UPDATE FEATURE SET [id_result] = @idresult, [index] = @index, [value] = @value, [id_feature_type] = @type WHERE id_feature = @IdFeature;";
                     DbCommand comm;
-                    if (Mode == SQLMode.SQLServer)
+                    if (Mode == SQLMode.MSSQL)
                     {
                         comm = new SqlCommand(command, conn as SqlConnection);
                         (comm as SqlCommand).Parameters.Add("@idresult", SqlDbType.Int, 4).Value = Features[i].IdResult.Value;
@@ -513,9 +513,9 @@ namespace AspectAnalyzerCommon.Tools
                         DbDataReader reader = comm.ExecuteReader();
                         if (!Features[i].IdFeature.HasValue)
                         {
-                            if (Mode == SQLMode.SQLServer)
+                            if (Mode == SQLMode.MSSQL)
                             {
-                                if (Mode == SQLMode.SQLServerCompactionEdition || reader.HasRows)
+                                if (Mode == SQLMode.SDF || reader.HasRows)
                                 {
                                     reader.Read();
                                     Indexes.Add(Convert.ToInt32(reader["NewID"]));
@@ -570,7 +570,7 @@ namespace AspectAnalyzerCommon.Tools
                     if (biclusters[i].IdBicluster.HasValue)
                         command = "UPDATE BICLUSTER SET [id_matrix] = @idmatrix, [id_result] = @idresult, [index_nbr] = @index, [cluster1] = @cluster1, [cluster2] = @cluster2, [similarity] = @simi, [ACV] = @ACV WHERE id_bicluster = @IdBicluster;";
                     DbCommand comm;
-                    if (Mode == SQLMode.SQLServer)
+                    if (Mode == SQLMode.MSSQL)
                     {
                         comm = new SqlCommand(command, conn as SqlConnection);
                         (comm as SqlCommand).Parameters.Add("@idmatrix", SqlDbType.Int, 4).Value = IdMatrix;
@@ -626,9 +626,9 @@ namespace AspectAnalyzerCommon.Tools
                         DbDataReader reader = comm.ExecuteReader();
                         if (!biclusters[i].IdBicluster.HasValue)
                         {
-                            if (Mode == SQLMode.SQLServer)
+                            if (Mode == SQLMode.MSSQL)
                             {
-                                if (Mode == SQLMode.SQLServerCompactionEdition || reader.HasRows)
+                                if (Mode == SQLMode.SDF || reader.HasRows)
                                 {
                                     reader.Read();
                                     Indexes.Add(Convert.ToInt32(reader["NewID"]));
@@ -682,7 +682,7 @@ namespace AspectAnalyzerCommon.Tools
                 try
                 {
                     DbDataReader reader = comm.ExecuteReader();
-                    if (Mode == SQLMode.SQLServerCompactionEdition || reader.HasRows)
+                    if (Mode == SQLMode.SDF || reader.HasRows)
                     {
                         while (reader.Read())
                         {
@@ -797,7 +797,7 @@ namespace AspectAnalyzerCommon.Tools
                 try
                 {
                     DbDataReader reader = comm.ExecuteReader(CommandBehavior.SingleResult);
-                    if (Mode == SQLMode.SQLServerCompactionEdition || reader.HasRows)
+                    if (Mode == SQLMode.SDF || reader.HasRows)
                     {
                         while (reader.Read())
                         {
@@ -843,7 +843,7 @@ namespace AspectAnalyzerCommon.Tools
                 try
                 {
                     DbDataReader reader = comm.ExecuteReader();
-                    if (Mode == SQLMode.SQLServerCompactionEdition || reader.HasRows)
+                    if (Mode == SQLMode.SDF || reader.HasRows)
                     {
                         reader.Read();
                         int dim1 = Convert.ToInt32(reader["dim1"]);
@@ -882,7 +882,7 @@ namespace AspectAnalyzerCommon.Tools
                 Buffer.BlockCopy(data, 0, dataArray, 0, 8 * data.Length);
                 string command = "UPDATE MATRIX SET data = @datavar WHERE id_matrix = @idmatrix";
                 DbCommand comm;
-                if (Mode == SQLMode.SQLServer)
+                if (Mode == SQLMode.MSSQL)
                 {
                     comm = new SqlCommand(command, conn as SqlConnection);
                     (comm as SqlCommand).Parameters.Add("@idmatrix", SqlDbType.Int, 4).Value = ID;
@@ -933,7 +933,7 @@ namespace AspectAnalyzerCommon.Tools
                     command += " AND BicNum = @k";
 
                 DbCommand comm;
-                if (Mode == SQLMode.SQLServer)
+                if (Mode == SQLMode.MSSQL)
                 {
                     comm = new SqlCommand(command, conn as SqlConnection);
                     (comm as SqlCommand).Parameters.Add("@id", SqlDbType.Int, 4).Value = id;
@@ -954,7 +954,7 @@ namespace AspectAnalyzerCommon.Tools
                 {
                     comm.CommandTimeout = conn.ConnectionTimeout;
                     DbDataReader reader = comm.ExecuteReader();
-                    if (Mode == SQLMode.SQLServerCompactionEdition || reader.HasRows)
+                    if (Mode == SQLMode.SDF || reader.HasRows)
                     {
                         while (reader.Read())
                         {
@@ -1002,7 +1002,7 @@ namespace AspectAnalyzerCommon.Tools
                                     WHERE        (Results.id_method = @method OR Results.id_method IS NULL) AND ([group] = @groupname)
                                     GROUP BY Matrices.id_matrix";
                 DbCommand comm;
-                if (Mode == SQLMode.SQLServer)
+                if (Mode == SQLMode.MSSQL)
                 {
                     comm = new SqlCommand(command, conn as SqlConnection);
                     (comm as SqlCommand).Parameters.Add("@groupname", SqlDbType.VarChar, group.Length).Value = group;
@@ -1019,7 +1019,7 @@ namespace AspectAnalyzerCommon.Tools
                 {
                     comm.CommandTimeout = conn.ConnectionTimeout;
                     DbDataReader reader = comm.ExecuteReader();
-                    if (Mode == SQLMode.SQLServerCompactionEdition || reader.HasRows)
+                    if (Mode == SQLMode.SDF || reader.HasRows)
                     {
                         while (reader.Read())
                         {
@@ -1058,7 +1058,7 @@ namespace AspectAnalyzerCommon.Tools
             {
                 string command = string.Format("SELECT COUNT(*) as NumOfBiclusters FROM BICLUSTER WHERE id_matrix = {0} and id_result is null;", id_matrix);
                 DbCommand comm;
-                if (Mode == SQLMode.SQLServer)
+                if (Mode == SQLMode.MSSQL)
                     comm = new SqlCommand(command, conn as SqlConnection);
                 else
                     comm = new SqlCeCommand(command, conn as SqlCeConnection);
@@ -1067,7 +1067,7 @@ namespace AspectAnalyzerCommon.Tools
                 {
                     comm.CommandTimeout = conn.ConnectionTimeout;
                     DbDataReader reader = comm.ExecuteReader();
-                    if (Mode == SQLMode.SQLServerCompactionEdition || reader.HasRows)
+                    if (Mode == SQLMode.SDF || reader.HasRows)
                     {
                         reader.Read();
                         result = Convert.ToInt32(reader["NumOfBiclusters"]);
@@ -1101,7 +1101,7 @@ namespace AspectAnalyzerCommon.Tools
                 {
                     string command = string.Format("INSERT INTO RESULT ([id_method],[desc],[id_matrix],[BicNum]) VALUES ({0},'',{1},{2});", (int)taskToSave.Method, taskToSave.DataMatrixID, taskToSave.FoundedBiclusters.Count);
                     DbCommand comm;
-                    if (Mode == SQLMode.SQLServer)
+                    if (Mode == SQLMode.MSSQL)
                     {
                         command += " SELECT NewID = SCOPE_IDENTITY ();";
                         comm = new SqlCommand(command, conn as SqlConnection);
@@ -1113,7 +1113,7 @@ namespace AspectAnalyzerCommon.Tools
                     {
                         comm.CommandTimeout = conn.ConnectionTimeout;
                         DbDataReader reader = comm.ExecuteReader();
-                        if (Mode == SQLMode.SQLServer)
+                        if (Mode == SQLMode.MSSQL)
                         {
                             reader.Read();
                             result = Convert.ToInt32(reader["NewID"]);
@@ -1182,7 +1182,7 @@ namespace AspectAnalyzerCommon.Tools
                 else
                     command = "INSERT INTO MATRIX ([id_matrix_type], [name], [group], [dim1], [dim2], [data]) VALUES (@type, @name, @group, @dim1, @dim2, @datavar);";
                 DbCommand comm;
-                if (Mode == SQLMode.SQLServer)
+                if (Mode == SQLMode.MSSQL)
                 {
                     comm = new SqlCommand(command, conn as SqlConnection);
                     (comm as SqlCommand).Parameters.Add("@type", SqlDbType.Int, 4).Value = (int)type;
@@ -1212,9 +1212,9 @@ namespace AspectAnalyzerCommon.Tools
                 {
                     comm.CommandTimeout = conn.ConnectionTimeout;
                     DbDataReader reader = comm.ExecuteReader();
-                    if (Mode == SQLMode.SQLServer)
+                    if (Mode == SQLMode.MSSQL)
                     {
-                        if (Mode == SQLMode.SQLServerCompactionEdition || reader.HasRows)
+                        if (Mode == SQLMode.SDF || reader.HasRows)
                         {
                             reader.Read();
                             result = Convert.ToInt32(reader["NewID"]);
@@ -1253,9 +1253,9 @@ namespace AspectAnalyzerCommon.Tools
                 string command = string.Format("SELECT MATRIX.[group], COUNT(RESULT.id_result) AS NumberOfResults " +
                               "FROM  MATRIX FULL JOIN RESULT ON MATRIX.id_matrix = RESULT.id_matrix " +
                               "WHERE [id_matrix_type] = {0} " +
-                              "GROUP BY MATRIX.[group] ORDER BY MATRIX.[group]", (int)MatrixType.Data);
+                              "GROUP BY MATRIX.[group] ORDER BY MATRIX.[group]", (int)MatrixType.V);
                 DbCommand comm;
-                if (Mode == SQLMode.SQLServer)
+                if (Mode == SQLMode.MSSQL)
                     comm = new SqlCommand(command, conn as SqlConnection);
                 else
                     comm = new SqlCeCommand(command, conn as SqlCeConnection);
@@ -1264,7 +1264,7 @@ namespace AspectAnalyzerCommon.Tools
                 {
                     comm.CommandTimeout = conn.ConnectionTimeout;
                     DbDataReader reader = comm.ExecuteReader();
-                    if (Mode == SQLMode.SQLServerCompactionEdition || reader.HasRows)
+                    if (Mode == SQLMode.SDF || reader.HasRows)
                     {
                         while (reader.Read())
                         {
@@ -1308,7 +1308,7 @@ namespace AspectAnalyzerCommon.Tools
                 string.Format("WHERE r1.diff = (SELECT {0}(diff) FROM [RESULT] r2 WHERE r2.id_method = r1.id_method AND r2.id_matrix = r1.id_matrix AND r2.steps = r2.steps) ", function) +
                 string.Format("AND r1.id_method = {0} AND id_matrix >= {1} AND id_matrix <= {2} AND f1.id_feature_type = {3}", method,startID, endID,type);
                 DbCommand comm;
-                if(Mode == SQLMode.SQLServer)
+                if(Mode == SQLMode.MSSQL)
                     comm = new SqlCommand(command, conn as SqlConnection);
                 else
                     comm = new SqlCeCommand(command, conn as SqlCeConnection);
@@ -1317,7 +1317,7 @@ namespace AspectAnalyzerCommon.Tools
                 {
                     comm.CommandTimeout = conn.ConnectionTimeout;
                     DbDataReader reader = comm.ExecuteReader();
-                    if (Mode == SQLMode.SQLServerCompactionEdition || reader.HasRows)
+                    if (Mode == SQLMode.SDF || reader.HasRows)
                     {
                         reader.Read();
                         result = Convert.ToDouble(reader["srednia"]);
@@ -1348,7 +1348,7 @@ namespace AspectAnalyzerCommon.Tools
         /// <returns><see cref="Nullable">Int</see> value, identity of the saved matrix or <see cref="Nullable">null</see> if save was unsucessful</returns>
         public int? SaveMatrix(Matrix data)
         {
-            int? result = SaveMatrixData(null, MatrixType.Data, data.name, data.group, data.dim1, data.dim2, data.Vmatrix);
+            int? result = SaveMatrixData(null, MatrixType.V, data.name, data.group, data.dim1, data.dim2, data.Vmatrix);
             SaveBiclusters(data.ExpectedBiclusters, result.Value, null);
             return result;
         }
