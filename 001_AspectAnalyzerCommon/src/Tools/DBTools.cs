@@ -338,7 +338,7 @@ namespace AspectAnalyzerCommon.Tools
             else if (Method.HasValue)
                 command += string.Format(" WHERE RESULT.id_method = {0}", (int)Method.Value);
             if (DbK.HasValue)
-                command += string.Format(" AND RESULT.k = {0}", DbK.Value);
+                command += string.Format(" AND RESULT.BicNum = {0}", DbK.Value);
             command += " ORDER BY RESULT.id_result";
             DataTable reader = ExecuteSelectCommand(command, "GetResult");
             BiclusteringTask newResult = null;
@@ -730,8 +730,8 @@ namespace AspectAnalyzerCommon.Tools
             DbConnection conn = GetConnection();
             if (conn != null)
             {
-                string command = string.Format("DELETE FROM MATRIX WHERE id_result in (select id from RESULT where id_matrix = {0}); ", ID);
-                command += string.Format("DELETE FROM FEATURE WHERE id_result in (select id from RESULT where id_matrix = {0}); ", ID);
+                string command = string.Format("DELETE FROM MATRIX WHERE id_result in (select id_result from RESULT where id_matrix = {0}); ", ID);
+                command += string.Format("DELETE FROM FEATURE WHERE id_result in (select id_result from RESULT where id_matrix = {0}); ", ID);
                 command += string.Format("DELETE FROM RESULT WHERE id_matrix = {0}; ", ID);
                 command += string.Format("DELETE FROM BICLUSTER WHERE id_matrix = {0}; ", ID);
                 command += string.Format("DELETE FROM MATRIX_PROPERTIES WHERE id_matrix = {0}; ", ID);
