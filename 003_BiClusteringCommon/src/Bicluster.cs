@@ -39,7 +39,7 @@ namespace BiClusteringCommon
             Similarity = Copy.Similarity;
         }
 
-        public Bicluster(int? IdBicluster, int []cluster1,int []cluster2,double? AVC, double? Similarity)
+        public Bicluster(int? IdBicluster, int []cluster1,int []cluster2,double? AVC = null, double? Similarity = null)
         {
             this.IdBicluster = IdBicluster;
             this.cluster1 = new List<int>();
@@ -386,7 +386,7 @@ namespace BiClusteringCommon
 
         public int ExpectedBiClusterCount { get; protected set; }
 
-        public BiclusteringTask(Matrix DataMatrix,  Methods Method, int? IdResult)
+        public BiclusteringTask(Matrix DataMatrix,  Methods Method, int? IdResult = null)
         {
             this.DataMatrix = new Matrix(DataMatrix);
             this.Method = Method;
@@ -549,14 +549,25 @@ namespace BiClusteringCommon
             return null;
         }
 
-        protected void PostProcessingTask()
+        //Implmented in child class
+        public virtual void ParseParameters(List<Tuple<MethodsParameters, object>> Params)
+        {
+        }
+
+        //Overridden where the biclusters are extracted from the factors
+        public virtual List<Bicluster> GetBiclusters()
+        {
+            return FoundedBiclusters;
+        }
+
+        public void PostProcessingTask()
         {   
             if(ExpectedBiclusters.Count > 0)
             {
                 double [,]costMatrix = BiClusteringUtils.GetCostMatrixForBiclusters(ExpectedBiclusters,FoundedBiclusters, BiclusterCompareMode.Both,SimilarityMethods.JaccardIndex);
                 HungarianAlgorithm.ClassicalHungarian hungarian = new HungarianAlgorithm.ClassicalHungarian();
 
-                hungarian.SetCostMatrix(costMatrix, MAPCommon.Function.Maximum);
+                hungarian.SetCostMatrix(costMatrix, MAPCommon.Function.Max);
                 double? AverageSimilarity = hungarian.RunMunkres();
 
                 for (int i = 0; i < ExpectedBiclusters.Count; i++)

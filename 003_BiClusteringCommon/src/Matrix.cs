@@ -66,7 +66,7 @@ namespace BiClusteringCommon
         /// <param name="name"> The name of the matrix </param>
         /// <param name="group"> The group of the matrix </param>
         /// <param name="Ext"> The type of the input file: TXT or BMP </param>
-        public Matrix(string filename,  string name, string group, FileExtensions Ext, double procent, bool WithLabels)
+        public Matrix(string filename,  string name, string group, FileExtensions Ext, double procent = 0, bool WithLabels = false)
         {
             this.procent = procent;
             this.name = name;

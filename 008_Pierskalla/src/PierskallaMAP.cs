@@ -30,7 +30,7 @@ namespace Pierskalla
             {
                 if (Cur != null)
                 {
-                    if (BestCost != null && CheckCostGrad(Func, (double)CurCost, (double)BestCost))
+                    if (Func == Function.Min && BestCost != null && CheckCostGrad(Func, (double)CurCost, (double)BestCost))
                     {
                         Cur = GoUpAndRight(Cur, ref Root);
                         if (Cur == null)
@@ -88,8 +88,8 @@ namespace Pierskalla
 
             switch (func)
             {
-                case Function.Minimum: return HigherCost;
-                case Function.Maximum: return !HigherCost;
+                case Function.Min: return HigherCost;
+                case Function.Max: return !HigherCost;
                 default: return HigherCost;
             }
         }
