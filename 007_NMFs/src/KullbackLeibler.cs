@@ -14,9 +14,9 @@ namespace NMFs
     public class KullbackLeibler : NMF
     {
         public KullbackLeibler(Matrix MatrixData)
-            : base(MatrixData, Methods.KullbackLeibler)
+            : base(MatrixData, Methods.KULLBACK_LIEBER)
         {
-            this.Method = Methods.KullbackLeibler;
+            this.Method = Methods.KULLBACK_LIEBER;
         }
 
         protected override void UpdateStep()

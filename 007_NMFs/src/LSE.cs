@@ -14,9 +14,9 @@ namespace NMFs
     [Serializable]
     public class LSE : NMF
     {
-        public LSE(Matrix MatrixData):base(MatrixData, Methods.LSE)
+        public LSE(Matrix MatrixData):base(MatrixData, Methods.LEAST_SQUARE_ERROR)
         {
-            Method=Methods.LSE;
+            Method=Methods.LEAST_SQUARE_ERROR;
         }
 
        

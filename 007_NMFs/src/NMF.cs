@@ -252,7 +252,7 @@ namespace NMFs
         /// <returns></returns>
         public double MeanSquaredResidue()
         {
-            Logger.Log("Computing MSR", LogTypes.Trace, "Log.txt");
+            Logger.Log("Computing MSR", LogTypes.Info, "Log.txt");
             double res = 0;
             for (int b = 0; b < ExpectedBiClusterCount; b++)
             {
@@ -293,9 +293,9 @@ namespace NMFs
             {
                 switch (Parameter.Item1)
                 {
-                    case MethodsParameters.MaxStepCount: MaxNumberOfSteps = Convert.ToInt32(Parameter.Item2); break;
-                    case MethodsParameters.BiClusterCount: ExpectedBiClusterCount = Convert.ToInt32(Parameter.Item2); break;
-                    case MethodsParameters.Extracting: ExMethod = (ExtractingMethod)Convert.ToInt32(Parameter.Item2); break;
+                    case MethodsParameters.MaxMunberOfSteps: MaxNumberOfSteps = Convert.ToInt32(Parameter.Item2); break;
+                    case MethodsParameters.NumberOfBiClusters: ExpectedBiClusterCount = Convert.ToInt32(Parameter.Item2); break;
+                    case MethodsParameters.ExtractionMethod: ExMethod = (ExtractingMethod)Convert.ToInt32(Parameter.Item2); break;
                     case MethodsParameters.Theta: theta = Utils.ParseDouble(Parameter.Item2.ToString()); break;
                 }
             }
@@ -336,7 +336,7 @@ namespace NMFs
                         SendInfo(1);
 
                     Features.Add(new FeatureResult(FetureType.Divergence, usedDiv) { IdResult = null, IndexNbr = step });
-                    Logger.Log(String.Format("Method: {0}, Step: {1}, Divergence Value: {2}. Count {3}", Method, step, usedDiv, count), LogTypes.Trace, "Log.txt");
+                    Logger.Log(String.Format("Method: {0}, Step: {1}, Divergence Value: {2}. Count {3}", Method, step, usedDiv, count), LogTypes.Info, "Log.txt");
 
                     if (Math.Abs(usedDiv - lastDiv) < 0.000000000000001)
                     {
@@ -381,7 +381,7 @@ namespace NMFs
 
                 usedDiv = DivernegceValue();
                 sw.Stop();
-                Logger.Log(String.Format("Done calculations"), LogTypes.Trace, "Log.txt");
+                Logger.Log(String.Format("Done calculations"), LogTypes.Info, "Log.txt");
                 Vmatrix = null;
                 return this;
             }
@@ -411,14 +411,14 @@ namespace NMFs
                 double std = Math.Sqrt(ILMath.pow(Wmatrix[":;" + k] - mean, 2).Sum() / n);
                 switch (ExtractingType)
                 {
-                    case ExtractingMethod.notZeroElements: Min = 0; break;
-                    case ExtractingMethod.meanBigger: Min = mean - std <= 0 ? 0 : mean - std; break;
-                    case ExtractingMethod.meanBiggerInterval: Min = mean - 2 * std <= 0 ? 0 : mean - 2 * std; break;
-                    case ExtractingMethod.zerosBorder: Min = mean <= 0 ? 0 : mean; break;
-                    case ExtractingMethod.meanAbsAndPositives: Min = mean + std <= 0 ? 0 : mean + std; break;
-                    case ExtractingMethod.meanAbsAndPositivesInterval: Min = mean + 2 * std <= 0 ? 0 : mean + 2 * std; break;
-                    case ExtractingMethod.meanAbsAndPositivesInterval2: Min = mean + 3 * std <= 0 ? 0 : mean + 3 * std; break;
-                    case ExtractingMethod.uCon91Volume: Min = Max * 0.75; break;
+                    case ExtractingMethod.Zero: Min = 0; break;
+                    case ExtractingMethod.STD_1: Min = mean - std <= 0 ? 0 : mean - std; break;
+                    case ExtractingMethod.STD_2: Min = mean - 2 * std <= 0 ? 0 : mean - 2 * std; break;
+                    case ExtractingMethod.Average: Min = mean <= 0 ? 0 : mean; break;
+                    case ExtractingMethod.Avg_plus_1_STD: Min = mean + std <= 0 ? 0 : mean + std; break;
+                    case ExtractingMethod.Avg_plus_2_STD: Min = mean + 2 * std <= 0 ? 0 : mean + 2 * std; break;
+                    case ExtractingMethod.Avg_plus_3_STD: Min = mean + 3 * std <= 0 ? 0 : mean + 3 * std; break;
+                    case ExtractingMethod.Quadrille: Min = Max * 0.75; break;
                     default: Min = 0; break;
                 }
             }
@@ -464,14 +464,14 @@ namespace NMFs
                 double std = Math.Sqrt(ILMath.pow(Hmatrix[k + ";:"] - mean, 2).Sum() / n);
                 switch (ExtractingType)
                 {
-                    case ExtractingMethod.notZeroElements: Min = 0; break;
-                    case ExtractingMethod.meanBigger: Min = mean - std <= 0 ? 0 : mean - std; break;
-                    case ExtractingMethod.meanBiggerInterval: Min = mean - 2 * std <= 0 ? 0 : mean - 2 * std; break;
-                    case ExtractingMethod.zerosBorder: Min = mean <= 0 ? 0 : mean; break;
-                    case ExtractingMethod.meanAbsAndPositives: Min = mean + std <= 0 ? 0 : mean + std; break;
-                    case ExtractingMethod.meanAbsAndPositivesInterval: Min = mean + 2 * std <= 0 ? 0 : mean + 2 * std; break;
-                    case ExtractingMethod.meanAbsAndPositivesInterval2: Min = mean + 3 * std <= 0 ? 0 : mean + 3 * std; break;
-                    case ExtractingMethod.uCon91Volume: Min = Max * 0.75; break;
+                    case ExtractingMethod.Zero: Min = 0; break;
+                    case ExtractingMethod.STD_1: Min = mean - std <= 0 ? 0 : mean - std; break;
+                    case ExtractingMethod.STD_2: Min = mean - 2 * std <= 0 ? 0 : mean - 2 * std; break;
+                    case ExtractingMethod.Average: Min = mean <= 0 ? 0 : mean; break;
+                    case ExtractingMethod.Avg_plus_1_STD: Min = mean + std <= 0 ? 0 : mean + std; break;
+                    case ExtractingMethod.Avg_plus_2_STD: Min = mean + 2 * std <= 0 ? 0 : mean + 2 * std; break;
+                    case ExtractingMethod.Avg_plus_3_STD: Min = mean + 3 * std <= 0 ? 0 : mean + 3 * std; break;
+                    case ExtractingMethod.Quadrille: Min = Max * 0.75; break;
                     default: Min = 0; break;
                 }
             }
@@ -675,14 +675,14 @@ namespace NMFs
             {
                 case Methods.PLSA:
                     return new PLSA(data);
-                case Methods.LSE:
+                case Methods.LEAST_SQUARE_ERROR:
                     return new LSE(data);
-                case Methods.LKL:
+                case Methods.KULLBACK_LIEBER:
                     return new KullbackLeibler(data);
-                case Methods.NSLKL:
+                case Methods.NonSmooth_KULLBACK_LIEBER:
                     return new nsKullbackLeibler(data);
                 case Methods.FABIA:
-                case Methods.FABIATest:
+                case Methods.FABIAS:
                     return new FABIA(method, data);
                 default:
                     return new LSE(data);

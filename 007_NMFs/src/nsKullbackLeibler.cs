@@ -71,10 +71,10 @@ namespace NMFs
         }
 
         public nsKullbackLeibler(Matrix MatrixData)
-            : base(MatrixData, Methods.NsKullbackLeibler)
+            : base(MatrixData, Methods.NonSmooth_KULLBACK_LIEBER)
         {   
             this.theta = this.theta;
-            this.Method = Methods.NsKullbackLeibler;
+            this.Method = Methods.NonSmooth_KULLBACK_LIEBER;
         }
     }
 }
