@@ -682,14 +682,14 @@ namespace NMFs
                 }
             }
 
-            // The 2-D arrays convert implicitly to ILArray. Wmatrix becomes the X_rows-by-L
-            // loadings and Hmatrix the L-by-X_cols factor values, so their product has the data's
-            // shape. Both are assigned only when fabic completes.
+            // The 2-D arrays convert implicitly to ILArray with their dimensions reversed, so .T
+            // makes Wmatrix the X_rows-by-L loadings and Hmatrix the L-by-X_cols factor values,
+            // and their product has the data's shape. Both are assigned only when fabic completes.
             ILArray<double> VV = lambda;
-            Wmatrix = VV;
+            Wmatrix = VV.T;
 
             ILArray<double> VVV = Z;
-            Hmatrix = VVV;
+            Hmatrix = VVV.T;
 
         }
 

@@ -59,6 +59,7 @@ namespace NMFs
             : base(MatrixData, Method)
         {
             Vmatrix = MatrixData.Vmatrix;
+            Vmatrix = Vmatrix.T;
             p = MatrixData.dim1;
             n = MatrixData.dim2;
         }
