@@ -15,6 +15,7 @@ using System.Linq;
 
 namespace NMFs
 {
+    [Serializable]
     public class FABIA:NMF
     {
         /// <summary>
