@@ -15,7 +15,7 @@ namespace EnsembleBiclustering
     {
         MergeType ExtractType;
         public Consensus(BiClusteringCommon.Matrix Vmatrix, int? IdResult)
-            : base(Vmatrix, BiClusteringCommon.Methods.Consensus, IdResult)
+            : base(Vmatrix, BiClusteringCommon.Methods.CONSENSUS, IdResult)
         { }
         public Consensus(Consensus Copy) : base(Copy)
         { }
@@ -56,8 +56,8 @@ namespace EnsembleBiclustering
                 List<int[,]> HMs = new List<int[,]>();
                 for (int j = 0; j < Results.Count - 1; j++)
                 {
-                    double[,] c1 = BiClusteringCommon.BiClusteringUtils.GetCostMatrixForBiclusters(Results[j], Results[j + 1], BiclusterCompareMode.Complex, SimilarityMethods.CellWiseJaccardCoefficient);
-                    hungarian.SetCostMatrix(c1, Function.MinimizeProblem);
+                    double[,] c1 = BiClusteringCommon.BiClusteringUtils.GetCostMatrixForBiclusters(Results[j], Results[j + 1], BiclusterCompareMode.Both, SimilarityMethods.JaccardIndex);
+                    hungarian.SetCostMatrix(c1, Function.Min);
                     hungarian.RunMunkres();
                     HMs.Add((int[,])hungarian.M.Clone());
                 }
@@ -121,8 +121,8 @@ namespace EnsembleBiclustering
                 {
                     if (j != i && !Simi.Exists(q => q.Item1 == i && q.Item2 == j) && !Simi.Exists(q => q.Item1 == j && q.Item2 == i))
                     {
-                        double[,] CMatrix = BiClusteringCommon.BiClusteringUtils.GetCostMatrixForBiclusters(UnSortedResults[i], UnSortedResults[j], BiclusterCompareMode.Complex, SimilarityMethods.CellWiseJaccardCoefficient);
-                        HungarianState.SetCostMatrix(CMatrix, MAPCommon.Function.MinimizeProblem);
+                        double[,] CMatrix = BiClusteringCommon.BiClusteringUtils.GetCostMatrixForBiclusters(UnSortedResults[i], UnSortedResults[j], BiclusterCompareMode.Both, SimilarityMethods.JaccardIndex);
+                        HungarianState.SetCostMatrix(CMatrix, MAPCommon.Function.Min);
                         double? Munkres = HungarianState.RunMunkres();
                         Simi.Add(new Tuple<int, int, double>(i, j, Munkres.Value));
                     }
@@ -172,8 +172,8 @@ namespace EnsembleBiclustering
             HungarianAlgorithm.ClassicalHungarian hungarian = new HungarianAlgorithm.ClassicalHungarian();
             for (int j = 1; j < Results.Count; j++)
             {
-                double[,] c1 = BiClusteringCommon.BiClusteringUtils.GetCostMatrixForBiclusters(Results[j-1], Results[j], BiclusterCompareMode.Complex, SimilarityMethods.CellWiseJaccardCoefficient);
-                hungarian.SetCostMatrix(c1, Function.MinimizeProblem);
+                double[,] c1 = BiClusteringCommon.BiClusteringUtils.GetCostMatrixForBiclusters(Results[j-1], Results[j], BiclusterCompareMode.Both, SimilarityMethods.JaccardIndex);
+                hungarian.SetCostMatrix(c1, Function.Min);
                 hungarian.RunMunkres();
                 int[,] Matrix = hungarian.M;
                 double[,] OrgCMatrix = hungarian.C_orig;
@@ -221,7 +221,7 @@ namespace EnsembleBiclustering
                     if (RetVal[n].Average(m => m.ACV)==0)
                         continue;
                 }
-                if (ExtractType == MergeType.NumberOfAppearances)
+                if (ExtractType == MergeType.Standard)
                 {
                     List<ClusterItem> Collector1 = new List<ClusterItem>();
                     List<ClusterItem> Collector2 = new List<ClusterItem>();

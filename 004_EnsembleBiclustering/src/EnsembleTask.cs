@@ -37,10 +37,10 @@ namespace EnsembleBiclustering
             {
                 switch (item.Item1)
                 {
-                    case MethodsParameters.ExpectedBiClusterCount:
+                    case MethodsParameters.NumberOfBiClusters:
                         ExpectedBiClusterCount = Convert.ToInt32(item.Item2);
                         break;
-                    case MethodsParameters.Multithread:
+                    case MethodsParameters.Multithreading:
                         Multithreading = Convert.ToBoolean(item.Item2);
                         break;
                 }

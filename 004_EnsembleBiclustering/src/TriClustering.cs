@@ -51,7 +51,7 @@ namespace EnsembleBiclustering
 
         private object CubeLock = new object();
 
-        public TriClustering(BiClusteringCommon.Matrix Vmatrix, int? IdResult) : base(Vmatrix, BiClusteringCommon.Methods.QBCA, IdResult)
+        public TriClustering(BiClusteringCommon.Matrix Vmatrix, int? IdResult) : base(Vmatrix, BiClusteringCommon.Methods.TRICLUSTERING, IdResult)
         {
         }
 
