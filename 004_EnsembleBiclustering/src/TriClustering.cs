@@ -242,7 +242,7 @@ namespace EnsembleBiclustering
                     /* delete item from cube */
                     foreach (int item in B)
                     {
-                        Cube[$"0:{DataMatrix.dim1};0:{DataMatrix.dim2};{item}"] = (ILRetLogical)false;
+                        Cube[$"0:{DataMatrix.dim1 - 1};0:{DataMatrix.dim2 - 1};{item}"] = (ILRetLogical)false;
                     }
 
                 } while (step < ExpectedBiClusterCount);
@@ -402,7 +402,7 @@ namespace EnsembleBiclustering
                     /* delete item from cube */
                     foreach (int item in B)
                     {
-                        Cube[$"0:{DataMatrix.dim1};0:{DataMatrix.dim2};{item}"] = (ILRetLogical)false;
+                        Cube[$"0:{DataMatrix.dim1 - 1};0:{DataMatrix.dim2 - 1};{item}"] = (ILRetLogical)false;
                     }
 
                 } while (step < ExpectedBiClusterCount);
