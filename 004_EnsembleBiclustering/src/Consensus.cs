@@ -122,7 +122,7 @@ namespace EnsembleBiclustering
                     if (j != i && !Simi.Exists(q => q.Item1 == i && q.Item2 == j) && !Simi.Exists(q => q.Item1 == j && q.Item2 == i))
                     {
                         double[,] CMatrix = BiClusteringCommon.BiClusteringUtils.GetCostMatrixForBiclusters(UnSortedResults[i], UnSortedResults[j], BiclusterCompareMode.Both, SimilarityMethods.JaccardIndex);
-                        HungarianState.SetCostMatrix(CMatrix, MAPCommon.Function.Min);
+                        HungarianState.SetCostMatrix(CMatrix, MAPCommon.Function.Max);
                         double? Munkres = HungarianState.RunMunkres();
                         Simi.Add(new Tuple<int, int, double>(i, j, Munkres.Value));
                     }
@@ -173,7 +173,7 @@ namespace EnsembleBiclustering
             for (int j = 1; j < Results.Count; j++)
             {
                 double[,] c1 = BiClusteringCommon.BiClusteringUtils.GetCostMatrixForBiclusters(Results[j-1], Results[j], BiclusterCompareMode.Both, SimilarityMethods.JaccardIndex);
-                hungarian.SetCostMatrix(c1, Function.Min);
+                hungarian.SetCostMatrix(c1, Function.Max);
                 hungarian.RunMunkres();
                 int[,] Matrix = hungarian.M;
                 double[,] OrgCMatrix = hungarian.C_orig;
