@@ -19,7 +19,7 @@ using Xunit;
 public class DatabaseTests
 {
     /// <summary>A fresh local database file in a new folder, set up as the program does.</summary>
-    static DBTools NewDB()
+    internal static DBTools NewDB()
     {
         string folder = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
         Directory.CreateDirectory(folder);
@@ -220,7 +220,7 @@ public class DatabaseTests
         Assert.Equal("No Server Response", get.ResponseBody);
     }
 
-    static int FreePort()
+    internal static int FreePort()
     {
         TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
         probe.Start();

@@ -7,6 +7,7 @@ using System.Runtime.Serialization.Formatters.Binary;
 using System.Threading;
 using System.Diagnostics;
 using System.Collections;
+using System.Linq;
 
 using BiClusteringCommon;
 using EnsembleBiclustering;
@@ -14,6 +15,9 @@ using Common;
 using NMFs;
 using AspectAnalyzerCommon.Tools;
 using AspectAnalyzerCommon.Experimental;
+using HungarianAlgorithm;
+using MAPCommon;
+using Pierskalla;
 
 namespace AspectAnalyzerCommon
 {
@@ -287,6 +291,7 @@ namespace AspectAnalyzerCommon
             ThreadArray = null;
             running = 0;
             Percentage = 0;
+            AllSteps = 0;
 
             UpdateGUI();
 
@@ -328,7 +333,7 @@ namespace AspectAnalyzerCommon
                             else
                             {
                                 NMF taskObject = (NMF)task.taskObject;
-                                item = new Thread(() => AddResult(taskObject.Compute((List<Tuple<MethodsParameters, object>>)null)));
+                                item = new Thread(() => AddResult(Custom.GetBiclusters(taskObject.Compute((List<Tuple<MethodsParameters, object>>)null))));
 
                                 item.Priority = ThreadPriority.BelowNormal;
                                 item.Start();
@@ -353,6 +358,26 @@ namespace AspectAnalyzerCommon
                         {
                             break;
                         }
+                    case ComputeItemsTypes.Merging_TriCluster:
+                        {
+                            EnsembleTask taskObject = (EnsembleTask)task.taskObject;
+                            item = new Thread(() => AddResult(taskObject.Compute()));
+
+                            item.Priority = ThreadPriority.BelowNormal;
+                            item.Start();
+
+                            break;
+                        }
+                    case ComputeItemsTypes.Merging_Hungarian:
+                    case ComputeItemsTypes.Merging_Pierskalla:
+                        {
+                            item = new Thread(() => AddResult(MergeResults(task)));
+
+                            item.Priority = ThreadPriority.BelowNormal;
+                            item.Start();
+
+                            break;
+                        }
                 }
 
             }
@@ -360,6 +385,50 @@ namespace AspectAnalyzerCommon
             {
                 Logger.Log(String.Format("Error in executing task. Task: {0}. Message: {1}", task.type, e.Message), LogTypes.Error, Globals.logfilename); 
             }
+        }
+
+        /// <summary>
+        /// Runs the assignment solver of a Hungarian or Pierskalla merge item over the results in its
+        /// Parameters and builds one bicluster per matched tuple from the rows and columns found in at
+        /// least half of the tuple's biclusters, as a consensus result of the results' matrix
+        /// </summary>
+        private BiclusteringTask MergeResults(ComputeItem task)
+        {
+            try
+            {
+                List<BiclusteringTask> Results = task.Parameters.Cast<BiclusteringTask>().ToList();
+                List<int[]> Tuples = task.type == ComputeItemsTypes.Merging_Hungarian ? ((Munkres)task.taskObject).Run() : ((PierskallaMAP)task.taskObject).Run(Function.Max);
+                BiclusteringTask Merged = new BiclusteringTask(Results[0].DataMatrix, Methods.CONSENSUS);
+
+                foreach (int[] Tuple in Tuples)
+                {
+                    List<Bicluster> Matched = new List<Bicluster>();
+                    for (int d = 0; d < Tuple.Length; d++)
+                    {
+                        List<Bicluster> Biclusters = Results[d].GetBiclusters();
+                        if (Tuple[d] < Biclusters.Count)
+                            Matched.Add(Biclusters[Tuple[d]]);
+                    }
+
+                    int[] Rows = InAtLeastHalf(Matched.Select(b => b.cluster1).ToList());
+                    int[] Columns = InAtLeastHalf(Matched.Select(b => b.cluster2).ToList());
+                    if (Rows.Length > 0 && Columns.Length > 0)
+                        Merged.FoundedBiclusters.Add(new Bicluster(null, Rows, Columns));
+                }
+
+                Merged.PostProcessingTask();
+                return Merged;
+            }
+            catch (Exception e)
+            {
+                Logger.Log(String.Format("Error in merging results. Task: {0}. Message: {1}", task.type, e.Message), LogTypes.Error, Globals.logfilename);
+                return null;
+            }
+        }
+
+        private static int[] InAtLeastHalf(List<List<int>> Clusters)
+        {
+            return Clusters.SelectMany(c => c).GroupBy(i => i).Where(g => 2 * g.Count() >= Clusters.Count).Select(g => g.Key).OrderBy(i => i).ToArray();
         }
 
         public void AddTaskToQueue(Methods method, int AspectsNb, int Vmatrix, List<Tuple<MethodsParameters, object>> Params)
@@ -376,6 +445,9 @@ namespace AspectAnalyzerCommon
                 {
                     NMF nmf = NMF.GetNMFByMethod(method, DB.GetMatrix(Vmatrix));
                     nmf.ParseParameters(Params);
+                    nmf.ParseParameters(new List<Tuple<MethodsParameters, object>>() { new Tuple<MethodsParameters, object>(MethodsParameters.NumberOfBiClusters, AspectsNb) });
+                    nmf.SendInfo = ReceiveProgress;
+                    AllSteps += nmf.MaxNumberOfSteps;
                     nmf.Features.Add(new FeatureResult(FetureType.BiclusterCount, AspectsNb));
 
                     ComputeItem item = new ComputeItem(nmf, ComputeItemsTypes.BiClustering);
@@ -529,6 +601,8 @@ namespace AspectAnalyzerCommon
  
         public void AddItemToCompute(ComputeItem NewTask)
         {
+            if (queue == null)
+                queue = new Queue<ComputeItem>();
             queue.Enqueue(NewTask);
             inqueue = queue.Count;
             UpdateGUI();

@@ -40,7 +40,7 @@ namespace NMFs
         private ILArray<int> WBiClusters = new int[] { };
         private ILArray<int> HBiClusters = new int[] { };
 
-        protected int MaxNumberOfSteps = 1000;
+        public int MaxNumberOfSteps { get; protected set; } = 1000;
         protected double theta = 0.5;
 
         public int p { get; private set; }

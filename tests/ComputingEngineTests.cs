@@ -1,0 +1,208 @@
+using AspectAnalyzerCommon;
+using AspectAnalyzerCommon.Tools;
+using BiClusteringCommon;
+using Common;
+using EnsembleBiclustering;
+using HungarianAlgorithm;
+using MAPCommon;
+using NMFs;
+using Pierskalla;
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Runtime.Serialization.Formatters.Binary;
+using System.Threading;
+using Xunit;
+
+[Collection("Engine")]
+public class ComputingEngineTests
+{
+    /// <summary>A stored 30x20 matrix with two planted blocks, which are its expected biclusters.</summary>
+    static int SaveMatrix(DBTools db)
+    {
+        var r = new Random(1);
+        var v = new double[30, 20];
+        for (int i = 0; i < 30; i++)
+            for (int j = 0; j < 20; j++)
+                v[i, j] = 0.1 * r.NextDouble() + ((i < 15) == (j < 10) ? 5 : 0);
+        var matrix = new Matrix(null, "planted", "tests", v);
+        matrix.AddBicluster(15, 10, 0, 0);
+        matrix.AddBicluster(15, 10, 15, 10);
+        return db.SaveMatrix(matrix).Value;
+    }
+
+    static List<Tuple<MethodsParameters, object>> TuneParameters() => new List<Tuple<MethodsParameters, object>>
+    {
+        Tuple.Create(MethodsParameters.MaxMunberOfSteps, (object)"30"),
+        Tuple.Create(MethodsParameters.ExtractionMethod, (object)0),
+        Tuple.Create(MethodsParameters.Theta, (object)"0.5"),
+    };
+
+    static BiclusteringTask Result(Matrix matrix, params Bicluster[] biclusters)
+    {
+        var task = new BiclusteringTask(matrix, Methods.PLSA);
+        task.FoundedBiclusters.AddRange(biclusters);
+        return task;
+    }
+
+    static bool WaitFor(Func<bool> condition, int seconds = 30)
+    {
+        for (int i = 0; i < seconds * 10 && !condition(); i++)
+            Thread.Sleep(100);
+        return condition();
+    }
+
+    [Fact]
+    public void QueuedNmfTasksAreComputedAndStoredWithTheirBiclusters()
+    {
+        DBTools db = DatabaseTests.NewDB();
+        int id = SaveMatrix(db);
+        var engine = new ComputingEngine(NodeType.Desktop);
+        var progress = new List<int>();
+        var labels = new List<string>();
+        engine.UpdateProgress = p => progress.Add(p);
+        engine.UpdateLabel = (running, queued) => labels.Add(queued);
+        Methods[] methods = { Methods.PLSA, Methods.KULLBACK_LIEBER, Methods.LEAST_SQUARE_ERROR, Methods.NonSmooth_KULLBACK_LIEBER, Methods.FABIA };
+
+        engine.AddTaskToQueue(Methods.PLSA, 2, id, TuneParameters());
+        engine.ClearQueue();
+        Assert.Equal("0 tasks in queue", labels.Last());
+        foreach (Methods method in methods)
+            engine.AddTaskToQueue(method, 2, id, TuneParameters());
+        Assert.Equal("5 tasks in queue", labels.Last());
+        engine.ServeQueue();
+
+        List<BiclusteringTask> stored = db.GetResult(null, id, false, null, null);
+        Assert.Equal(methods, stored.Select(r => r.Method).ToArray());
+        Assert.All(stored, r =>
+        {
+            Assert.Equal(2, r.FoundedBiclusters.Count);
+            Assert.Equal(2, r.GetFeatureValue(FetureType.BiclusterCount));
+            Assert.Contains(r.Features, f => f.type == FetureType.Divergence);
+            double[,] w = ((NMF)db.GetResult(r.IdResult, null, true, null, null).Single()).GetWmatrix;
+            Assert.Equal(new[] { 30, 2 }, new[] { w.GetLength(0), w.GetLength(1) });
+        });
+        Assert.Equal(0, progress.Last());
+        List<int> running = progress.Where(p => p > 0).ToList();
+        Assert.True(running.Count > 1);
+        Assert.Equal(running.OrderBy(p => p), running);
+        Assert.InRange(running.Last(), 1, 100);
+    }
+
+    [Fact]
+    public void MergeItemsStoreOneMergedResultEach()
+    {
+        DBTools db = DatabaseTests.NewDB();
+        Matrix matrix = db.GetMatrix(SaveMatrix(db));
+        // Three results of the planted blocks; the second lists them the other way round
+        var results = new List<BiclusteringTask>
+        {
+            Result(matrix, new Bicluster(0, 0, 15, 10), new Bicluster(15, 10, 15, 10)),
+            Result(matrix, new Bicluster(15, 10, 14, 10), new Bicluster(0, 0, 15, 9)),
+            Result(matrix, new Bicluster(1, 0, 14, 10), new Bicluster(15, 11, 15, 9)),
+        };
+        var costs = new List<double[,]>();
+        for (int i = 1; i < results.Count; i++)
+            costs.Add(BiClusteringUtils.GetCostMatrixForBiclusters(results[i - 1].GetBiclusters(), results[i].GetBiclusters(), BiclusterCompareMode.Both, SimilarityMethods.JaccardIndex));
+        var tri = new TriClustering(matrix, null);
+        tri.SetEnsemble(results);
+        tri.ParseParameters(new List<Tuple<MethodsParameters, object>> { Tuple.Create(MethodsParameters.NumberOfBiClusters, (object)2) });
+        var consensus = new Consensus(matrix, null);
+        consensus.SetEnsemble(results);
+
+        var engine = new ComputingEngine(NodeType.Desktop);
+        foreach (var item in new[] { new ComputeItem(new Munkres(costs, Function.Max), ComputeItemsTypes.Merging_Hungarian),
+                                     new ComputeItem(new PierskallaMAP(costs), ComputeItemsTypes.Merging_Pierskalla),
+                                     new ComputeItem(tri, ComputeItemsTypes.Merging_TriCluster) })
+        {
+            item.Parameters.AddRange(results);
+            engine.AddItemToCompute(item);
+        }
+        engine.AddBiclusteringResultToQueue(consensus, ComputeItemsTypes.BiClustering, Methods.CONSENSUS);
+        engine.ServeQueue();
+
+        List<BiclusteringTask> merged = db.GetResult(null, matrix.ID, false, Methods.CONSENSUS, null);
+        Assert.Equal(3, merged.Count);
+        foreach (BiclusteringTask result in merged.Take(2))
+        {
+            Assert.Equal(Enumerable.Range(0, 15), result.FoundedBiclusters[0].cluster1);
+            Assert.Equal(Enumerable.Range(0, 10), result.FoundedBiclusters[0].cluster2);
+            Assert.Equal(Enumerable.Range(15, 15), result.FoundedBiclusters[1].cluster1);
+            Assert.Equal(Enumerable.Range(10, 10), result.FoundedBiclusters[1].cluster2);
+        }
+        Assert.Equal(2, merged[2].FoundedBiclusters.Count);
+        Assert.Equal(2, db.GetResult(null, matrix.ID, false, Methods.TRICLUSTERING, null).Single().FoundedBiclusters.Count);
+    }
+
+    [Fact]
+    public void GetBiclustersItemStoresTheBiclustersOfAStoredResult()
+    {
+        DBTools db = DatabaseTests.NewDB();
+        int id = SaveMatrix(db);
+        NMF nmf = NMF.GetNMFByMethod(Methods.LEAST_SQUARE_ERROR, db.GetMatrix(id));
+        nmf.ParseParameters(new List<Tuple<MethodsParameters, object>> { Tuple.Create(MethodsParameters.NumberOfBiClusters, (object)2) });
+        int result = db.SaveResult(nmf.Compute()).Value;
+        BiclusteringTask stored = db.GetResult(result, null, true, null, null).Single();
+        Assert.Empty(stored.FoundedBiclusters);
+
+        var engine = new ComputingEngine(NodeType.Desktop);
+        engine.AddBiclusteringResultToQueue(stored, ComputeItemsTypes.GetBiclusters, stored.Method);
+        engine.ServeQueue();
+
+        Assert.Equal(2, db.GetResult(result, null, false, null, null).Single().FoundedBiclusters.Count);
+    }
+
+    [Fact]
+    public void NodeReportsAndObeysTheManagerOverTcp()
+    {
+        DBTools db = DatabaseTests.NewDB();
+        int id = SaveMatrix(db);
+        Globals.MasterIP = "127.0.0.1";
+        Globals.SlaveManagerPort = DatabaseTests.FreePort();
+        Globals.TaskPort = DatabaseTests.FreePort();
+        TCPModule.Exitpp = false;
+        var received = new ConcurrentQueue<MessageValue>();
+        var manager = new TCPModule();
+        manager.StartReceive((data, address) => received.Enqueue((MessageValue)new BinaryFormatter().Deserialize(new MemoryStream(data))), Globals.SlaveManagerPort);
+        var engine = new ComputingEngine(NodeType.Service);
+        string queued = null;
+        engine.UpdateLabel = (running, inQueue) => queued = inQueue;
+        Action<MessageValue> send = message => BiClusteringUtils.SendTCPMessage(message, "127.0.0.1", Globals.TaskPort);
+        Func<MessageTask> addQueue = () =>
+        {
+            NMF nmf = NMF.GetNMFByMethod(Methods.LEAST_SQUARE_ERROR, db.GetMatrix(id));
+            nmf.ParseParameters(new List<Tuple<MethodsParameters, object>> { Tuple.Create(MethodsParameters.NumberOfBiClusters, (object)2) });
+            return new MessageTask { type = MessageType.AddQueue, taskToCompute = nmf, TaskType = ComputeItemsTypes.BiClustering, Method = Methods.LEAST_SQUARE_ERROR };
+        };
+        try
+        {
+            engine.InitializeQueues();
+            Assert.True(WaitFor(() => received.OfType<MessageStatus>().Any(s => s.Node == NodeType.Service)));
+
+            send(addQueue());
+            Assert.True(WaitFor(() => queued == "1 tasks in queue"));
+            send(new MessageValue { type = MessageType.Clear });
+            Assert.True(WaitFor(() => queued == "0 tasks in queue"));
+
+            send(addQueue());
+            Assert.True(WaitFor(() => queued == "1 tasks in queue"));
+            send(new MessageValue { type = MessageType.Run });
+            Assert.True(WaitFor(() => db.GetResult(null, id, false, null, null).Count == 1));
+            Assert.Equal(2, db.GetResult(null, id, false, null, null).Single().FoundedBiclusters.Count);
+
+            send(new MessageValue { type = MessageType.GetConfig });
+            Assert.True(WaitFor(() => received.OfType<MessageConfig>().Any(c => c.NumOfCachedRes == Globals.NumberOfCachedResults)));
+            send(new MessageConfig { type = MessageType.Config, LogFile = Globals.logfilename, MasterIP = "127.0.0.1", NumOfCachedRes = 7, DBSource = "node-db", DBName = "Results" });
+            Assert.True(WaitFor(() => Globals.NumberOfCachedResults == 7 && Globals.DBName == "Results"));
+        }
+        finally
+        {
+            TCPModule.Exitpp = true;
+            engine.StopApplication();
+            manager.StopListner();
+            Globals.NumberOfCachedResults = 100;
+        }
+    }
+}
