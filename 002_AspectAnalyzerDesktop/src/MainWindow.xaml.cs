@@ -73,7 +73,7 @@ namespace AspectAnalyzerDesktop
 
             btnMain_Click(this, null);
 
-            Logger.Log("Aspect Analyzer started on " + Environment.MachineName + " by " + Environment.UserName);
+            Logger.Log("Aspect Analyzer started on " + Environment.MachineName + " by " + Environment.UserName, LogTypes.Info);
         }
 
         private void btnMain_Click(object sender, RoutedEventArgs e)
@@ -192,12 +192,12 @@ namespace AspectAnalyzerDesktop
         {
             switch (action)
             {
-                case AnimationAction.animateon:
+                case AnimationAction.Show:
                     Panel.SetZIndex(WaitAnim, 99);
                     WaitAnim.Spin = true;
                     Panel.SetZIndex(lblPleaseWait, 99);
                     break;
-                case AnimationAction.animateoff:
+                case AnimationAction.Hide:
                 default:
                     Panel.SetZIndex(WaitAnim, 0);
                     WaitAnim.Spin = false;

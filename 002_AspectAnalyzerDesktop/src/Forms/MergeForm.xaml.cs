@@ -51,7 +51,7 @@ namespace AspectAnalyzerDesktop.Forms
             {
                 this.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.DataBind, new System.EventHandler(delegate
                 {
-                    this.ManageAnimation(AnimationAction.Start);
+                    this.ManageAnimation(AnimationAction.Show);
                 }), null);
 
                     this.MData = ComputingEngine.DB.GetMatrix(Vmatrix);
@@ -63,7 +63,7 @@ namespace AspectAnalyzerDesktop.Forms
 
                 this.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.DataBind, new System.EventHandler(delegate
                 {
-                    this.ManageAnimation(AnimationAction.Stop);
+                    this.ManageAnimation(AnimationAction.Hide);
                 }), null);
 
                 
@@ -111,7 +111,7 @@ namespace AspectAnalyzerDesktop.Forms
         {
             switch (action)
             {
-                case AnimationAction.Start:
+                case AnimationAction.Show:
                     // A z-index of 99 lifts the spinner and label above the preview canvas that
                     // shares grid row 0.
                     Panel.SetZIndex(this.WaitAnim, 99);
@@ -123,8 +123,8 @@ namespace AspectAnalyzerDesktop.Forms
                     this.lblPleaseWait.Visibility = Visibility.Visible;
                     break;
 
-                case AnimationAction.Stop:
-                // Any value other than Start is treated as Stop.
+                case AnimationAction.Hide:
+                // Any value other than Show is treated as Hide.
                 default:
                     Panel.SetZIndex(this.WaitAnim, 0);
                     this.WaitAnim.Spin = false;
@@ -206,8 +206,8 @@ namespace AspectAnalyzerDesktop.Forms
         private object PrepareTaskForHungarian()
         {
             // The Hungarian and Pierskalla tasks are both built from GenerateCostMatrix; this one
-            // also passes Function.Maximize.
-            return new Munkres(GenerateCostMatrix(), Function.Maximize);
+            // also passes Function.Max.
+            return new Munkres(GenerateCostMatrix(), Function.Max);
         }
 
 

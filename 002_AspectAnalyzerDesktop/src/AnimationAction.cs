@@ -1,0 +1,8 @@
+namespace AspectAnalyzerDesktop
+{
+    public enum AnimationAction
+    {
+        Show,
+        Hide
+    }
+}
