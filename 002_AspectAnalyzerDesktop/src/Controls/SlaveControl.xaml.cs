@@ -36,9 +36,9 @@ namespace AspectAnalyzerDesktop.Controls
             InitializeComponent();
             SlaveList.CanUserAddRows = false;
             new System.Threading.Thread(() => RefreshData()).Start();
-            NodeIcons[NodeType.Master] = "/AspectAnalyzerDesktop;component/Graphics/pc.png";
-            NodeIcons[NodeType.Slave] = "/AspectAnalyzerDesktop;component/Graphics/services-icon.jpg";
-            NodeIcons[NodeType.Proxy] = "/AspectAnalyzerDesktop;component/Graphics/server.png";
+            NodeIcons[NodeType.Desktop] = "/AspectAnalyzerDesktop;component/Graphics/pc.png";
+            NodeIcons[NodeType.Service] = "/AspectAnalyzerDesktop;component/Graphics/services-icon.jpg";
+            NodeIcons[NodeType.Server] = "/AspectAnalyzerDesktop;component/Graphics/server.png";
             listiner.StartReceive(queue_ReceiveCompleted, AspectAnalyzerCommon.Globals.SlaveManagerPort);
         }
 
@@ -95,7 +95,7 @@ namespace AspectAnalyzerDesktop.Controls
                 lblSize.Content = GetBetterLook(size);
                 if (RemoteAddr.Length > 0)
                 {
-                    if (msq.type == MessageType.StatusRequest)
+                    if (msq.type == MessageType.Status)
                     {
                         MessageStatus info = msq as MessageStatus;
                         for (int i = 0; i < SlaveList.Items.Count; i++)
@@ -128,6 +128,8 @@ namespace AspectAnalyzerDesktop.Controls
                                 item.PERCENTAGE = info.Percentage;
                                 item.NODENAME = info.NodeName;
                                 SlaveList.Items.Add(item);
+                                MessageValue getConfig = new MessageValue() { Timestamp = DateTime.Now, type = MessageType.GetConfig };
+                                lblSizeSentUpdate(BiClusteringCommon.BiClusteringUtils.SendTCPMessage(getConfig, RemoteAddr, AspectAnalyzerCommon.Globals.TaskPort));
                             }
                             catch { }
                         }
@@ -256,7 +258,7 @@ namespace AspectAnalyzerDesktop.Controls
                 {
                     MessageValue ms = new MessageValue();
                     ms.Timestamp = DateTime.Now;
-                    ms.type = MessageType.CommandRun;
+                    ms.type = MessageType.Run;
                     lblSizeSentUpdate(BiClusteringCommon.BiClusteringUtils.SendTCPMessage(ms, item.IP, AspectAnalyzerCommon.Globals.TaskPort));
                 }
             }
@@ -281,7 +283,7 @@ namespace AspectAnalyzerDesktop.Controls
                 {
                     MessageValue ms = new MessageValue();
                     ms.Timestamp = DateTime.Now;
-                    ms.type = MessageType.CommandClear;
+                    ms.type = MessageType.Clear;
                     lblSizeSentUpdate(BiClusteringCommon.BiClusteringUtils.SendTCPMessage(ms, item.IP, AspectAnalyzerCommon.Globals.TaskPort));
                 }
             }
@@ -329,6 +331,13 @@ namespace AspectAnalyzerDesktop.Controls
                 }
             }
             return mapIDs.Count;
+        }
+
+        private MessageTask ProduceMessageTask(ItemToCompute item)
+        {
+            NMFs.NMF nmf = NMFs.NMF.GetNMFByMethod(item.Method, ComputingEngine.DB.GetMatrix(item.ID));
+            nmf.ParseParameters(new List<Tuple<BiClusteringCommon.MethodsParameters, object>>() { new Tuple<BiClusteringCommon.MethodsParameters, object>(BiClusteringCommon.MethodsParameters.NumberOfBiClusters, item.Aspects) });
+            return new MessageTask() { Timestamp = DateTime.Now, NodeName = Globals.NodeName, type = MessageType.AddQueue, TaskType = ComputeItemsTypes.BiClustering, Method = item.Method, taskToCompute = nmf };
         }
 
         private void automaticManager()
@@ -416,7 +425,7 @@ namespace AspectAnalyzerDesktop.Controls
                 BiClusteringCommon.BiclusteringTask minTask = filmethod.First();
                 foreach (var item in filmethod)
                 {
-                    double val = item.GetFeatureValue(BiClusteringCommon.FetureType.QualityAverageRMSR);
+                    double val = item.GetFeatureValue(BiClusteringCommon.FetureType.MSR);
                     if (val < min)
                     {
                         min = val;
