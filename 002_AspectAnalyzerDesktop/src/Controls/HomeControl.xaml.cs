@@ -75,7 +75,7 @@ namespace AspectAnalyzerDesktop.Controls
                     // dispatcher; the catch below covers only starting this work.
                     ThreadStart ts = new ThreadStart(() =>
                     {
-                        MainWindow.CE.CurrentVmatrix = new BiClusteringCommon.Matrix(filename, "", "", FileExtensions.Vmatrix);
+                        MainWindow.CE.CurrentVmatrix = new BiClusteringCommon.Matrix(filename, "", "", FileExtensions.TXT);
                         Brush data = Utils.CreateBrushFromBitmap(MainWindow.CE.CurrentVmatrix.GenerateBMP(false));
 
                         this.Dispatcher.BeginInvoke(DispatcherPriority.Normal, (EventHandler)((eobj, eargs) =>
@@ -109,7 +109,7 @@ namespace AspectAnalyzerDesktop.Controls
             if (!CachedParameters.ContainsKey(method))
             {
                 CachedParameters[method] = new List<Tuple<MethodsParameters, object>>();
-                CachedParameters[method].Add(new Tuple<MethodsParameters, object>(MethodsParameters.K, (Object)K));
+                CachedParameters[method].Add(new Tuple<MethodsParameters, object>(MethodsParameters.NumberOfBiClusters, (Object)K));
             }
 
             List<Tuple<MethodsParameters, object>> Params = CachedParameters[method];
@@ -151,7 +151,7 @@ namespace AspectAnalyzerDesktop.Controls
                 if (!CachedParameters.ContainsKey(method))
                 {
                     CachedParameters[method] = new List<Tuple<MethodsParameters, object>>();
-                    CachedParameters[method].Add(new Tuple<MethodsParameters, object>(MethodsParameters.K, (Object)rows));
+                    CachedParameters[method].Add(new Tuple<MethodsParameters, object>(MethodsParameters.NumberOfBiClusters, (Object)rows));
                 }
 
                 // The matrix must already be in the database: casting a null ID to int throws
