@@ -16,6 +16,8 @@ using System.Windows.Controls;
 
 namespace AspectAnalyzerDesktop.Controls
 {
+    using Utils = Common.Utils;
+
     /// <summary>
     /// Interaction logic for SettingsControl.xaml
     /// </summary>
@@ -57,7 +59,7 @@ namespace AspectAnalyzerDesktop.Controls
                     txtSource.IsEnabled = false;
                     txtSource.Text = "AspectAnalyzer.sdf";
                     txtUser.IsEnabled = false;
-                    Globals.DbMode = SQLMode.SQLPC;
+                    Globals.DbMode = SQLMode.SDF;
                 }
                 else
                 {
@@ -66,7 +68,7 @@ namespace AspectAnalyzerDesktop.Controls
                     txtDBName.Text = Utils.GetAppSettingAsString("DBName");
                     txtSource.Text = Utils.GetAppSettingAsString("DBSource");
                     txtUser.IsEnabled = true;
-                    Globals.DbMode = SQLMode.SQLRemote;
+                    Globals.DbMode = SQLMode.MSSQL;
                 }
                 txtNodeName.Text = System.Environment.MachineName;
                 txtMasterPort.Text = Globals.SlaveManagerPort.ToString();
@@ -271,7 +273,7 @@ namespace AspectAnalyzerDesktop.Controls
                 txtSource.IsEnabled = false;
                 txtSource.Text = "AspectAnalyzer.sdf";
                 txtUser.IsEnabled = false;
-                Globals.DbMode = SQLMode.SQLPC;
+                Globals.DbMode = SQLMode.SDF;
             }
             else
             {
@@ -280,7 +282,7 @@ namespace AspectAnalyzerDesktop.Controls
                 txtDBName.Text = Utils.GetAppSettingAsString("DBName");
                 txtSource.Text = Utils.GetAppSettingAsString("DBSource");
                 txtUser.IsEnabled = true;
-                Globals.DbMode = SQLMode.SQLRemote;
+                Globals.DbMode = SQLMode.MSSQL;
             }
         }
     }
