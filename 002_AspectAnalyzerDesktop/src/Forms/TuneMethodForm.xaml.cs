@@ -57,7 +57,7 @@ namespace AspectAnalyzerDesktop.Forms
             {
                 switch(p.Item1)
                 {
-                    case MethodsParameters.NumOfSteps:                        
+                    case MethodsParameters.MaxMunberOfSteps:                        
                         txtNumOfSteps.Text = p.Item2.ToString();
                         break;
 
@@ -67,11 +67,11 @@ namespace AspectAnalyzerDesktop.Forms
                         cmbxExtraction.SelectedIndex = TranslateExtractionMethodToSelectedIndex(Convert.ToInt32(p.Item2));
                         break;
 
-                    case MethodsParameters.MultipleVisitNodesVerifier:
+                    case MethodsParameters.Multithreading:
                         chbMulti.IsChecked = Convert.ToBoolean(p.Item2);
                         break;
 
-                    case MethodsParameters.ThetaMaximizer:
+                    case MethodsParameters.Theta:
                         txtTheta.Text = p.Item2.ToString();
                         break;
                 }
@@ -87,9 +87,10 @@ namespace AspectAnalyzerDesktop.Forms
 
             switch (method)
             { 
-                case Methods.BasicSearch:
-                case Methods.BasicSearchWithContionalProb:
-                case Methods.GenericSearch:
+                case Methods.PLSA:
+                case Methods.KULLBACK_LIEBER:
+                case Methods.LEAST_SQUARE_ERROR:
+                case Methods.FABIA:
                     
                     txtNumOfSteps.IsEnabled = true;
                     cmbxExtraction.IsEnabled = true;
@@ -97,7 +98,7 @@ namespace AspectAnalyzerDesktop.Forms
 
                     break;
 
-                case Methods.GenericSearchWithTheta:
+                case Methods.NonSmooth_KULLBACK_LIEBER:
                     
                     txtNumOfSteps.IsEnabled = true;
                     cmbxExtraction.IsEnabled = true;
@@ -106,7 +107,7 @@ namespace AspectAnalyzerDesktop.Forms
 
                     break;
 
-                case Methods.GSpanSearch:
+                case Methods.TRICLUSTERING:
                     chbMulti.IsEnabled = true;
                     break;
 
@@ -120,17 +121,17 @@ namespace AspectAnalyzerDesktop.Forms
         /// <summary>
         /// Runs for the Save button and for any other close alike. All four entries are written
         /// whatever the method. The two text boxes are stored as raw strings without parsing, e.g.
-        /// NumOfSteps becomes "10" rather than 10.
+        /// MaxMunberOfSteps becomes "10" rather than 10.
         /// </summary>
         private void Window_Closing(object sender, CancelEventArgs e)
         {
             Params.Clear();
             
-            Params.Add(new Tuple<MethodsParameters, object>(MethodsParameters.NumOfSteps,txtNumOfSteps.Text));
+            Params.Add(new Tuple<MethodsParameters, object>(MethodsParameters.MaxMunberOfSteps,txtNumOfSteps.Text));
             Params.Add(new Tuple<MethodsParameters, object>(MethodsParameters.ExtractionMethod, TranslateSelectedIndexToExtractionMethod(cmbxExtraction.SelectedIndex)));
             // IsChecked is a nullable bool, so the stored object is a boxed bool or null.
-            Params.Add(new Tuple<MethodsParameters, object>(MethodsParameters.MultipleVisitNodesVerifier, chbMulti.IsChecked));
-            Params.Add(new Tuple<MethodsParameters, object>(MethodsParameters.ThetaMaximizer, txtTheta.Text));
+            Params.Add(new Tuple<MethodsParameters, object>(MethodsParameters.Multithreading, chbMulti.IsChecked));
+            Params.Add(new Tuple<MethodsParameters, object>(MethodsParameters.Theta, txtTheta.Text));
 
             FormActive = false;
         }
@@ -173,7 +174,7 @@ namespace AspectAnalyzerDesktop.Forms
             return res;
         }
         /// <summary>
-        /// Inverse of the method above, using the ExtractionMethod enum values. An index of -1
+        /// Inverse of the method above, using the ExtractingMethod enum values. An index of -1
         /// (nothing selected) or any other unlisted index returns 0.
         /// </summary>
         private int TranslateSelectedIndexToExtractionMethod(int SelectedIndex)
@@ -183,23 +184,23 @@ namespace AspectAnalyzerDesktop.Forms
             switch (SelectedIndex)
             {
                 case 0://MaximalField
-                    res = ((int)ExtractionMethod.MaximalField);
+                    res = ((int)ExtractingMethod.Zero);
                     break;
 
                 case 1://Basic
-                    res = ((int)ExtractionMethod.Basic);                                
+                    res = ((int)ExtractingMethod.Average);                                
                     break;
                 case 2://BasicWithConstantPermittedErrors
-                    res = ((int)ExtractionMethod.BasicWithConstantPermittedErrors);                    
+                    res = ((int)ExtractingMethod.Avg_plus_1_STD);                    
                     break;
                 case 3://BasicWithPermittedRowandColErrors
-                    res = ((int)ExtractionMethod.BasicWithPermittedRowandColErrors);                
+                    res = ((int)ExtractingMethod.Avg_plus_2_STD);                
                     break;
                 case 4://CalculateAverageForEachColumnAndRow
-                    res = ((int)ExtractionMethod.CalculateAverageForEachColumnAndRow);                  
+                    res = ((int)ExtractingMethod.Avg_plus_3_STD);                  
                     break;
                 case 5://PermittedErrorsFactor
-                    res = ((int)ExtractionMethod.PermittedErrorsFactor);                
+                    res = ((int)ExtractingMethod.Quadrille);                
                     break;
             }
 
