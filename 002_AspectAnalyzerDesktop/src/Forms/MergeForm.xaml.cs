@@ -16,6 +16,7 @@ using AspectAnalyzerCommon;
 using HungarianAlgorithm;
 using Pierskalla;
 using MAPCommon;
+using EnsembleBiclustering;
 
 namespace AspectAnalyzerDesktop.Forms
 {
@@ -175,6 +176,7 @@ namespace AspectAnalyzerDesktop.Forms
                 if (TaskItem != null)
                 {
                     var item = new ComputeItem(TaskItem, TItemType);
+                    item.Parameters.AddRange(Results);
                     MainWindow.CE.AddItemToCompute(item);
                 }
             }
@@ -192,8 +194,10 @@ namespace AspectAnalyzerDesktop.Forms
                 bics.AddRange(r.GetBiclusters());
             }
 
-
-            return null;
+            var task = new TriClustering(MData, null);
+            task.SetEnsemble(Results);
+            task.ParseParameters(new List<Tuple<MethodsParameters, object>>() { new Tuple<MethodsParameters, object>(MethodsParameters.NumberOfBiClusters, K) });
+            return task;
         }
 
         private object PrepareTaskForPierskalla()
@@ -208,6 +212,19 @@ namespace AspectAnalyzerDesktop.Forms
             // The Hungarian and Pierskalla tasks are both built from GenerateCostMatrix; this one
             // also passes Function.Max.
             return new Munkres(GenerateCostMatrix(), Function.Max);
+        }
+
+        /// <summary>
+        /// Jaccard cost matrices between the biclusters of each result and those of the next one.
+        /// </summary>
+        private List<double[,]> GenerateCostMatrix()
+        {
+            var costMatrices = new List<double[,]>();
+            for (int i = 0; i + 1 < Results.Count; i++)
+            {
+                costMatrices.Add(BiClusteringUtils.GetCostMatrixForBiclusters(Results[i].GetBiclusters(), Results[i + 1].GetBiclusters(), BiclusterCompareMode.Both, SimilarityMethods.JaccardIndex));
+            }
+            return costMatrices;
         }
 
 
