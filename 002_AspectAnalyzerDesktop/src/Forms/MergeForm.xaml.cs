@@ -16,6 +16,7 @@ using AspectAnalyzerCommon;
 using HungarianAlgorithm;
 using Pierskalla;
 using MAPCommon;
+using EnsembleBiclustering;
 
 namespace AspectAnalyzerDesktop.Forms
 {
@@ -51,7 +52,7 @@ namespace AspectAnalyzerDesktop.Forms
             {
                 this.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.DataBind, new System.EventHandler(delegate
                 {
-                    this.ManageAnimation(AnimationAction.Start);
+                    this.ManageAnimation(AnimationAction.Show);
                 }), null);
 
                     this.MData = ComputingEngine.DB.GetMatrix(Vmatrix);
@@ -63,7 +64,7 @@ namespace AspectAnalyzerDesktop.Forms
 
                 this.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.DataBind, new System.EventHandler(delegate
                 {
-                    this.ManageAnimation(AnimationAction.Stop);
+                    this.ManageAnimation(AnimationAction.Hide);
                 }), null);
 
                 
@@ -111,7 +112,7 @@ namespace AspectAnalyzerDesktop.Forms
         {
             switch (action)
             {
-                case AnimationAction.Start:
+                case AnimationAction.Show:
                     // A z-index of 99 lifts the spinner and label above the preview canvas that
                     // shares grid row 0.
                     Panel.SetZIndex(this.WaitAnim, 99);
@@ -123,8 +124,8 @@ namespace AspectAnalyzerDesktop.Forms
                     this.lblPleaseWait.Visibility = Visibility.Visible;
                     break;
 
-                case AnimationAction.Stop:
-                // Any value other than Start is treated as Stop.
+                case AnimationAction.Hide:
+                // Any value other than Show is treated as Hide.
                 default:
                     Panel.SetZIndex(this.WaitAnim, 0);
                     this.WaitAnim.Spin = false;
@@ -175,6 +176,7 @@ namespace AspectAnalyzerDesktop.Forms
                 if (TaskItem != null)
                 {
                     var item = new ComputeItem(TaskItem, TItemType);
+                    item.Parameters.AddRange(Results);
                     MainWindow.CE.AddItemToCompute(item);
                 }
             }
@@ -192,8 +194,10 @@ namespace AspectAnalyzerDesktop.Forms
                 bics.AddRange(r.GetBiclusters());
             }
 
-
-            return null;
+            var task = new TriClustering(MData, null);
+            task.SetEnsemble(Results);
+            task.ParseParameters(new List<Tuple<MethodsParameters, object>>() { new Tuple<MethodsParameters, object>(MethodsParameters.NumberOfBiClusters, K) });
+            return task;
         }
 
         private object PrepareTaskForPierskalla()
@@ -206,8 +210,21 @@ namespace AspectAnalyzerDesktop.Forms
         private object PrepareTaskForHungarian()
         {
             // The Hungarian and Pierskalla tasks are both built from GenerateCostMatrix; this one
-            // also passes Function.Maximize.
-            return new Munkres(GenerateCostMatrix(), Function.Maximize);
+            // also passes Function.Max.
+            return new Munkres(GenerateCostMatrix(), Function.Max);
+        }
+
+        /// <summary>
+        /// Jaccard cost matrices between the biclusters of each result and those of the next one.
+        /// </summary>
+        private List<double[,]> GenerateCostMatrix()
+        {
+            var costMatrices = new List<double[,]>();
+            for (int i = 0; i + 1 < Results.Count; i++)
+            {
+                costMatrices.Add(BiClusteringUtils.GetCostMatrixForBiclusters(Results[i].GetBiclusters(), Results[i + 1].GetBiclusters(), BiclusterCompareMode.Both, SimilarityMethods.JaccardIndex));
+            }
+            return costMatrices;
         }
 
 
