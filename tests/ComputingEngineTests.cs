@@ -155,6 +155,46 @@ public class ComputingEngineTests
     }
 
     [Fact]
+    public void NodeTaskQueuedByAddQueueReportsProgress()
+    {
+        DBTools db = DatabaseTests.NewDB();
+        NMF nmf = NMF.GetNMFByMethod(Methods.PLSA, db.GetMatrix(SaveMatrix(db)));
+        nmf.ParseParameters(TuneParameters());
+        nmf.ParseParameters(new List<Tuple<MethodsParameters, object>> { Tuple.Create(MethodsParameters.NumberOfBiClusters, (object)2) });
+        var engine = new ComputingEngine(NodeType.Service);
+        var progress = new List<int>();
+        engine.UpdateProgress = p => progress.Add(p);
+
+        engine.AddBiclusteringResultToQueue(nmf, ComputeItemsTypes.BiClustering, Methods.PLSA);
+        engine.ServeQueue();
+
+        Assert.Contains(progress, p => p > 0 && p <= 100);
+    }
+
+    [Fact]
+    public void TcpModuleReceivesEveryMessageSentBackToBack()
+    {
+        int port = DatabaseTests.FreePort();
+        TCPModule.Exitpp = false;
+        var received = new ConcurrentQueue<string>();
+        var module = new TCPModule();
+        module.StartReceive((data, address) => received.Enqueue(((MessageLog)new BinaryFormatter().Deserialize(new MemoryStream(data))).Message), port);
+        try
+        {
+            Thread.Sleep(500);
+            for (int i = 0; i < 6; i++)
+                BiClusteringUtils.SendTCPMessage(new MessageLog { type = MessageType.Log, Message = "message " + i }, "127.0.0.1", port);
+            WaitFor(() => received.Count == 6, 10);
+            Assert.Equal(Enumerable.Range(0, 6).Select(i => "message " + i), received.OrderBy(m => m));
+        }
+        finally
+        {
+            TCPModule.Exitpp = true;
+            module.StopListner();
+        }
+    }
+
+    [Fact]
     public void NodeReportsAndObeysTheManagerOverTcp()
     {
         DBTools db = DatabaseTests.NewDB();

@@ -472,6 +472,13 @@ namespace AspectAnalyzerCommon
             if (queue == null)
                 queue = new Queue<ComputeItem>();
 
+            NMF nmf = task as NMF;
+            if (nmf != null)
+            {
+                nmf.SendInfo = ReceiveProgress;
+                AllSteps += nmf.MaxNumberOfSteps;
+            }
+
             ComputeItem item = new ComputeItem(task, type) { method = method };
             queue.Enqueue(item);
 

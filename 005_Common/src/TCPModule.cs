@@ -113,7 +113,8 @@ namespace Common
             {
                 try
                 {
-                    Socket handlerSocket = (Socket)nSockets[nSockets.Count - 1];
+                    Socket handlerSocket = (Socket)nSockets[0];
+                    nSockets.RemoveAt(0);
 
                     NetworkStream networkStream = new NetworkStream(handlerSocket);
                     int bytesRead = 0;
