@@ -224,6 +224,7 @@ namespace AspectAnalyzerDesktop.Controls
                     if (ID.HasValue)
                     {
                         MessageBox.Show("Matrix saved sucessfully. New ID: " + ID);
+                        MainWindow.CE.LoadCurrentMatrix(ID.Value);
 
                         // The label refresh is queued at ContextIdle and rechecks CurrentVmatrix,
                         // since it may have been replaced by the time it runs.
