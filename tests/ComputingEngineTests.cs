@@ -88,7 +88,7 @@ public class ComputingEngineTests
         List<int> running = progress.Where(p => p > 0).ToList();
         Assert.True(running.Count > 1);
         Assert.Equal(running.OrderBy(p => p), running);
-        Assert.InRange(running.Last(), 1, 100);
+        Assert.InRange(running.Last(), 90, 100);
     }
 
     [Fact]

@@ -490,6 +490,9 @@ namespace AspectAnalyzerCommon
         {
             if (queue != null)
             {
+                foreach (ComputeItem item in queue)
+                    if (item.taskObject is NMF)
+                        AllSteps -= ((NMF)item.taskObject).MaxNumberOfSteps;
                 queue.Clear();
                 inqueue = queue.Count;
             }
