@@ -536,7 +536,7 @@ namespace AspectAnalyzerCommon
             {
                 if (data != null && data.Length != 0)
                 {
-                    BinaryFormatter rdr = new BinaryFormatter();
+                    BinaryFormatter rdr = new BinaryFormatter() { Binder = new MessageBinder() };
                     MemoryStream stream = new MemoryStream(data);
                     MessageValue Msq = (MessageValue)rdr.Deserialize(stream);
                     CEChanged(Msq);
