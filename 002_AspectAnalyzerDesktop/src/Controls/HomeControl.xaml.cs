@@ -72,7 +72,8 @@ namespace AspectAnalyzerDesktop.Controls
                 {
                     // Loading and bitmap generation run on a thread pool thread through the
                     // delegate's BeginInvoke, and the brush is handed to the UI thread through the
-                    // dispatcher; the catch below covers only starting this work.
+                    // dispatcher; the catch below covers only starting this work, and the one in
+                    // the callback a file that fails to load.
                     ThreadStart ts = new ThreadStart(() =>
                     {
                         MainWindow.CE.CurrentVmatrix = new BiClusteringCommon.Matrix(filename, "", "", FileExtensions.TXT);
@@ -84,7 +85,17 @@ namespace AspectAnalyzerDesktop.Controls
                         }), null, null);
 
                     });
-                    ts.BeginInvoke((iar) => { ts.EndInvoke(iar); }, null);
+                    ts.BeginInvoke((iar) =>
+                    {
+                        try
+                        {
+                            ts.EndInvoke(iar);
+                        }
+                        catch (Exception ex)
+                        {
+                            this.Dispatcher.BeginInvoke(new Action(() => { MessageBox.Show("Error in opening file. Message:\n" + ex.Message); }));
+                        }
+                    }, null);
                     // Runs at once, before loading finishes: a matrix read from a file has no
                     // database ID, so Save is shown and Delete hidden.
                     ToggleFileAndDB(true);
