@@ -76,11 +76,16 @@ namespace AspectAnalyzerDesktop.Controls
                     // the callback a file that fails to load.
                     ThreadStart ts = new ThreadStart(() =>
                     {
-                        MainWindow.CE.CurrentVmatrix = new BiClusteringCommon.Matrix(filename, "", "", FileExtensions.TXT);
-                        Brush data = Utils.CreateBrushFromBitmap(MainWindow.CE.CurrentVmatrix.GenerateBMP(false));
+                        BiClusteringCommon.Matrix loaded = new BiClusteringCommon.Matrix(filename, "", "", FileExtensions.TXT);
+                        Brush data = Utils.CreateBrushFromBitmap(loaded.GenerateBMP(false));
 
                         this.Dispatcher.BeginInvoke(DispatcherPriority.Normal, (EventHandler)((eobj, eargs) =>
                         {
+                            // The loaded matrix replaces the current one on the UI thread, where
+                            // Save and Delete read it; a matrix read from a file has no database
+                            // ID, so Save is shown and Delete hidden.
+                            MainWindow.CE.CurrentVmatrix = loaded;
+                            ToggleFileAndDB(true);
                             this.LoadNewMatrixToGUI(data);
                         }), null, null);
 
@@ -96,9 +101,6 @@ namespace AspectAnalyzerDesktop.Controls
                             this.Dispatcher.BeginInvoke(new Action(() => { MessageBox.Show("Error in opening file. Message:\n" + ex.Message); }));
                         }
                     }, null);
-                    // Runs at once, before loading finishes: a matrix read from a file has no
-                    // database ID, so Save is shown and Delete hidden.
-                    ToggleFileAndDB(true);
                 }
                 catch (Exception ex)
                 {
