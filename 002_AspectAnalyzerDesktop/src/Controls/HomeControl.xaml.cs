@@ -78,6 +78,8 @@ namespace AspectAnalyzerDesktop.Controls
                     {
                         BiClusteringCommon.Matrix loaded = new BiClusteringCommon.Matrix(filename, "", "", FileExtensions.TXT);
                         Brush data = Utils.CreateBrushFromBitmap(loaded.GenerateBMP(false));
+                        // Frozen, so that the UI thread may use the brush made on this thread.
+                        data.Freeze();
 
                         this.Dispatcher.BeginInvoke(DispatcherPriority.Normal, (EventHandler)((eobj, eargs) =>
                         {
