@@ -169,9 +169,16 @@ namespace AspectAnalyzerDesktop.Controls
                     CachedParameters[method].Add(new Tuple<MethodsParameters, object>(MethodsParameters.NumberOfBiClusters, (Object)rows));
                 }
 
-                // The matrix must already be in the database: casting a null ID to int throws
-                // InvalidOperationException, as for a matrix loaded from a file and not yet saved.
-                MainWindow.CE.AddTaskToQueue(method, rows, (int)MainWindow.CE.CurrentVmatrix.ID, CachedParameters[method]);
+                // The matrix must already be in the database; one loaded from a file and not yet
+                // saved has no ID and is not queued.
+                if (MainWindow.CE.CurrentVmatrix.ID.HasValue)
+                {
+                    MainWindow.CE.AddTaskToQueue(method, rows, (int)MainWindow.CE.CurrentVmatrix.ID, CachedParameters[method]);
+                }
+                else
+                {
+                    MessageBox.Show("Save matrix in DB first");
+                }
             }
         }
 
