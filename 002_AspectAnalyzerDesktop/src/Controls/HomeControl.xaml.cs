@@ -280,6 +280,8 @@ namespace AspectAnalyzerDesktop.Controls
                 // Only a non-null result switches back to Save; a null result shows no message.
                 if (ComputingEngine.DB.DeleteVmatrix((int)MainWindow.CE.CurrentVmatrix.ID).HasValue)
                 {
+                    // The matrix data stays loaded without the deleted ID, so it can be saved again.
+                    MainWindow.CE.CurrentVmatrix = new BiClusteringCommon.Matrix(null, MainWindow.CE.CurrentVmatrix.name, MainWindow.CE.CurrentVmatrix.group, MainWindow.CE.CurrentVmatrix.Vmatrix);
                     ToggleFileAndDB(true);
 
                     MessageBox.Show("Matrix succesffuly removed");
