@@ -15,9 +15,21 @@ namespace AspectAnalyzerDesktop
 {
     class Utils
     {
+        [System.Runtime.InteropServices.DllImport("gdi32.dll")]
+        static extern bool DeleteObject(IntPtr hObject);
+
         public static System.Windows.Media.Brush CreateBrushFromBitmap(System.Drawing.Bitmap bmp)
         {
-            return new ImageBrush(Imaging.CreateBitmapSourceFromHBitmap(bmp.GetHbitmap(), IntPtr.Zero, System.Windows.Int32Rect.Empty, System.Windows.Media.Imaging.BitmapSizeOptions.FromEmptyOptions()));
+            // The bitmap source copies the pixels, so the GDI bitmap handle is freed afterwards.
+            IntPtr hBitmap = bmp.GetHbitmap();
+            try
+            {
+                return new ImageBrush(Imaging.CreateBitmapSourceFromHBitmap(hBitmap, IntPtr.Zero, System.Windows.Int32Rect.Empty, System.Windows.Media.Imaging.BitmapSizeOptions.FromEmptyOptions()));
+            }
+            finally
+            {
+                DeleteObject(hBitmap);
+            }
         }
     }
 
