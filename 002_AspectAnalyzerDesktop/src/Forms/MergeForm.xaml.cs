@@ -80,11 +80,25 @@ namespace AspectAnalyzerDesktop.Forms
 
 
             // Delegate BeginInvoke runs the body on a thread-pool thread. EndInvoke in the
-            // callback completes the call and rethrows any exception the body threw.
+            // callback completes the call and rethrows any exception the body threw, which stops
+            // the spinner and is shown on the UI thread.
             ts.BeginInvoke(new AsyncCallback(
                delegate(IAsyncResult iar)
                {
-                   ts.EndInvoke(iar);
+                   try
+                   {
+                       ts.EndInvoke(iar);
+                   }
+                   catch (Exception ex)
+                   {
+                       // DataBind, as the Show posted before it, so the spinner stops after it
+                       // started.
+                       this.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.DataBind, new System.Action(delegate
+                       {
+                           this.ManageAnimation(AnimationAction.Hide);
+                           MessageBox.Show(ex.Message);
+                       }));
+                   }
                }), null);
 
             // The posted callbacks run only when the UI thread processes its queue after this
