@@ -296,7 +296,14 @@ namespace AspectAnalyzerDesktop.Controls
 
             ts.BeginInvoke(iar =>
             {
-                ts.EndInvoke(iar);
+                try
+                {
+                    ts.EndInvoke(iar);
+                }
+                catch (Exception exc)
+                {
+                    Logger.Log(exc.Message, LogTypes.Error);
+                }
             },
             null);
         }
