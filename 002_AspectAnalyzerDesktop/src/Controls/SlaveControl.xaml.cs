@@ -366,10 +366,12 @@ namespace AspectAnalyzerDesktop.Controls
 
             while (!StopAutomatic)
             {
-
-                for (int i = 0; i < SlaveList.Items.Count; i++)
+                // The grid's items belong to the UI thread, which adds to them, so they are copied
+                // there.
+                List<SlaveListItem> nodes = this.Dispatcher.Invoke(() => SlaveList.Items.Cast<SlaveListItem>().ToList());
+                for (int i = 0; i < nodes.Count; i++)
                 {
-                    SlaveListItem item = SlaveList.Items[i] as SlaveListItem;
+                    SlaveListItem item = nodes[i];
                     if (item.CHECKED)
                     {
                         ItemToCompute newTask = null;
