@@ -369,6 +369,7 @@ namespace AspectAnalyzerDesktop.Controls
                 // The grid's items belong to the UI thread, which adds to them, so they are copied
                 // there.
                 List<SlaveListItem> nodes = this.Dispatcher.Invoke(() => SlaveList.Items.Cast<SlaveListItem>().ToList());
+                int tasksBefore = tasks.Count;
                 for (int i = 0; i < nodes.Count; i++)
                 {
                     SlaveListItem item = nodes[i];
@@ -414,7 +415,8 @@ namespace AspectAnalyzerDesktop.Controls
                 }
                 else
                 {
-                    if (useAll)
+                    // Also waits when no checked node took a task, instead of trying again at once.
+                    if (useAll || tasks.Count == tasksBefore)
                     {
                         System.Threading.Thread.Sleep(shortDelay);
                     }
