@@ -39,6 +39,7 @@ namespace AspectAnalyzerDesktop.Controls
                 else
                 {
                     Common.Logger.Log("IP Server response faild", Common.LogTypes.Error);
+                    System.Threading.Thread.Sleep(new TimeSpan(0, 0, 30));
                 }
             }
         }
