@@ -322,15 +322,14 @@ namespace AspectAnalyzerDesktop.Controls
         }
 
         /// <summary>
-        /// Handler for a row's Load button; it takes the row from DataList.SelectedItem. The
+        /// Handler for a row's Load button; it takes the row the button sits in. The
         /// results added depend on the level. Mode 1 adds every result of the row's matrix, and
         /// mode 2 those of Vmatrix with the chosen Method and K. Mode 3 adds the single result
         /// whose ID is in the row.
         /// </summary>
         private void Button_Click(object sender, RoutedEventArgs e)
         {
-            DataGridRow dgr = DataList.ItemContainerGenerator.ContainerFromItem(DataList.SelectedItem) as DataGridRow;
-            DataListItem item = dgr.Item as DataListItem;
+            DataListItem item = (sender as FrameworkElement).DataContext as DataListItem;
             int id = 0;
             if (Mode == 1)
             {
