@@ -302,8 +302,7 @@ namespace AspectAnalyzerDesktop.Controls
                 {
                     DataGridRow dgr = DataList.ItemContainerGenerator.ContainerFromItem(DataList.SelectedItem) as DataGridRow;
                     DataListItem item = dgr.Item as DataListItem;
-                    // METHOD is cast to int for storage and cast back to the Methods enum in
-                    // Button_Click.
+                    // METHOD is cast to int for storage and passed so to the mode 3 query.
                     Method = (int)item.METHOD;
                     K = item.K;
                 }
@@ -324,7 +323,7 @@ namespace AspectAnalyzerDesktop.Controls
         /// <summary>
         /// Handler for a row's Load button; it takes the row the button sits in. The
         /// results added depend on the level. Mode 1 adds every result of the row's matrix, and
-        /// mode 2 those of Vmatrix with the chosen Method and K. Mode 3 adds the single result
+        /// mode 2 those of Vmatrix with the row's method and K. Mode 3 adds the single result
         /// whose ID is in the row.
         /// </summary>
         private void Button_Click(object sender, RoutedEventArgs e)
@@ -354,7 +353,7 @@ namespace AspectAnalyzerDesktop.Controls
             }
             if (Mode == 2)
             {
-                res = ComputingEngine.DB.GetResult(null, id, false, (BiClusteringCommon.Methods?)Method, K);
+                res = ComputingEngine.DB.GetResult(null, id, false, item.METHOD, item.K);
             }
             if (Mode == 3)
             {
