@@ -132,8 +132,9 @@ namespace AspectAnalyzerDesktop.Controls
             return ret;
         }
         /// <summary>
-        /// Runs on the UI thread after LoadData. It expects the grid to hold only the Load button
-        /// column, which SetMode leaves in place, and rebuilds the columns around it.
+        /// Runs on the UI thread after LoadData. It takes the Load button column, which SetMode
+        /// leaves in place and which is always the last, and rebuilds the columns and rows around
+        /// it, so a second load of the same level replaces the first.
         /// </summary>
         private void UpdateUI(List<DataListItem> list, int mode)
         {
@@ -142,8 +143,9 @@ namespace AspectAnalyzerDesktop.Controls
                 return;
             }
             // Saves the Load column so it can be re-added after the clear and stay rightmost.
-            DataGridColumn buf = DataList.Columns[0];
+            DataGridColumn buf = DataList.Columns[DataList.Columns.Count - 1];
             DataList.Columns.Clear();
+            DataList.Items.Clear();
             switch (mode)
             {
                 case 1:
