@@ -34,8 +34,8 @@ namespace AspectAnalyzerDesktop.Controls
 
             if (Directory.Exists("Layout") && File.Exists(@"Layout\Settings.lay"))
             {
-                // Setting the radio buttons in LoadLayout raises their Checked handler, which can
-                // overwrite the loaded database name and source.
+                // Setting the radio buttons in LoadLayout raises their Checked handler, which in
+                // local mode fixes the database name and source to the local file.
                 LoadLayout();
             }
             else
@@ -157,10 +157,9 @@ namespace AspectAnalyzerDesktop.Controls
             txtSource.Text = Lay[9];
 
             // Order matters: when the stored flag is False, checking rbtRDB raises rbtSDF_Checked
-            // in remote mode, which reloads name and source from app settings; when True, checking
-            // rbtSDF raises it in local mode and fixes both to AspectAnalyzer.sdf. Either way the
-            // values read from indices 8 and 9 are replaced, and unchecking raises no Checked
-            // event.
+            // in remote mode, which keeps the name and source read from indices 8 and 9, since the
+            // boxes are still enabled; when True, checking rbtSDF raises it in local mode and fixes
+            // both to AspectAnalyzer.sdf. Unchecking raises no Checked event.
             rbtRDB.IsChecked = !Convert.ToBoolean(Lay[10]);
             rbtSDF.IsChecked = Convert.ToBoolean(Lay[10]);
             txtNodeName.Text = Lay[11];
@@ -214,8 +213,7 @@ namespace AspectAnalyzerDesktop.Controls
             Globals.SDFConnectionString = String.Format("Data Source=|DataDirectory|\\Data\\{0}; Max Database Size=4091", txtSource.Text);
 
             // Reapplies the selected mode and sets Globals.DbMode before SetNewDB; in remote mode
-            // this also resets the name and source boxes from app settings, discarding edits to
-            // them.
+            // the name and source boxes keep their edits.
             rbtSDF_Checked(sender, e);
             ComputingEngine.SetNewDB();
 
@@ -262,7 +260,8 @@ namespace AspectAnalyzerDesktop.Controls
         /// <summary>
         /// Handles Checked for both radio buttons, so it reads rbtSDF to decide: local mode fixes
         /// name and source to AspectAnalyzer.sdf and disables them with the user box, and remote
-        /// mode enables them and reloads name and source from app settings.
+        /// mode enables them; only a switch from local mode (boxes disabled) reloads name and
+        /// source from app settings, so loaded or edited values stay.
         /// </summary>
         private void rbtSDF_Checked(object sender, RoutedEventArgs e)
         {
@@ -277,10 +276,13 @@ namespace AspectAnalyzerDesktop.Controls
             }
             else
             {
+                if (!txtDBName.IsEnabled)
+                {
+                    txtDBName.Text = Utils.GetAppSettingAsString("DBName");
+                    txtSource.Text = Utils.GetAppSettingAsString("DBSource");
+                }
                 txtDBName.IsEnabled = true;
                 txtSource.IsEnabled = true;
-                txtDBName.Text = Utils.GetAppSettingAsString("DBName");
-                txtSource.Text = Utils.GetAppSettingAsString("DBSource");
                 txtUser.IsEnabled = true;
                 Globals.DbMode = SQLMode.MSSQL;
             }
