@@ -193,8 +193,8 @@ namespace AspectAnalyzerDesktop.Controls
         }
 
         /// <summary>
-        /// Does not copy source, user, password or database name into Globals; only Set and test
-        /// and the constructor do that.
+        /// Copies the database fields on the screen into Globals before SetNewDB, as Set and test
+        /// and the constructor do, so the rebuilt database connects with them.
         /// </summary>
         private void btnSave_Click(object sender, RoutedEventArgs e)
         {
@@ -215,6 +215,11 @@ namespace AspectAnalyzerDesktop.Controls
             // Reapplies the selected mode and sets Globals.DbMode before SetNewDB; in remote mode
             // the name and source boxes keep their edits.
             rbtSDF_Checked(sender, e);
+            Globals.source = txtSource.Text;
+            Globals.user = txtUser.Text;
+            Globals.password = txtPassword.Password;
+            Globals.timeout = Int32.Parse(txtTimeout.Text);
+            Globals.DBName = txtDBName.Text;
             ComputingEngine.SetNewDB();
 
             Globals.NodeName = txtNodeName.Text;
