@@ -252,7 +252,19 @@ namespace AspectAnalyzerDesktop.Controls
                         Dispatcher.BeginInvoke(DispatcherPriority.DataBind, new EventHandler((object g, EventArgs m) => { ManageAnimation(AnimationAction.Hide); }), null, null);
                         Dispatcher.BeginInvoke(DispatcherPriority.Normal, new EventHandler((object g, EventArgs m) => { LoadNewMatrixToGUI(data); }), null, null);
                     };
-                    ts.BeginInvoke((IAsyncResult iar) => { ts.EndInvoke(iar); }, null);
+                    // A matrix that fails to load (none stored under the ID, for example) stops the
+                    // animation and shows the error.
+                    ts.BeginInvoke((IAsyncResult iar) =>
+                    {
+                        try
+                        {
+                            ts.EndInvoke(iar);
+                        }
+                        catch (Exception ex)
+                        {
+                            Dispatcher.BeginInvoke(DispatcherPriority.DataBind, new EventHandler((object g, EventArgs m) => { ManageAnimation(AnimationAction.Hide); MessageBox.Show(ex.Message); }), null, null);
+                        }
+                    }, null);
                 }
             }
         }
