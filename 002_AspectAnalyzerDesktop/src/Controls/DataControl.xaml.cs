@@ -132,8 +132,9 @@ namespace AspectAnalyzerDesktop.Controls
             return ret;
         }
         /// <summary>
-        /// Runs on the UI thread after LoadData. It expects the grid to hold only the Load button
-        /// column, which SetMode leaves in place, and rebuilds the columns around it.
+        /// Runs on the UI thread after LoadData. It takes the Load button column, which SetMode
+        /// leaves in place and which is always the last, and rebuilds the columns and rows around
+        /// it, so a second load of the same level replaces the first.
         /// </summary>
         private void UpdateUI(List<DataListItem> list, int mode)
         {
@@ -142,8 +143,9 @@ namespace AspectAnalyzerDesktop.Controls
                 return;
             }
             // Saves the Load column so it can be re-added after the clear and stay rightmost.
-            DataGridColumn buf = DataList.Columns[0];
+            DataGridColumn buf = DataList.Columns[DataList.Columns.Count - 1];
             DataList.Columns.Clear();
+            DataList.Items.Clear();
             switch (mode)
             {
                 case 1:
@@ -250,7 +252,19 @@ namespace AspectAnalyzerDesktop.Controls
                         Dispatcher.BeginInvoke(DispatcherPriority.DataBind, new EventHandler((object g, EventArgs m) => { ManageAnimation(AnimationAction.Hide); }), null, null);
                         Dispatcher.BeginInvoke(DispatcherPriority.Normal, new EventHandler((object g, EventArgs m) => { LoadNewMatrixToGUI(data); }), null, null);
                     };
-                    ts.BeginInvoke((IAsyncResult iar) => { ts.EndInvoke(iar); }, null);
+                    // A matrix that fails to load (none stored under the ID, for example) stops the
+                    // animation and shows the error.
+                    ts.BeginInvoke((IAsyncResult iar) =>
+                    {
+                        try
+                        {
+                            ts.EndInvoke(iar);
+                        }
+                        catch (Exception ex)
+                        {
+                            Dispatcher.BeginInvoke(DispatcherPriority.DataBind, new EventHandler((object g, EventArgs m) => { ManageAnimation(AnimationAction.Hide); MessageBox.Show(ex.Message); }), null, null);
+                        }
+                    }, null);
                 }
             }
         }
@@ -302,8 +316,7 @@ namespace AspectAnalyzerDesktop.Controls
                 {
                     DataGridRow dgr = DataList.ItemContainerGenerator.ContainerFromItem(DataList.SelectedItem) as DataGridRow;
                     DataListItem item = dgr.Item as DataListItem;
-                    // METHOD is cast to int for storage and cast back to the Methods enum in
-                    // Button_Click.
+                    // METHOD is cast to int for storage and passed so to the mode 3 query.
                     Method = (int)item.METHOD;
                     K = item.K;
                 }
@@ -322,15 +335,14 @@ namespace AspectAnalyzerDesktop.Controls
         }
 
         /// <summary>
-        /// Handler for a row's Load button; it takes the row from DataList.SelectedItem. The
+        /// Handler for a row's Load button; it takes the row the button sits in. The
         /// results added depend on the level. Mode 1 adds every result of the row's matrix, and
-        /// mode 2 those of Vmatrix with the chosen Method and K. Mode 3 adds the single result
+        /// mode 2 those of Vmatrix with the row's method and K. Mode 3 adds the single result
         /// whose ID is in the row.
         /// </summary>
         private void Button_Click(object sender, RoutedEventArgs e)
         {
-            DataGridRow dgr = DataList.ItemContainerGenerator.ContainerFromItem(DataList.SelectedItem) as DataGridRow;
-            DataListItem item = dgr.Item as DataListItem;
+            DataListItem item = (sender as FrameworkElement).DataContext as DataListItem;
             int id = 0;
             if (Mode == 1)
             {
@@ -355,7 +367,7 @@ namespace AspectAnalyzerDesktop.Controls
             }
             if (Mode == 2)
             {
-                res = ComputingEngine.DB.GetResult(null, id, false, (BiClusteringCommon.Methods?)Method, K);
+                res = ComputingEngine.DB.GetResult(null, id, false, item.METHOD, item.K);
             }
             if (Mode == 3)
             {

@@ -72,22 +72,37 @@ namespace AspectAnalyzerDesktop.Controls
                 {
                     // Loading and bitmap generation run on a thread pool thread through the
                     // delegate's BeginInvoke, and the brush is handed to the UI thread through the
-                    // dispatcher; the catch below covers only starting this work.
+                    // dispatcher; the catch below covers only starting this work, and the one in
+                    // the callback a file that fails to load.
                     ThreadStart ts = new ThreadStart(() =>
                     {
-                        MainWindow.CE.CurrentVmatrix = new BiClusteringCommon.Matrix(filename, "", "", FileExtensions.TXT);
-                        Brush data = Utils.CreateBrushFromBitmap(MainWindow.CE.CurrentVmatrix.GenerateBMP(false));
+                        BiClusteringCommon.Matrix loaded = new BiClusteringCommon.Matrix(filename, "", "", FileExtensions.TXT);
+                        Brush data = Utils.CreateBrushFromBitmap(loaded.GenerateBMP(false));
+                        // Frozen, so that the UI thread may use the brush made on this thread.
+                        data.Freeze();
 
                         this.Dispatcher.BeginInvoke(DispatcherPriority.Normal, (EventHandler)((eobj, eargs) =>
                         {
+                            // The loaded matrix replaces the current one on the UI thread, where
+                            // Save and Delete read it; a matrix read from a file has no database
+                            // ID, so Save is shown and Delete hidden.
+                            MainWindow.CE.CurrentVmatrix = loaded;
+                            ToggleFileAndDB(true);
                             this.LoadNewMatrixToGUI(data);
                         }), null, null);
 
                     });
-                    ts.BeginInvoke((iar) => { ts.EndInvoke(iar); }, null);
-                    // Runs at once, before loading finishes: a matrix read from a file has no
-                    // database ID, so Save is shown and Delete hidden.
-                    ToggleFileAndDB(true);
+                    ts.BeginInvoke((iar) =>
+                    {
+                        try
+                        {
+                            ts.EndInvoke(iar);
+                        }
+                        catch (Exception ex)
+                        {
+                            this.Dispatcher.BeginInvoke(new Action(() => { MessageBox.Show("Error in opening file. Message:\n" + ex.Message); }));
+                        }
+                    }, null);
                 }
                 catch (Exception ex)
                 {
@@ -154,9 +169,16 @@ namespace AspectAnalyzerDesktop.Controls
                     CachedParameters[method].Add(new Tuple<MethodsParameters, object>(MethodsParameters.NumberOfBiClusters, (Object)rows));
                 }
 
-                // The matrix must already be in the database: casting a null ID to int throws
-                // InvalidOperationException, as for a matrix loaded from a file and not yet saved.
-                MainWindow.CE.AddTaskToQueue(method, rows, (int)MainWindow.CE.CurrentVmatrix.ID, CachedParameters[method]);
+                // The matrix must already be in the database; one loaded from a file and not yet
+                // saved has no ID and is not queued.
+                if (MainWindow.CE.CurrentVmatrix.ID.HasValue)
+                {
+                    MainWindow.CE.AddTaskToQueue(method, rows, (int)MainWindow.CE.CurrentVmatrix.ID, CachedParameters[method]);
+                }
+                else
+                {
+                    MessageBox.Show("Save matrix in DB first");
+                }
             }
         }
 
@@ -258,6 +280,8 @@ namespace AspectAnalyzerDesktop.Controls
                 // Only a non-null result switches back to Save; a null result shows no message.
                 if (ComputingEngine.DB.DeleteVmatrix((int)MainWindow.CE.CurrentVmatrix.ID).HasValue)
                 {
+                    // The matrix data stays loaded without the deleted ID, so it can be saved again.
+                    MainWindow.CE.CurrentVmatrix = new BiClusteringCommon.Matrix(null, MainWindow.CE.CurrentVmatrix.name, MainWindow.CE.CurrentVmatrix.group, MainWindow.CE.CurrentVmatrix.Vmatrix);
                     ToggleFileAndDB(true);
 
                     MessageBox.Show("Matrix succesffuly removed");

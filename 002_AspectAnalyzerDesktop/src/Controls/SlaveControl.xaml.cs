@@ -296,7 +296,14 @@ namespace AspectAnalyzerDesktop.Controls
 
             ts.BeginInvoke(iar =>
             {
-                ts.EndInvoke(iar);
+                try
+                {
+                    ts.EndInvoke(iar);
+                }
+                catch (Exception exc)
+                {
+                    Logger.Log(exc.Message, LogTypes.Error);
+                }
             },
             null);
         }
@@ -359,10 +366,13 @@ namespace AspectAnalyzerDesktop.Controls
 
             while (!StopAutomatic)
             {
-
-                for (int i = 0; i < SlaveList.Items.Count; i++)
+                // The grid's items belong to the UI thread, which adds to them, so they are copied
+                // there.
+                List<SlaveListItem> nodes = this.Dispatcher.Invoke(() => SlaveList.Items.Cast<SlaveListItem>().ToList());
+                int tasksBefore = tasks.Count;
+                for (int i = 0; i < nodes.Count; i++)
                 {
-                    SlaveListItem item = SlaveList.Items[i] as SlaveListItem;
+                    SlaveListItem item = nodes[i];
                     if (item.CHECKED)
                     {
                         ItemToCompute newTask = null;
@@ -405,7 +415,8 @@ namespace AspectAnalyzerDesktop.Controls
                 }
                 else
                 {
-                    if (useAll)
+                    // Also waits when no checked node took a task, instead of trying again at once.
+                    if (useAll || tasks.Count == tasksBefore)
                     {
                         System.Threading.Thread.Sleep(shortDelay);
                     }
