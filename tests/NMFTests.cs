@@ -76,4 +76,24 @@ public class NMFTests
         Assert.Equal(w, loaded.GetWmatrix);
         Assert.Equal(h, loaded.GetHmatrix);
     }
+
+    // V and W have P rows, H has N columns: a bicluster's rows index V's rows, its columns V's columns.
+    [Fact]
+    public void BiclusterFiguresOfTheNonSquareMatrixReadItsRowsAndColumns()
+    {
+        NMF task = NMF.GetNMFByMethod(Methods.KULLBACK_LIEBER, Planted());
+        int[] rows = { 0, 15, 25 }, cols = { 0, 10 };
+        double[,] v = Planted().Vmatrix, sub = new double[rows.Length, cols.Length];
+        for (int i = 0; i < rows.Length; i++)
+            for (int j = 0; j < cols.Length; j++)
+                sub[i, j] = v[rows[i], cols[j]];
+        Assert.Equal(task.MeanSquaredResidue(sub), task.MeanSquaredResidue(rows, cols), 12);
+
+        // W's first column holds 0..29: mean 14.5, standard deviation over its P rows 8.66, so mean + std keeps rows 24-29.
+        var w = new double[P, K];
+        for (int i = 0; i < P; i++)
+            w[i, 0] = i;
+        task.AddWmatrix(w);
+        Assert.Equal(new[] { 29, 28, 27, 26, 25, 24 }, task.GetWBicluster(0, ExtractingMethod.Avg_plus_1_STD, null, P));
+    }
 }

@@ -277,7 +277,7 @@ namespace NMFs
             double[,] result = new double[clusterH.Length, clusterW.Length];
             for (int i = 0; i < clusterH.Length; i++)
                 for (int j = 0; j < clusterW.Length; j++)
-                    result[i, j] = Vmatrix.GetValue(clusterH[i], clusterW[j]);
+                    result[i, j] = Vmatrix.GetValue(clusterW[j], clusterH[i]);
 
             return MeanSquaredResidue(result);
         }
@@ -409,7 +409,7 @@ namespace NMFs
             if (Threshold == null)
             {
                 double mean = Wmatrix[":;" + k].Average();
-                double std = Math.Sqrt(ILMath.pow(Wmatrix[":;" + k] - mean, 2).Sum() / n);
+                double std = Math.Sqrt(ILMath.pow(Wmatrix[":;" + k] - mean, 2).Sum() / p);
                 switch (ExtractingType)
                 {
                     case ExtractingMethod.Zero: Min = 0; break;
