@@ -51,6 +51,9 @@ public class NMFTests
         Assert.Equal(Enumerable.Range(1, div.Count), div.Select(f => f.IndexNbr));
         if (divergenceFalls)
             Assert.True(div.Last().value < div.First().value);
+        if (method == Methods.PLSA) // H holds each column's aspect shares, taken from the normalised data
+            for (int j = 0; j < N; j++)
+                Assert.Equal(1, task.GetHmatrix[0, j] + task.GetHmatrix[1, j], 6);
 
         List<Bicluster> bics = task.GetBiclusters();
         Assert.Equal(K, bics.Count);

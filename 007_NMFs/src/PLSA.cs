@@ -1,8 +1,9 @@
 /*
- * Fits two factor matrices to the data by expectation-maximization. PreProcessing allocates the
- * per-aspect share array and the column totals, then rescales the data once. Each UpdateStep runs
- * E_step, which splits every cell of Wmatrix times Hmatrix among the aspects, and then M_step,
- * which re-estimates each aspect's column of Wmatrix and row of Hmatrix from those shares.
+ * Fits two factor matrices to the data by expectation-maximization. PreProcessing rescales the
+ * data once, then allocates the per-aspect share array and takes the column totals of the rescaled
+ * data. Each UpdateStep runs E_step, which splits every cell of Wmatrix times Hmatrix among the
+ * aspects, and then M_step, which re-estimates each aspect's column of Wmatrix and row of Hmatrix
+ * from those shares.
  */
 using System;
 using System.Linq;
@@ -86,9 +87,9 @@ namespace NMFs
         }
         protected override void PreProcessing()
         {
-            InitializatePLSA();
             if (!IsNormalized)
                 NormaizeDataMatrix();
+            InitializatePLSA();
         }
 
         protected override void UpdateStep()
