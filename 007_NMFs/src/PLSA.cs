@@ -68,12 +68,8 @@ namespace NMFs
 
         protected override Double DivernegceValue()
         {
-            ILArray<Double> TempArray = ILMath.zeros(p, n);
+            ILArray<Double> TempArray = ILMath.log10(ILMath.multiply(Wmatrix, Hmatrix) + 1e-15);
 
-            for (int k = 0; k < ExpectedBiClusterCount; k++)
-            {
-                TempArray = TempArray + ILMath.log10(ILMath.multiply(Wmatrix, Hmatrix) + 1e-15);
-            }
             return (ILMath.sumall(Vmatrix * TempArray)).Sum();
         }
         void NormaizeDataMatrix()
