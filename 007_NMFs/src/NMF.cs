@@ -341,9 +341,6 @@ namespace NMFs
 
                     if (Math.Abs(usedDiv - lastDiv) < 0.000000000000001)
                     {
-                        if (SendInfo != null)
-                            SendInfo(MaxNumberOfSteps - step);
-
                         break;
                     }
 
