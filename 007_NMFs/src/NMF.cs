@@ -85,6 +85,7 @@ namespace NMFs
             double[] a_row_sum = new double[ExpectedBiClusterCount];
             Wmatrix = new double[p, ExpectedBiClusterCount];
             Wmatrix = Wmatrix.T;
+            _Wmatrix = null;
             for (int i = 0; i < p; i++)
             {
                 for (int k = 0; k < ExpectedBiClusterCount; k++)
@@ -103,6 +104,7 @@ namespace NMFs
             a_row_sum = new double[ExpectedBiClusterCount];
             Hmatrix = new double[ExpectedBiClusterCount, n];
             Hmatrix = Hmatrix.T;
+            _Hmatrix = null;
             for (int k = 0; k < ExpectedBiClusterCount; k++)
             {
                 for (int j = 0; j < n; j++)
@@ -647,6 +649,7 @@ namespace NMFs
         {
             this.Wmatrix =  Wmatrix;
             this.Wmatrix = this.Wmatrix.T;
+            _Wmatrix = null;
             p = this.Wmatrix.Size[0];
         }
 
@@ -658,6 +661,7 @@ namespace NMFs
         {
             this.Hmatrix = Hmatrix;
             this.Hmatrix = this.Hmatrix.T;
+            _Hmatrix = null;
             n = this.Hmatrix.Size[1];
         }
 
