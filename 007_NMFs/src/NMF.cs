@@ -85,6 +85,7 @@ namespace NMFs
             double[] a_row_sum = new double[ExpectedBiClusterCount];
             Wmatrix = new double[p, ExpectedBiClusterCount];
             Wmatrix = Wmatrix.T;
+            _Wmatrix = null;
             for (int i = 0; i < p; i++)
             {
                 for (int k = 0; k < ExpectedBiClusterCount; k++)
@@ -103,6 +104,7 @@ namespace NMFs
             a_row_sum = new double[ExpectedBiClusterCount];
             Hmatrix = new double[ExpectedBiClusterCount, n];
             Hmatrix = Hmatrix.T;
+            _Hmatrix = null;
             for (int k = 0; k < ExpectedBiClusterCount; k++)
             {
                 for (int j = 0; j < n; j++)
@@ -277,7 +279,7 @@ namespace NMFs
             double[,] result = new double[clusterH.Length, clusterW.Length];
             for (int i = 0; i < clusterH.Length; i++)
                 for (int j = 0; j < clusterW.Length; j++)
-                    result[i, j] = Vmatrix.GetValue(clusterH[i], clusterW[j]);
+                    result[i, j] = Vmatrix.GetValue(clusterW[j], clusterH[i]);
 
             return MeanSquaredResidue(result);
         }
@@ -341,9 +343,6 @@ namespace NMFs
 
                     if (Math.Abs(usedDiv - lastDiv) < 0.000000000000001)
                     {
-                        if (SendInfo != null)
-                            SendInfo(MaxNumberOfSteps - step);
-
                         break;
                     }
 
@@ -409,7 +408,7 @@ namespace NMFs
             if (Threshold == null)
             {
                 double mean = Wmatrix[":;" + k].Average();
-                double std = Math.Sqrt(ILMath.pow(Wmatrix[":;" + k] - mean, 2).Sum() / n);
+                double std = Math.Sqrt(ILMath.pow(Wmatrix[":;" + k] - mean, 2).Sum() / p);
                 switch (ExtractingType)
                 {
                     case ExtractingMethod.Zero: Min = 0; break;
@@ -650,6 +649,7 @@ namespace NMFs
         {
             this.Wmatrix =  Wmatrix;
             this.Wmatrix = this.Wmatrix.T;
+            _Wmatrix = null;
             p = this.Wmatrix.Size[0];
         }
 
@@ -661,6 +661,7 @@ namespace NMFs
         {
             this.Hmatrix = Hmatrix;
             this.Hmatrix = this.Hmatrix.T;
+            _Hmatrix = null;
             n = this.Hmatrix.Size[1];
         }
 
