@@ -144,6 +144,22 @@ public class DatabaseTests
     }
 
     [Fact]
+    public void ResultsWithoutACVAreListedWithTheOthers()
+    {
+        DBTools db = NewDB();
+        int id = SaveMatrix(db);
+        foreach (Tuple<Methods, double?> saved in new[] { Tuple.Create(Methods.CONSENSUS, (double?)null), Tuple.Create(Methods.CONSENSUS, (double?)0.5), Tuple.Create(Methods.TRICLUSTERING, (double?)null) })
+        {
+            BiclusteringTask task = new BiclusteringTask(db.GetMatrix(id), saved.Item1);
+            task.FoundedBiclusters.Add(new Bicluster(null, new[] { 0, 1 }, new[] { 0, 1 }, saved.Item2, saved.Item2));
+            db.SaveResult(task);
+        }
+
+        Assert.Equal(new[] { double.NaN, 0.5 }, db.GetDetailedResultsForVmatrix(id, (int)Methods.CONSENSUS, 1).Select(r => r.SAVG));
+        Assert.Equal(new[] { 0.5, double.NaN }, db.GetGrouppedResultsForVmatrix(id).Select(r => r.AVG));
+    }
+
+    [Fact]
     public void BulkInsertWritesDataTable()
     {
         DBTools db = NewDB();

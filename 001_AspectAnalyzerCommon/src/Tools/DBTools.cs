@@ -87,12 +87,12 @@ namespace AspectAnalyzerCommon.Tools
                         while (reader.Read())
                         {
                             int id_result = Convert.ToInt32(reader["id_result"]);
-                            double acv_avg = Convert.ToDouble(reader["average"]);
-                            double acv_min = Convert.ToDouble(reader["minimum"]);
-                            double acv_max = Convert.ToDouble(reader["maximium"]);
-                            double sim_avg = Convert.ToDouble(reader["saverage"]);
-                            double sim_min = Convert.ToDouble(reader["sminimum"]);
-                            double sim_max = Convert.ToDouble(reader["smaximium"]);
+                            double acv_avg = reader["average"] == DBNull.Value ? double.NaN : Convert.ToDouble(reader["average"]);
+                            double acv_min = reader["minimum"] == DBNull.Value ? double.NaN : Convert.ToDouble(reader["minimum"]);
+                            double acv_max = reader["maximium"] == DBNull.Value ? double.NaN : Convert.ToDouble(reader["maximium"]);
+                            double sim_avg = reader["saverage"] == DBNull.Value ? double.NaN : Convert.ToDouble(reader["saverage"]);
+                            double sim_min = reader["sminimum"] == DBNull.Value ? double.NaN : Convert.ToDouble(reader["sminimum"]);
+                            double sim_max = reader["smaximium"] == DBNull.Value ? double.NaN : Convert.ToDouble(reader["smaximium"]);
                             result.Add(new DataListItem(id_result, method,acv_avg, acv_min,acv_max,sim_avg,sim_min,sim_max));
                         }
                     }
@@ -137,9 +137,9 @@ namespace AspectAnalyzerCommon.Tools
                             string command2 = string.Format("select AVG(ACV) as average, MIN(ACV) as minimum, MAX(ACV) as maximium from BICLUSTER where id_result in (select id_result from RESULT where id_method = {0} and id_matrix = {1} and BicNum = {2})", id_method, Vmatrix, k);
                             DbDataReader IN = GetCommand(command2, GetConnection()).ExecuteReader();
                             IN.Read();
-                            double avg = Convert.ToDouble(IN["average"]);
-                            double min = Convert.ToDouble(IN["minimum"]);
-                            double max = Convert.ToDouble(IN["maximium"]);
+                            double avg = IN["average"] == DBNull.Value ? double.NaN : Convert.ToDouble(IN["average"]);
+                            double min = IN["minimum"] == DBNull.Value ? double.NaN : Convert.ToDouble(IN["minimum"]);
+                            double max = IN["maximium"] == DBNull.Value ? double.NaN : Convert.ToDouble(IN["maximium"]);
                             result.Add(new DataListItem(id_method, k, count, avg, min,max));
                         }
                     }
