@@ -144,6 +144,23 @@ public class DatabaseTests
     }
 
     [Fact]
+    public void ResultsAreReadByKAloneAndCountedByGroup()
+    {
+        DBTools db = NewDB();
+        int id = SaveMatrix(db), other = SaveMatrix(db, "other");
+        NMF two = ComputeResult(db, id), one = ComputeResult(db, id);
+        one.FoundedBiclusters.RemoveAt(0);
+        int result = db.SaveResult(two).Value;
+        db.SaveResult(one);
+
+        Assert.Equal(new int?[] { result }, db.GetResult(null, null, false, null, 2).Select(r => r.IdResult));
+        Assert.Equal(two.GetWmatrix, ((NMF)db.GetResult(null, null, true, null, 2).Single()).GetWmatrix);
+        List<ItemToCompute> tasks = db.GetNumberOfResults("planted", (int)Methods.LEAST_SQUARE_ERROR, 3, false);
+        Assert.Equal(new[] { id, other }, tasks.Select(t => t.ID));
+        Assert.Equal(new[] { 1, 3 }, tasks.Select(t => t.Count));
+    }
+
+    [Fact]
     public void ResultsWithoutACVAreListedWithTheOthers()
     {
         DBTools db = NewDB();

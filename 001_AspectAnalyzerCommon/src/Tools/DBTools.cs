@@ -338,7 +338,7 @@ namespace AspectAnalyzerCommon.Tools
             else if (Method.HasValue)
                 command += string.Format(" WHERE RESULT.id_method = {0}", (int)Method.Value);
             if (DbK.HasValue)
-                command += string.Format(" AND RESULT.BicNum = {0}", DbK.Value);
+                command += string.Format(" {0} RESULT.BicNum = {1}", IDResult.HasValue || VmatrixID.HasValue || Method.HasValue ? "AND" : "WHERE", DbK.Value);
             command += " ORDER BY RESULT.id_result";
             DataTable reader = ExecuteSelectCommand(command, "GetResult");
             BiclusteringTask newResult = null;
@@ -395,7 +395,7 @@ namespace AspectAnalyzerCommon.Tools
                     }
                     IDs = IDs.Trim(new char[] { ',' });
                     DataTable matrices = null;
-                    if (!VmatrixID.HasValue && !IDResult.HasValue && !Method.HasValue)
+                    if (!VmatrixID.HasValue && !IDResult.HasValue && !Method.HasValue && !DbK.HasValue)
                         matrices = ExecuteSelectCommand("SELECT * FROM MATRIX WHERE id_result is not null", "GetResult");
                     else
                     {
@@ -997,10 +997,10 @@ namespace AspectAnalyzerCommon.Tools
             DbConnection conn = GetConnection();
             if (conn != null)
             {
-                string command = @"SELECT        Matrices.id_matrix, COUNT(Results.id_result) AS NumberOfResults
-                                    FROM            Matrices FULL JOIN Results ON Matrices.id_matrix = Results.id_matrix
-                                    WHERE        (Results.id_method = @method OR Results.id_method IS NULL) AND ([group] = @groupname)
-                                    GROUP BY Matrices.id_matrix";
+                string command = @"SELECT        MATRIX.id_matrix, COUNT(RESULT.id_result) AS NumberOfResults
+                                    FROM            MATRIX FULL JOIN RESULT ON MATRIX.id_matrix = RESULT.id_matrix
+                                    WHERE        (RESULT.id_method = @method OR RESULT.id_method IS NULL) AND ([group] = @groupname)
+                                    GROUP BY MATRIX.id_matrix";
                 DbCommand comm;
                 if (Mode == SQLMode.MSSQL)
                 {
