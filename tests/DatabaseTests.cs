@@ -177,6 +177,16 @@ public class DatabaseTests
     }
 
     [Fact]
+    public void ComputeAverageFromMinTakesTheBestResultOfEachStepCount()
+    {
+        DBTools db = NewDB();
+        db.ExecuteSelectCommand("INSERT INTO RESULT (id_result, id_method, id_matrix, diff, steps) VALUES (1, 2, 5, 0.5, 100), (2, 2, 5, 0.9, 200), (3, 2, 5, 1.2, 200); " +
+            "INSERT INTO FEATURE (id_result, [index], value, id_feature_type) VALUES (1, 0, 7, 4), (2, 0, 9, 4), (3, 0, 11, 4)", "test");
+
+        Assert.Equal(9, db.ComputeAverageFromMin(2, 5, 5, 4, "MIN"));
+    }
+
+    [Fact]
     public void BulkInsertWritesDataTable()
     {
         DBTools db = NewDB();

@@ -1305,13 +1305,25 @@ namespace AspectAnalyzerCommon.Tools
             {
                 string command = "SELECT MAX(value) as srednia " +
                 "FROM [RESULT] r1 RIGHT JOIN [FEATURE] f1 ON f1.id_result = r1.id_result " +
-                string.Format("WHERE r1.diff = (SELECT {0}(diff) FROM [RESULT] r2 WHERE r2.id_method = r1.id_method AND r2.id_matrix = r1.id_matrix AND r2.steps = r2.steps) ", function) +
-                string.Format("AND r1.id_method = {0} AND id_matrix >= {1} AND id_matrix <= {2} AND f1.id_feature_type = {3}", method,startID, endID,type);
+                string.Format("WHERE r1.diff = (SELECT {0}(diff) FROM [RESULT] r2 WHERE r2.id_method = r1.id_method AND r2.id_matrix = r1.id_matrix AND r2.steps = r1.steps) ", function) +
+                "AND r1.id_method = @method AND id_matrix >= @startID AND id_matrix <= @endID AND f1.id_feature_type = @type";
                 DbCommand comm;
                 if(Mode == SQLMode.MSSQL)
+                {
                     comm = new SqlCommand(command, conn as SqlConnection);
+                    (comm as SqlCommand).Parameters.Add("@method", SqlDbType.Int, 4).Value = method;
+                    (comm as SqlCommand).Parameters.Add("@startID", SqlDbType.Int, 4).Value = startID;
+                    (comm as SqlCommand).Parameters.Add("@endID", SqlDbType.Int, 4).Value = endID;
+                    (comm as SqlCommand).Parameters.Add("@type", SqlDbType.Int, 4).Value = type;
+                }
                 else
+                {
                     comm = new SqlCeCommand(command, conn as SqlCeConnection);
+                    (comm as SqlCeCommand).Parameters.Add("@method", SqlDbType.Int, 4).Value = method;
+                    (comm as SqlCeCommand).Parameters.Add("@startID", SqlDbType.Int, 4).Value = startID;
+                    (comm as SqlCeCommand).Parameters.Add("@endID", SqlDbType.Int, 4).Value = endID;
+                    (comm as SqlCeCommand).Parameters.Add("@type", SqlDbType.Int, 4).Value = type;
+                }
 
                 try
                 {
