@@ -11,6 +11,8 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Runtime.InteropServices;
+using System.Text;
 using System.Threading.Tasks;
 using Xunit;
 
@@ -184,6 +186,33 @@ public class DatabaseTests
             "INSERT INTO FEATURE (id_result, [index], value, id_feature_type) VALUES (1, 0, 7, 4), (2, 0, 9, 4), (3, 0, 11, 4)", "test");
 
         Assert.Equal(9, db.ComputeAverageFromMin(2, 5, 5, 4, "MIN"));
+    }
+
+    [DllImport("libc")]
+    static extern int readlink(string path, byte[] buffer, int size);
+
+    [Fact]
+    public void ReadsAndSavesCloseTheirConnections()
+    {
+        DBTools db = NewDB();
+        int id = SaveMatrix(db);
+        NMF nmf = ComputeResult(db, id);
+        nmf.IdResult = db.SaveResult(nmf);
+        string file = Globals.SDFConnectionString.Split('=', ';')[1];
+        byte[] link = new byte[4096];
+        Func<int> openFiles = () => Directory.GetFiles("/proc/self/fd").Count(fd => { int n = readlink(fd, link, link.Length); return n > 0 && Encoding.UTF8.GetString(link, 0, n) == file; });
+        Action<Action> noneLeftOpen = call =>
+        {
+            call();
+            int before = openFiles();
+            for (int i = 0; i < 20; i++)
+                call();
+            Assert.InRange(openFiles(), 0, before + 2);
+        };
+
+        noneLeftOpen(() => db.GetGrouppedResultsForVmatrix(id));
+        noneLeftOpen(() => db.GetNumberOfResults("planted", (int)Methods.LEAST_SQUARE_ERROR, 3, false));
+        noneLeftOpen(() => db.SaveResult(nmf));
     }
 
     [Fact]

@@ -135,12 +135,15 @@ namespace AspectAnalyzerCommon.Tools
                             int k = Convert.ToInt32(reader["k"]);
                             int count = Convert.ToInt32(reader["num"]);
                             string command2 = string.Format("select AVG(ACV) as average, MIN(ACV) as minimum, MAX(ACV) as maximium from BICLUSTER where id_result in (select id_result from RESULT where id_method = {0} and id_matrix = {1} and BicNum = {2})", id_method, Vmatrix, k);
-                            DbDataReader IN = GetCommand(command2, GetConnection()).ExecuteReader();
-                            IN.Read();
-                            double avg = IN["average"] == DBNull.Value ? double.NaN : Convert.ToDouble(IN["average"]);
-                            double min = IN["minimum"] == DBNull.Value ? double.NaN : Convert.ToDouble(IN["minimum"]);
-                            double max = IN["maximium"] == DBNull.Value ? double.NaN : Convert.ToDouble(IN["maximium"]);
-                            result.Add(new DataListItem(id_method, k, count, avg, min,max));
+                            using (DbConnection INconn = GetConnection())
+                            using (DbDataReader IN = GetCommand(command2, INconn).ExecuteReader())
+                            {
+                                IN.Read();
+                                double avg = IN["average"] == DBNull.Value ? double.NaN : Convert.ToDouble(IN["average"]);
+                                double min = IN["minimum"] == DBNull.Value ? double.NaN : Convert.ToDouble(IN["minimum"]);
+                                double max = IN["maximium"] == DBNull.Value ? double.NaN : Convert.ToDouble(IN["maximium"]);
+                                result.Add(new DataListItem(id_method, k, count, avg, min,max));
+                            }
                         }
                     }
                     reader.Close();
@@ -1042,6 +1045,9 @@ namespace AspectAnalyzerCommon.Tools
                 {
                     Logger.Log(string.Format("{0} - GetNumberOfResults: {1}", DateTime.Now, ex.Message), LogTypes.Error);
                 }
+                conn.Close();
+                conn.Dispose();
+                conn = null;
             }
             return result;
         }
@@ -1132,12 +1138,12 @@ namespace AspectAnalyzerCommon.Tools
                     {
                         Logger.Log(string.Format("{0} - SaveResult: {1}", DateTime.Now, ex.Message), LogTypes.Error);
                     }
-                    conn.Close();
-                    conn.Dispose();
-                    conn = null;
                 }
                 else
                     result = taskToSave.IdResult;
+                conn.Close();
+                conn.Dispose();
+                conn = null;
                 if (result.HasValue)
                 {
                     SaveBiclusters(taskToSave.FoundedBiclusters, taskToSave.DataMatrixID, result);
