@@ -198,6 +198,7 @@ namespace AspectAnalyzerCommon.Tools
                                 DbDataReader INreader = GetCommand(command, conn).ExecuteReader();
                                 INreader.Read();
                                 resultsCNT = Convert.ToInt32(INreader["results"]);
+                                INreader.Close();
                             }
                             result.Add(new DataListItem(id, name, group, dim1, dim2, resultsCNT));
                         }
@@ -542,6 +543,7 @@ namespace AspectAnalyzerCommon.Tools
                     catch (Exception ex)
                     {
                         Logger.Log(string.Format("{0} - SaveFeatures: {1}", DateTime.Now, ex.Message), LogTypes.Error);
+                        Indexes.Add(null);
                     }
                 }
                 conn.Close();
@@ -1367,7 +1369,8 @@ namespace AspectAnalyzerCommon.Tools
         public int? SaveMatrix(Matrix data)
         {
             int? result = SaveMatrixData(null, MatrixType.V, data.name, data.group, data.dim1, data.dim2, data.Vmatrix);
-            SaveBiclusters(data.ExpectedBiclusters, result.Value, null);
+            if (result.HasValue)
+                SaveBiclusters(data.ExpectedBiclusters, result.Value, null);
             return result;
         }
 
