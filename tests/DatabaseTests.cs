@@ -11,6 +11,8 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Runtime.InteropServices;
+using System.Text;
 using System.Threading.Tasks;
 using Xunit;
 
@@ -141,6 +143,76 @@ public class DatabaseTests
         Assert.Equal(0, count("SELECT * FROM MATRIX WHERE id_result = " + second) + count("SELECT * FROM FEATURE WHERE id_result = " + second)
             + count("SELECT * FROM RESULT WHERE id_matrix = " + id) + count("SELECT * FROM BICLUSTER WHERE id_matrix = " + id));
         Assert.Single(db.GetResult(null, other, true, null, null));
+    }
+
+    [Fact]
+    public void ResultsAreReadByKAloneAndCountedByGroup()
+    {
+        DBTools db = NewDB();
+        int id = SaveMatrix(db), other = SaveMatrix(db, "other");
+        NMF two = ComputeResult(db, id), one = ComputeResult(db, id);
+        one.FoundedBiclusters.RemoveAt(0);
+        int result = db.SaveResult(two).Value;
+        db.SaveResult(one);
+
+        Assert.Equal(new int?[] { result }, db.GetResult(null, null, false, null, 2).Select(r => r.IdResult));
+        Assert.Equal(two.GetWmatrix, ((NMF)db.GetResult(null, null, true, null, 2).Single()).GetWmatrix);
+        List<ItemToCompute> tasks = db.GetNumberOfResults("planted", (int)Methods.LEAST_SQUARE_ERROR, 3, false);
+        Assert.Equal(new[] { id, other }, tasks.Select(t => t.ID));
+        Assert.Equal(new[] { 1, 3 }, tasks.Select(t => t.Count));
+    }
+
+    [Fact]
+    public void ResultsWithoutACVAreListedWithTheOthers()
+    {
+        DBTools db = NewDB();
+        int id = SaveMatrix(db);
+        foreach (Tuple<Methods, double?> saved in new[] { Tuple.Create(Methods.CONSENSUS, (double?)null), Tuple.Create(Methods.CONSENSUS, (double?)0.5), Tuple.Create(Methods.TRICLUSTERING, (double?)null) })
+        {
+            BiclusteringTask task = new BiclusteringTask(db.GetMatrix(id), saved.Item1);
+            task.FoundedBiclusters.Add(new Bicluster(null, new[] { 0, 1 }, new[] { 0, 1 }, saved.Item2, saved.Item2));
+            db.SaveResult(task);
+        }
+
+        Assert.Equal(new[] { double.NaN, 0.5 }, db.GetDetailedResultsForVmatrix(id, (int)Methods.CONSENSUS, 1).Select(r => r.SAVG));
+        Assert.Equal(new[] { 0.5, double.NaN }, db.GetGrouppedResultsForVmatrix(id).Select(r => r.AVG));
+    }
+
+    [Fact]
+    public void ComputeAverageFromMinTakesTheBestResultOfEachStepCount()
+    {
+        DBTools db = NewDB();
+        db.ExecuteSelectCommand("INSERT INTO RESULT (id_result, id_method, id_matrix, diff, steps) VALUES (1, 2, 5, 0.5, 100), (2, 2, 5, 0.9, 200), (3, 2, 5, 1.2, 200); " +
+            "INSERT INTO FEATURE (id_result, [index], value, id_feature_type) VALUES (1, 0, 7, 4), (2, 0, 9, 4), (3, 0, 11, 4)", "test");
+
+        Assert.Equal(9, db.ComputeAverageFromMin(2, 5, 5, 4, "MIN"));
+    }
+
+    [DllImport("libc")]
+    static extern int readlink(string path, byte[] buffer, int size);
+
+    [Fact]
+    public void ReadsAndSavesCloseTheirConnections()
+    {
+        DBTools db = NewDB();
+        int id = SaveMatrix(db);
+        NMF nmf = ComputeResult(db, id);
+        nmf.IdResult = db.SaveResult(nmf);
+        string file = Globals.SDFConnectionString.Split('=', ';')[1];
+        byte[] link = new byte[4096];
+        Func<int> openFiles = () => Directory.GetFiles("/proc/self/fd").Count(fd => { int n = readlink(fd, link, link.Length); return n > 0 && Encoding.UTF8.GetString(link, 0, n) == file; });
+        Action<Action> noneLeftOpen = call =>
+        {
+            call();
+            int before = openFiles();
+            for (int i = 0; i < 20; i++)
+                call();
+            Assert.InRange(openFiles(), 0, before + 2);
+        };
+
+        noneLeftOpen(() => db.GetGrouppedResultsForVmatrix(id));
+        noneLeftOpen(() => db.GetNumberOfResults("planted", (int)Methods.LEAST_SQUARE_ERROR, 3, false));
+        noneLeftOpen(() => db.SaveResult(nmf));
     }
 
     [Fact]

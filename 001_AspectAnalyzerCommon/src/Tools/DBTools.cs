@@ -87,12 +87,12 @@ namespace AspectAnalyzerCommon.Tools
                         while (reader.Read())
                         {
                             int id_result = Convert.ToInt32(reader["id_result"]);
-                            double acv_avg = Convert.ToDouble(reader["average"]);
-                            double acv_min = Convert.ToDouble(reader["minimum"]);
-                            double acv_max = Convert.ToDouble(reader["maximium"]);
-                            double sim_avg = Convert.ToDouble(reader["saverage"]);
-                            double sim_min = Convert.ToDouble(reader["sminimum"]);
-                            double sim_max = Convert.ToDouble(reader["smaximium"]);
+                            double acv_avg = reader["average"] == DBNull.Value ? double.NaN : Convert.ToDouble(reader["average"]);
+                            double acv_min = reader["minimum"] == DBNull.Value ? double.NaN : Convert.ToDouble(reader["minimum"]);
+                            double acv_max = reader["maximium"] == DBNull.Value ? double.NaN : Convert.ToDouble(reader["maximium"]);
+                            double sim_avg = reader["saverage"] == DBNull.Value ? double.NaN : Convert.ToDouble(reader["saverage"]);
+                            double sim_min = reader["sminimum"] == DBNull.Value ? double.NaN : Convert.ToDouble(reader["sminimum"]);
+                            double sim_max = reader["smaximium"] == DBNull.Value ? double.NaN : Convert.ToDouble(reader["smaximium"]);
                             result.Add(new DataListItem(id_result, method,acv_avg, acv_min,acv_max,sim_avg,sim_min,sim_max));
                         }
                     }
@@ -135,12 +135,15 @@ namespace AspectAnalyzerCommon.Tools
                             int k = Convert.ToInt32(reader["k"]);
                             int count = Convert.ToInt32(reader["num"]);
                             string command2 = string.Format("select AVG(ACV) as average, MIN(ACV) as minimum, MAX(ACV) as maximium from BICLUSTER where id_result in (select id_result from RESULT where id_method = {0} and id_matrix = {1} and BicNum = {2})", id_method, Vmatrix, k);
-                            DbDataReader IN = GetCommand(command2, GetConnection()).ExecuteReader();
-                            IN.Read();
-                            double avg = Convert.ToDouble(IN["average"]);
-                            double min = Convert.ToDouble(IN["minimum"]);
-                            double max = Convert.ToDouble(IN["maximium"]);
-                            result.Add(new DataListItem(id_method, k, count, avg, min,max));
+                            using (DbConnection INconn = GetConnection())
+                            using (DbDataReader IN = GetCommand(command2, INconn).ExecuteReader())
+                            {
+                                IN.Read();
+                                double avg = IN["average"] == DBNull.Value ? double.NaN : Convert.ToDouble(IN["average"]);
+                                double min = IN["minimum"] == DBNull.Value ? double.NaN : Convert.ToDouble(IN["minimum"]);
+                                double max = IN["maximium"] == DBNull.Value ? double.NaN : Convert.ToDouble(IN["maximium"]);
+                                result.Add(new DataListItem(id_method, k, count, avg, min,max));
+                            }
                         }
                     }
                     reader.Close();
@@ -195,6 +198,7 @@ namespace AspectAnalyzerCommon.Tools
                                 DbDataReader INreader = GetCommand(command, conn).ExecuteReader();
                                 INreader.Read();
                                 resultsCNT = Convert.ToInt32(INreader["results"]);
+                                INreader.Close();
                             }
                             result.Add(new DataListItem(id, name, group, dim1, dim2, resultsCNT));
                         }
@@ -338,7 +342,7 @@ namespace AspectAnalyzerCommon.Tools
             else if (Method.HasValue)
                 command += string.Format(" WHERE RESULT.id_method = {0}", (int)Method.Value);
             if (DbK.HasValue)
-                command += string.Format(" AND RESULT.BicNum = {0}", DbK.Value);
+                command += string.Format(" {0} RESULT.BicNum = {1}", IDResult.HasValue || VmatrixID.HasValue || Method.HasValue ? "AND" : "WHERE", DbK.Value);
             command += " ORDER BY RESULT.id_result";
             DataTable reader = ExecuteSelectCommand(command, "GetResult");
             BiclusteringTask newResult = null;
@@ -395,7 +399,7 @@ namespace AspectAnalyzerCommon.Tools
                     }
                     IDs = IDs.Trim(new char[] { ',' });
                     DataTable matrices = null;
-                    if (!VmatrixID.HasValue && !IDResult.HasValue && !Method.HasValue)
+                    if (!VmatrixID.HasValue && !IDResult.HasValue && !Method.HasValue && !DbK.HasValue)
                         matrices = ExecuteSelectCommand("SELECT * FROM MATRIX WHERE id_result is not null", "GetResult");
                     else
                     {
@@ -539,6 +543,7 @@ namespace AspectAnalyzerCommon.Tools
                     catch (Exception ex)
                     {
                         Logger.Log(string.Format("{0} - SaveFeatures: {1}", DateTime.Now, ex.Message), LogTypes.Error);
+                        Indexes.Add(null);
                     }
                 }
                 conn.Close();
@@ -997,10 +1002,10 @@ namespace AspectAnalyzerCommon.Tools
             DbConnection conn = GetConnection();
             if (conn != null)
             {
-                string command = @"SELECT        Matrices.id_matrix, COUNT(Results.id_result) AS NumberOfResults
-                                    FROM            Matrices FULL JOIN Results ON Matrices.id_matrix = Results.id_matrix
-                                    WHERE        (Results.id_method = @method OR Results.id_method IS NULL) AND ([group] = @groupname)
-                                    GROUP BY Matrices.id_matrix";
+                string command = @"SELECT        MATRIX.id_matrix, COUNT(RESULT.id_result) AS NumberOfResults
+                                    FROM            MATRIX FULL JOIN RESULT ON MATRIX.id_matrix = RESULT.id_matrix
+                                    WHERE        (RESULT.id_method = @method OR RESULT.id_method IS NULL) AND ([group] = @groupname)
+                                    GROUP BY MATRIX.id_matrix";
                 DbCommand comm;
                 if (Mode == SQLMode.MSSQL)
                 {
@@ -1042,6 +1047,9 @@ namespace AspectAnalyzerCommon.Tools
                 {
                     Logger.Log(string.Format("{0} - GetNumberOfResults: {1}", DateTime.Now, ex.Message), LogTypes.Error);
                 }
+                conn.Close();
+                conn.Dispose();
+                conn = null;
             }
             return result;
         }
@@ -1132,12 +1140,12 @@ namespace AspectAnalyzerCommon.Tools
                     {
                         Logger.Log(string.Format("{0} - SaveResult: {1}", DateTime.Now, ex.Message), LogTypes.Error);
                     }
-                    conn.Close();
-                    conn.Dispose();
-                    conn = null;
                 }
                 else
                     result = taskToSave.IdResult;
+                conn.Close();
+                conn.Dispose();
+                conn = null;
                 if (result.HasValue)
                 {
                     SaveBiclusters(taskToSave.FoundedBiclusters, taskToSave.DataMatrixID, result);
@@ -1305,13 +1313,25 @@ namespace AspectAnalyzerCommon.Tools
             {
                 string command = "SELECT MAX(value) as srednia " +
                 "FROM [RESULT] r1 RIGHT JOIN [FEATURE] f1 ON f1.id_result = r1.id_result " +
-                string.Format("WHERE r1.diff = (SELECT {0}(diff) FROM [RESULT] r2 WHERE r2.id_method = r1.id_method AND r2.id_matrix = r1.id_matrix AND r2.steps = r2.steps) ", function) +
-                string.Format("AND r1.id_method = {0} AND id_matrix >= {1} AND id_matrix <= {2} AND f1.id_feature_type = {3}", method,startID, endID,type);
+                string.Format("WHERE r1.diff = (SELECT {0}(diff) FROM [RESULT] r2 WHERE r2.id_method = r1.id_method AND r2.id_matrix = r1.id_matrix AND r2.steps = r1.steps) ", function) +
+                "AND r1.id_method = @method AND id_matrix >= @startID AND id_matrix <= @endID AND f1.id_feature_type = @type";
                 DbCommand comm;
                 if(Mode == SQLMode.MSSQL)
+                {
                     comm = new SqlCommand(command, conn as SqlConnection);
+                    (comm as SqlCommand).Parameters.Add("@method", SqlDbType.Int, 4).Value = method;
+                    (comm as SqlCommand).Parameters.Add("@startID", SqlDbType.Int, 4).Value = startID;
+                    (comm as SqlCommand).Parameters.Add("@endID", SqlDbType.Int, 4).Value = endID;
+                    (comm as SqlCommand).Parameters.Add("@type", SqlDbType.Int, 4).Value = type;
+                }
                 else
+                {
                     comm = new SqlCeCommand(command, conn as SqlCeConnection);
+                    (comm as SqlCeCommand).Parameters.Add("@method", SqlDbType.Int, 4).Value = method;
+                    (comm as SqlCeCommand).Parameters.Add("@startID", SqlDbType.Int, 4).Value = startID;
+                    (comm as SqlCeCommand).Parameters.Add("@endID", SqlDbType.Int, 4).Value = endID;
+                    (comm as SqlCeCommand).Parameters.Add("@type", SqlDbType.Int, 4).Value = type;
+                }
 
                 try
                 {
@@ -1349,7 +1369,8 @@ namespace AspectAnalyzerCommon.Tools
         public int? SaveMatrix(Matrix data)
         {
             int? result = SaveMatrixData(null, MatrixType.V, data.name, data.group, data.dim1, data.dim2, data.Vmatrix);
-            SaveBiclusters(data.ExpectedBiclusters, result.Value, null);
+            if (result.HasValue)
+                SaveBiclusters(data.ExpectedBiclusters, result.Value, null);
             return result;
         }
 
