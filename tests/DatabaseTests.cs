@@ -162,6 +162,12 @@ public class DatabaseTests
     }
 
     [Fact]
+    public void FailedSelectThrowsInsteadOfGivingNoRows()
+    {
+        Assert.ThrowsAny<Exception>(() => NewDB().ExecuteSelectCommand("SELECT * FROM NO_SUCH_TABLE", "test"));
+    }
+
+    [Fact]
     public void TestConnectionIsTrueForTheFileOnly()
     {
         Assert.True(NewDB().TestConnection());

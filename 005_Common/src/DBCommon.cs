@@ -192,11 +192,14 @@ namespace Common
                 catch (Exception ex)
                 {
                     Logger.Log(string.Format("Error in executin command: {0}. Function: {1}. Message: {2}", query, FuncName, ex.Message), LogTypes.Error);
+                    throw;
                 }
-
-                cnn.Close();
-                cnn.Dispose();
-                cnn = null;
+                finally
+                {
+                    cnn.Close();
+                    cnn.Dispose();
+                    cnn = null;
+                }
             }
             return result;
         }
