@@ -195,6 +195,20 @@ public class ComputingEngineTests
     }
 
     [Fact]
+    public void TcpModuleStopsListeningWhenStopped()
+    {
+        int port = DatabaseTests.FreePort();
+        TCPModule.Exitpp = false;
+        var module = new TCPModule();
+        module.StartReceive((data, address) => { }, port);
+        Thread.Sleep(500);
+        TCPModule.Exitpp = true;
+        module.StopListner();
+        Thread.Sleep(500);
+        Assert.Throws<System.Net.Sockets.SocketException>(() => new System.Net.Sockets.TcpClient("127.0.0.1", port));
+    }
+
+    [Fact]
     public void NodeReportsAndObeysTheManagerOverTcp()
     {
         DBTools db = DatabaseTests.NewDB();

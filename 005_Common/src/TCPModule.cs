@@ -15,6 +15,7 @@ namespace Common
         Object TCPLock = 1;
         public delegate void ReceviverDelegate(byte[] Data, string RemoteAddr);
         ReceviverDelegate Reveiver;
+        bool StopRequested = false;
 
         public static bool Exitpp = false;
         static object SendLock = 1;
@@ -50,12 +51,14 @@ namespace Common
         }
         public void StopListner()
         {
+            StopRequested = true;
             tcpListener.Stop();
         }
 
         public void StartReceive(ReceviverDelegate Reveiver, int port)
         {
             this.Reveiver = Reveiver;
+            StopRequested = false;
             Thread th = (new Thread(() =>
             {
                 listenerThread(port);
@@ -71,7 +74,7 @@ namespace Common
             {
                 tcpListener = new TcpListener(IPAddress.Any, port);
                 tcpListener.Start();
-                while (!Exitpp)
+                while (!Exitpp && !StopRequested)
                 {
                     Socket handlerSocket = null;
 
@@ -82,7 +85,7 @@ namespace Common
                     catch
                     {
                     }
-                    if (handlerSocket.Connected)
+                    if (handlerSocket != null && handlerSocket.Connected)
                     {
                         Logger.Log(String.Format("Socket connected. PID: {0}", Thread.CurrentThread.ManagedThreadId), LogTypes.Info);
                         lock (TCPLock)
