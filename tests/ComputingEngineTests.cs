@@ -195,7 +195,7 @@ public class ComputingEngineTests
     }
 
     [Fact]
-    public void TcpModuleStopsListeningWhenStopped()
+    public void TcpModuleStopsListeningWhenStoppedAndTriesATakenPortOnce()
     {
         int port = DatabaseTests.FreePort();
         TCPModule.Exitpp = false;
@@ -206,6 +206,21 @@ public class ComputingEngineTests
         module.StopListner();
         Thread.Sleep(500);
         Assert.Throws<System.Net.Sockets.SocketException>(() => new System.Net.Sockets.TcpClient("127.0.0.1", port));
+
+        var taken = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, port);
+        taken.Start();
+        Func<int> failures = () => { lock (Logger.FileLock) return File.Exists("Log.txt") ? File.ReadLines("Log.txt").Count(l => l.Contains(" - listner 1 - ")) : 0; };
+        int before = failures();
+        try
+        {
+            new TCPModule().StartReceive((data, address) => { }, port);
+            Thread.Sleep(1000);
+            Assert.Equal(before + 1, failures());
+        }
+        finally
+        {
+            taken.Stop();
+        }
     }
 
     [Fact]

@@ -101,7 +101,9 @@ namespace Common
             {
                 tcpListener.Stop();
                 Logger.Log(ex.Message + " - listner 1 - " + ex.StackTrace, LogTypes.Error);
-                StartReceive(this.Reveiver, port);
+                // a port that cannot be opened (e.g. taken) stays closed; other errors restart the listener
+                if (!(ex is SocketException))
+                    StartReceive(this.Reveiver, port);
             }
         }
 
