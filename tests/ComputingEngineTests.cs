@@ -195,6 +195,39 @@ public class ComputingEngineTests
     }
 
     [Fact]
+    public void TcpModuleServesAClientWhileAnotherIsStillSendingAndClosesEachConnection()
+    {
+        int port = DatabaseTests.FreePort();
+        TCPModule.Exitpp = false;
+        var received = new ConcurrentQueue<string>();
+        var module = new TCPModule();
+        module.StartReceive((data, address) => received.Enqueue(((MessageLog)new BinaryFormatter().Deserialize(new MemoryStream(data))).Message), port);
+        try
+        {
+            Thread.Sleep(500);
+            var slowMessage = new MemoryStream();
+            new BinaryFormatter().Serialize(slowMessage, new MessageLog { type = MessageType.Log, Message = "slow" });
+            byte[] bytes = slowMessage.ToArray();
+            using (var slow = new System.Net.Sockets.TcpClient("127.0.0.1", port) { ReceiveTimeout = 5000 })
+            {
+                slow.GetStream().Write(bytes, 0, 10);
+                BiClusteringUtils.SendTCPMessage(new MessageLog { type = MessageType.Log, Message = "quick" }, "127.0.0.1", port);
+                bool quickWhileSlowOpen = WaitFor(() => received.Contains("quick"), 5);
+                slow.GetStream().Write(bytes, 10, bytes.Length - 10);
+                slow.Client.Shutdown(System.Net.Sockets.SocketShutdown.Send);
+                Assert.True(quickWhileSlowOpen);
+                Assert.Equal(0, slow.GetStream().Read(new byte[1], 0, 1));
+            }
+            Assert.True(WaitFor(() => received.Contains("slow"), 5));
+        }
+        finally
+        {
+            TCPModule.Exitpp = true;
+            module.StopListner();
+        }
+    }
+
+    [Fact]
     public void TcpModuleStopsListeningWhenStoppedAndTriesATakenPortOnce()
     {
         int port = DatabaseTests.FreePort();

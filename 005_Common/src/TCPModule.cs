@@ -114,29 +114,35 @@ namespace Common
 
             List<byte> Data = new List<byte>();
             String RemoteAddr = null;
-            lock (TCPLock)
+            Socket handlerSocket = null;
+            try
             {
-                try
+                lock (TCPLock)
                 {
-                    Socket handlerSocket = (Socket)nSockets[0];
+                    handlerSocket = (Socket)nSockets[0];
                     nSockets.RemoveAt(0);
-
-                    NetworkStream networkStream = new NetworkStream(handlerSocket);
-                    int bytesRead = 0;
-                    do
-                    {
-                        bytesRead = networkStream.Read(receiveBuffer, 0, BufferSize);
-                        Data.AddRange(receiveBuffer.Take(bytesRead).ToArray());
-                        Logger.Log(String.Format("Handler reads {0} bytes", bytesRead), LogTypes.Info);
-                    } while (bytesRead != 0);
-
-                    RemoteAddr = handlerSocket.RemoteEndPoint.ToString().Split(':')[0];
-                    handlerSocket = null;
                 }
-                catch (Exception ex)
+
+                NetworkStream networkStream = new NetworkStream(handlerSocket);
+                int bytesRead = 0;
+                do
                 {
-                    Logger.Log(ex.Message + " - listner 2 - " + ex.StackTrace, LogTypes.Error);
-                }
+                    bytesRead = networkStream.Read(receiveBuffer, 0, BufferSize);
+                    Data.AddRange(receiveBuffer.Take(bytesRead).ToArray());
+                    Logger.Log(String.Format("Handler reads {0} bytes", bytesRead), LogTypes.Info);
+                } while (bytesRead != 0);
+
+                RemoteAddr = handlerSocket.RemoteEndPoint.ToString().Split(':')[0];
+                networkStream.Close();
+            }
+            catch (Exception ex)
+            {
+                Logger.Log(ex.Message + " - listner 2 - " + ex.StackTrace, LogTypes.Error);
+            }
+            finally
+            {
+                if (handlerSocket != null)
+                    handlerSocket.Close();
             }
             if (Data.Count > 0 && !String.IsNullOrEmpty(RemoteAddr))
             {
