@@ -30,10 +30,12 @@ namespace Common
                     {
                         lock (SendLock)
                         {
-                            TcpClient client = new TcpClient(DestIPAddress, Port);
-                            NetworkStream nStream = client.GetStream();
-                            nStream.Write(buffer, 0, buffer.GetLength(0));
-                            nStream.Close();
+                            using (TcpClient client = new TcpClient(DestIPAddress, Port))
+                            {
+                                NetworkStream nStream = client.GetStream();
+                                nStream.Write(buffer, 0, buffer.GetLength(0));
+                                nStream.Close();
+                            }
                         }
                         Logger.Log(String.Format("Sending {0} bytes completed", buffer.Length), LogTypes.Info);
                     }
