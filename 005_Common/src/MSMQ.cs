@@ -81,11 +81,10 @@ namespace Common
 
                 msgs = new MessageValue[myMessages.Length];
 
-                messageQueue.Purge();
-
+                // Only the messages read above are taken from the queue, one by one; a message that arrives meanwhile stays for the next call
                 for (int i = 0; i < myMessages.Length; i++)
                 {
-                    msgs[i] = (MessageValue)myMessages[i].Body;
+                    msgs[i] = (MessageValue)new BinaryFormatter() { Binder = new MessageBinder() }.Deserialize(messageQueue.ReceiveById(myMessages[i].Id).BodyStream);
                 }
 
             }
