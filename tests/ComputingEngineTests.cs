@@ -195,6 +195,68 @@ public class ComputingEngineTests
     }
 
     [Fact]
+    public void TcpModuleServesAClientWhileAnotherIsStillSendingAndClosesEachConnection()
+    {
+        int port = DatabaseTests.FreePort();
+        TCPModule.Exitpp = false;
+        var received = new ConcurrentQueue<string>();
+        var module = new TCPModule();
+        module.StartReceive((data, address) => received.Enqueue(((MessageLog)new BinaryFormatter().Deserialize(new MemoryStream(data))).Message), port);
+        try
+        {
+            Thread.Sleep(500);
+            var slowMessage = new MemoryStream();
+            new BinaryFormatter().Serialize(slowMessage, new MessageLog { type = MessageType.Log, Message = "slow" });
+            byte[] bytes = slowMessage.ToArray();
+            using (var slow = new System.Net.Sockets.TcpClient("127.0.0.1", port) { ReceiveTimeout = 5000 })
+            {
+                slow.GetStream().Write(bytes, 0, 10);
+                BiClusteringUtils.SendTCPMessage(new MessageLog { type = MessageType.Log, Message = "quick" }, "127.0.0.1", port);
+                bool quickWhileSlowOpen = WaitFor(() => received.Contains("quick"), 5);
+                slow.GetStream().Write(bytes, 10, bytes.Length - 10);
+                slow.Client.Shutdown(System.Net.Sockets.SocketShutdown.Send);
+                Assert.True(quickWhileSlowOpen);
+                Assert.Equal(0, slow.GetStream().Read(new byte[1], 0, 1));
+            }
+            Assert.True(WaitFor(() => received.Contains("slow"), 5));
+        }
+        finally
+        {
+            TCPModule.Exitpp = true;
+            module.StopListner();
+        }
+    }
+
+    [Fact]
+    public void TcpModuleStopsListeningWhenStoppedAndTriesATakenPortOnce()
+    {
+        int port = DatabaseTests.FreePort();
+        TCPModule.Exitpp = false;
+        var module = new TCPModule();
+        module.StartReceive((data, address) => { }, port);
+        Thread.Sleep(500);
+        TCPModule.Exitpp = true;
+        module.StopListner();
+        Thread.Sleep(500);
+        Assert.Throws<System.Net.Sockets.SocketException>(() => new System.Net.Sockets.TcpClient("127.0.0.1", port));
+
+        var taken = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, port);
+        taken.Start();
+        Func<int> failures = () => { lock (Logger.FileLock) return File.Exists("Log.txt") ? File.ReadLines("Log.txt").Count(l => l.Contains(" - listner 1 - ")) : 0; };
+        int before = failures();
+        try
+        {
+            new TCPModule().StartReceive((data, address) => { }, port);
+            Thread.Sleep(1000);
+            Assert.Equal(before + 1, failures());
+        }
+        finally
+        {
+            taken.Stop();
+        }
+    }
+
+    [Fact]
     public void NodeReportsAndObeysTheManagerOverTcp()
     {
         DBTools db = DatabaseTests.NewDB();

@@ -15,6 +15,7 @@ namespace Common
         Object TCPLock = 1;
         public delegate void ReceviverDelegate(byte[] Data, string RemoteAddr);
         ReceviverDelegate Reveiver;
+        bool StopRequested = false;
 
         public static bool Exitpp = false;
         static object SendLock = 1;
@@ -29,10 +30,12 @@ namespace Common
                     {
                         lock (SendLock)
                         {
-                            TcpClient client = new TcpClient(DestIPAddress, Port);
-                            NetworkStream nStream = client.GetStream();
-                            nStream.Write(buffer, 0, buffer.GetLength(0));
-                            nStream.Close();
+                            using (TcpClient client = new TcpClient(DestIPAddress, Port))
+                            {
+                                NetworkStream nStream = client.GetStream();
+                                nStream.Write(buffer, 0, buffer.GetLength(0));
+                                nStream.Close();
+                            }
                         }
                         Logger.Log(String.Format("Sending {0} bytes completed", buffer.Length), LogTypes.Info);
                     }
@@ -50,12 +53,14 @@ namespace Common
         }
         public void StopListner()
         {
+            StopRequested = true;
             tcpListener.Stop();
         }
 
         public void StartReceive(ReceviverDelegate Reveiver, int port)
         {
             this.Reveiver = Reveiver;
+            StopRequested = false;
             Thread th = (new Thread(() =>
             {
                 listenerThread(port);
@@ -71,7 +76,7 @@ namespace Common
             {
                 tcpListener = new TcpListener(IPAddress.Any, port);
                 tcpListener.Start();
-                while (!Exitpp)
+                while (!Exitpp && !StopRequested)
                 {
                     Socket handlerSocket = null;
 
@@ -82,7 +87,7 @@ namespace Common
                     catch
                     {
                     }
-                    if (handlerSocket.Connected)
+                    if (handlerSocket != null && handlerSocket.Connected)
                     {
                         Logger.Log(String.Format("Socket connected. PID: {0}", Thread.CurrentThread.ManagedThreadId), LogTypes.Info);
                         lock (TCPLock)
@@ -98,7 +103,9 @@ namespace Common
             {
                 tcpListener.Stop();
                 Logger.Log(ex.Message + " - listner 1 - " + ex.StackTrace, LogTypes.Error);
-                StartReceive(this.Reveiver, port);
+                // a port that cannot be opened (e.g. taken) stays closed; other errors restart the listener
+                if (!(ex is SocketException))
+                    StartReceive(this.Reveiver, port);
             }
         }
 
@@ -109,29 +116,35 @@ namespace Common
 
             List<byte> Data = new List<byte>();
             String RemoteAddr = null;
-            lock (TCPLock)
+            Socket handlerSocket = null;
+            try
             {
-                try
+                lock (TCPLock)
                 {
-                    Socket handlerSocket = (Socket)nSockets[0];
+                    handlerSocket = (Socket)nSockets[0];
                     nSockets.RemoveAt(0);
-
-                    NetworkStream networkStream = new NetworkStream(handlerSocket);
-                    int bytesRead = 0;
-                    do
-                    {
-                        bytesRead = networkStream.Read(receiveBuffer, 0, BufferSize);
-                        Data.AddRange(receiveBuffer.Take(bytesRead).ToArray());
-                        Logger.Log(String.Format("Handler reads {0} bytes", bytesRead), LogTypes.Info);
-                    } while (bytesRead != 0);
-
-                    RemoteAddr = handlerSocket.RemoteEndPoint.ToString().Split(':')[0];
-                    handlerSocket = null;
                 }
-                catch (Exception ex)
+
+                NetworkStream networkStream = new NetworkStream(handlerSocket);
+                int bytesRead = 0;
+                do
                 {
-                    Logger.Log(ex.Message + " - listner 2 - " + ex.StackTrace, LogTypes.Error);
-                }
+                    bytesRead = networkStream.Read(receiveBuffer, 0, BufferSize);
+                    Data.AddRange(receiveBuffer.Take(bytesRead).ToArray());
+                    Logger.Log(String.Format("Handler reads {0} bytes", bytesRead), LogTypes.Info);
+                } while (bytesRead != 0);
+
+                RemoteAddr = handlerSocket.RemoteEndPoint.ToString().Split(':')[0];
+                networkStream.Close();
+            }
+            catch (Exception ex)
+            {
+                Logger.Log(ex.Message + " - listner 2 - " + ex.StackTrace, LogTypes.Error);
+            }
+            finally
+            {
+                if (handlerSocket != null)
+                    handlerSocket.Close();
             }
             if (Data.Count > 0 && !String.IsNullOrEmpty(RemoteAddr))
             {
