@@ -361,18 +361,26 @@ namespace AspectAnalyzerDesktop.Controls
             }
             LoadedVmatrix = id;
             List<BiClusteringCommon.BiclusteringTask> res = new List<BiClusteringCommon.BiclusteringTask>();
-            if (Mode == 1)
+            try
             {
-                res = ComputingEngine.DB.GetResult(null, id, false, null, null);
+                if (Mode == 1)
+                {
+                    res = ComputingEngine.DB.GetResult(null, id, false, null, null);
+                }
+                if (Mode == 2)
+                {
+                    res = ComputingEngine.DB.GetResult(null, id, false, item.METHOD, item.K);
+                }
+                if (Mode == 3)
+                {
+                    // In mode 3 the row ID names one result, so the matrix argument is null.
+                    res = ComputingEngine.DB.GetResult(item._ID, null, false, null, null);
+                }
             }
-            if (Mode == 2)
+            catch (Exception ex)
             {
-                res = ComputingEngine.DB.GetResult(null, id, false, item.METHOD, item.K);
-            }
-            if (Mode == 3)
-            {
-                // In mode 3 the row ID names one result, so the matrix argument is null.
-                res = ComputingEngine.DB.GetResult(item._ID, null, false, null, null);
+                // A failed select reaches here (it is no longer read as no rows).
+                MessageBox.Show(ex.Message);
             }
             if (res != null && res.Count > 0)
             {
