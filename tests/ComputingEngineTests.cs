@@ -12,6 +12,8 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Runtime.Serialization.Formatters.Binary;
 using System.Threading;
 using Xunit;
@@ -234,6 +236,13 @@ public class ComputingEngineTests
 
             send(new MessageValue { type = MessageType.GetConfig });
             Assert.True(WaitFor(() => received.OfType<MessageConfig>().Any(c => c.NumOfCachedRes == Globals.NumberOfCachedResults)));
+            // A config from another address than the manager's is ignored
+            using (var stranger = new TcpClient(new IPEndPoint(IPAddress.Parse("127.0.0.2"), 0)))
+            {
+                stranger.Connect("127.0.0.1", Globals.TaskPort);
+                new BinaryFormatter().Serialize(stranger.GetStream(), new MessageConfig { type = MessageType.Config, LogFile = Globals.logfilename, MasterIP = "127.0.0.2", NumOfCachedRes = 3 });
+            }
+            Assert.False(WaitFor(() => Globals.MasterIP != "127.0.0.1", 2));
             send(new MessageConfig { type = MessageType.Config, LogFile = Globals.logfilename, MasterIP = "127.0.0.1", NumOfCachedRes = 7, DBSource = "node-db", DBName = "Results" });
             Assert.True(WaitFor(() => Globals.NumberOfCachedResults == 7 && Globals.DBName == "Results"));
         }

@@ -539,7 +539,8 @@ namespace AspectAnalyzerCommon
                     BinaryFormatter rdr = new BinaryFormatter() { Binder = new MessageBinder() };
                     MemoryStream stream = new MemoryStream(data);
                     MessageValue Msq = (MessageValue)rdr.Deserialize(stream);
-                    CEChanged(Msq);
+                    if (RemoteAddr == Globals.MasterIP || (Msq.type != MessageType.Shutdown && Msq.type != MessageType.Restart && Msq.type != MessageType.Config))
+                        CEChanged(Msq);
                 }
             }
             catch (Exception ex)
