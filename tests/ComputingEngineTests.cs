@@ -11,6 +11,7 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
+using System.Data.SqlServerCe;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
@@ -91,6 +92,30 @@ public class ComputingEngineTests
         Assert.True(running.Count > 1);
         Assert.Equal(running.OrderBy(p => p), running);
         Assert.InRange(running.Last(), 90, 100);
+    }
+
+    [Fact]
+    public void AResultWhoseSaveFailsIsWrittenOnTheNextTry()
+    {
+        DBTools db = DatabaseTests.NewDB();
+        int id = SaveMatrix(db);
+        Action<string> execute = sql => { using (var conn = new SqlCeConnection(Globals.SDFConnectionString)) { conn.Open(); new SqlCeCommand(sql, conn).ExecuteNonQuery(); } };
+        var engine = new ComputingEngine(NodeType.Desktop);
+        engine.AddTaskToQueue(Methods.LEAST_SQUARE_ERROR, 2, id, TuneParameters());
+        execute("ALTER TABLE RESULT RENAME TO RESULT_OFF");
+        var serve = new Thread(engine.ServeQueue);
+        serve.Start();
+        try
+        {
+            Assert.True(WaitFor(() => File.Exists(Globals.logfilename) && File.ReadAllText(Globals.logfilename).Contains("Sucessfully write 0 results")));
+            execute("ALTER TABLE RESULT_OFF RENAME TO RESULT");
+            engine.WriteResults();
+            Assert.Single(db.GetResult(null, id, false, null, null));
+        }
+        finally
+        {
+            serve.Abort();
+        }
     }
 
     [Fact]

@@ -111,6 +111,11 @@ namespace AspectAnalyzerCommon
                         {
                             c++;
                         }
+                        else
+                        {
+                            ResultsToWrite.Enqueue(res);
+                            break;
+                        }
                     }
 
                     Logger.Log(String.Format("{0} results - Sucessfully write {1} results", count, c), LogTypes.Info, Globals.logfilename);
