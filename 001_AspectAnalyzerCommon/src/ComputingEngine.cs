@@ -30,6 +30,7 @@ namespace AspectAnalyzerCommon
         private Queue<BiclusteringTask> ResultsToWrite;
         private Queue<ComputeItem> queue;
         private bool CalculationsInProgress = false;
+        private object QueueLock = new object();
 
         // listener
         private TCPModule listiner = new TCPModule();
@@ -106,14 +107,17 @@ namespace AspectAnalyzerCommon
                     count = ResultsToWrite.Count;
                     while (ResultsToWrite.Count > 0)
                     {
-                        var res = ResultsToWrite.Dequeue();
+                        BiclusteringTask res;
+                        lock (QueueLock)
+                            res = ResultsToWrite.Dequeue();
                         if (DB.SaveResult(res) != null)
                         {
                             c++;
                         }
                         else
                         {
-                            ResultsToWrite.Enqueue(res);
+                            lock (QueueLock)
+                                ResultsToWrite.Enqueue(res);
                             break;
                         }
                     }
@@ -132,9 +136,12 @@ namespace AspectAnalyzerCommon
         {
             if (item == null)
                 return;
-            if(ResultsToWrite == null)
-                ResultsToWrite = new Queue<BiclusteringTask>();
-            ResultsToWrite.Enqueue(item);
+            lock (QueueLock)
+            {
+                if(ResultsToWrite == null)
+                    ResultsToWrite = new Queue<BiclusteringTask>();
+                ResultsToWrite.Enqueue(item);
+            }
         }
 
         public void StopApplication()
@@ -195,8 +202,9 @@ namespace AspectAnalyzerCommon
             {
                 
 
-                if (queue == null)
-                    queue = new Queue<ComputeItem>();
+                lock (QueueLock)
+                    if (queue == null)
+                        queue = new Queue<ComputeItem>();
 
                 running = 0;
                 ThreadArray = new Thread[NumThreads];
@@ -221,7 +229,9 @@ namespace AspectAnalyzerCommon
 
                     if (running < NumThreads && queue.Count > 0 && !ExitApp)
                     {
-                        ComputeItem task = queue.Dequeue();
+                        ComputeItem task;
+                        lock (QueueLock)
+                            task = queue.Dequeue();
 
                         StartSingleThread(ref ThreadArray[running], task, running);
                         ++running;
@@ -236,7 +246,9 @@ namespace AspectAnalyzerCommon
                         {
                             if (queue.Count > 0 && (ThreadArray[k] == null || !ThreadArray[k].IsAlive) && !ExitApp)
                             {
-                                ComputeItem task = queue.Dequeue();
+                                ComputeItem task;
+                                lock (QueueLock)
+                                    task = queue.Dequeue();
                                 StartSingleThread(ref ThreadArray[k], task, k);
                                 ++s;
                             }
@@ -291,7 +303,8 @@ namespace AspectAnalyzerCommon
 
             alive = 0;
             ResultsToWrite = null;
-            queue = null;
+            lock (QueueLock)
+                queue = null;
             inqueue = 0;
             ThreadArray = null;
             running = 0;
@@ -438,68 +451,77 @@ namespace AspectAnalyzerCommon
 
         public void AddTaskToQueue(Methods method, int AspectsNb, int Vmatrix, List<Tuple<MethodsParameters, object>> Params)
         {
-            if (queue == null)
-                queue = new Queue<ComputeItem>();
-            switch (method)
-            {                
-                case Methods.LEAST_SQUARE_ERROR:
-                case Methods.PLSA:
-                case Methods.KULLBACK_LIEBER:
-                case Methods.NonSmooth_KULLBACK_LIEBER:
-                case Methods.FABIA:
-                {
-                    NMF nmf = NMF.GetNMFByMethod(method, DB.GetMatrix(Vmatrix));
-                    nmf.ParseParameters(Params);
-                    nmf.ParseParameters(new List<Tuple<MethodsParameters, object>>() { new Tuple<MethodsParameters, object>(MethodsParameters.NumberOfBiClusters, AspectsNb) });
-                    nmf.SendInfo = ReceiveProgress;
-                    AllSteps += nmf.MaxNumberOfSteps;
-                    nmf.Features.Add(new FeatureResult(FetureType.BiclusterCount, AspectsNb));
+            lock (QueueLock)
+            {
+                if (queue == null)
+                    queue = new Queue<ComputeItem>();
+                switch (method)
+                {                
+                    case Methods.LEAST_SQUARE_ERROR:
+                    case Methods.PLSA:
+                    case Methods.KULLBACK_LIEBER:
+                    case Methods.NonSmooth_KULLBACK_LIEBER:
+                    case Methods.FABIA:
+                    {
+                        NMF nmf = NMF.GetNMFByMethod(method, DB.GetMatrix(Vmatrix));
+                        nmf.ParseParameters(Params);
+                        nmf.ParseParameters(new List<Tuple<MethodsParameters, object>>() { new Tuple<MethodsParameters, object>(MethodsParameters.NumberOfBiClusters, AspectsNb) });
+                        nmf.SendInfo = ReceiveProgress;
+                        AllSteps += nmf.MaxNumberOfSteps;
+                        nmf.Features.Add(new FeatureResult(FetureType.BiclusterCount, AspectsNb));
 
-                    ComputeItem item = new ComputeItem(nmf, ComputeItemsTypes.BiClustering);
-                    item.UC = false;
+                        ComputeItem item = new ComputeItem(nmf, ComputeItemsTypes.BiClustering);
+                        item.UC = false;
 
-                    queue.Enqueue(item);
+                        queue.Enqueue(item);
 
-                    inqueue = queue.Count;
+                        inqueue = queue.Count;
 
-                    UpdateGUI();
+                        UpdateGUI();
 
-                    break;
-                }
+                        break;
+                    }
  
-                default:
-                    break;
+                    default:
+                        break;
+                }
             }
         }
 
         public void AddBiclusteringResultToQueue(BiclusteringTask task, ComputeItemsTypes type, Methods method)
         {
-            if (queue == null)
-                queue = new Queue<ComputeItem>();
-
-            NMF nmf = task as NMF;
-            if (nmf != null)
+            lock (QueueLock)
             {
-                nmf.SendInfo = ReceiveProgress;
-                AllSteps += nmf.MaxNumberOfSteps;
+                if (queue == null)
+                    queue = new Queue<ComputeItem>();
+
+                NMF nmf = task as NMF;
+                if (nmf != null)
+                {
+                    nmf.SendInfo = ReceiveProgress;
+                    AllSteps += nmf.MaxNumberOfSteps;
+                }
+
+                ComputeItem item = new ComputeItem(task, type) { method = method };
+                queue.Enqueue(item);
+
+                inqueue = queue.Count;
+                UpdateGUI();
             }
-
-            ComputeItem item = new ComputeItem(task, type) { method = method };
-            queue.Enqueue(item);
-
-            inqueue = queue.Count;
-            UpdateGUI();
         }
 
         public void ClearQueue()
         {
-            if (queue != null)
+            lock (QueueLock)
             {
-                foreach (ComputeItem item in queue)
-                    if (item.taskObject is NMF)
-                        AllSteps -= ((NMF)item.taskObject).MaxNumberOfSteps;
-                queue.Clear();
-                inqueue = queue.Count;
+                if (queue != null)
+                {
+                    foreach (ComputeItem item in queue)
+                        if (item.taskObject is NMF)
+                            AllSteps -= ((NMF)item.taskObject).MaxNumberOfSteps;
+                    queue.Clear();
+                    inqueue = queue.Count;
+                }
             }
 
             UpdateGUI();
@@ -617,11 +639,14 @@ namespace AspectAnalyzerCommon
  
         public void AddItemToCompute(ComputeItem NewTask)
         {
-            if (queue == null)
-                queue = new Queue<ComputeItem>();
-            queue.Enqueue(NewTask);
-            inqueue = queue.Count;
-            UpdateGUI();
+            lock (QueueLock)
+            {
+                if (queue == null)
+                    queue = new Queue<ComputeItem>();
+                queue.Enqueue(NewTask);
+                inqueue = queue.Count;
+                UpdateGUI();
+            }
         }
     }
 }
