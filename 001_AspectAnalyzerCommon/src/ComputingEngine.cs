@@ -197,7 +197,12 @@ namespace AspectAnalyzerCommon
         {
             int NumThreads = Globals.ThreadNumber;
 
-            CalculationsInProgress = true;
+            lock (QueueLock)
+            {
+                if (CalculationsInProgress)
+                    return;
+                CalculationsInProgress = true;
+            }
             try
             {
                 
