@@ -11,7 +11,10 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
+using System.Data.SqlServerCe;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Runtime.Serialization.Formatters.Binary;
 using System.Threading;
 using Xunit;
@@ -89,6 +92,30 @@ public class ComputingEngineTests
         Assert.True(running.Count > 1);
         Assert.Equal(running.OrderBy(p => p), running);
         Assert.InRange(running.Last(), 90, 100);
+    }
+
+    [Fact]
+    public void AResultWhoseSaveFailsIsWrittenOnTheNextTry()
+    {
+        DBTools db = DatabaseTests.NewDB();
+        int id = SaveMatrix(db);
+        Action<string> execute = sql => { using (var conn = new SqlCeConnection(Globals.SDFConnectionString)) { conn.Open(); new SqlCeCommand(sql, conn).ExecuteNonQuery(); } };
+        var engine = new ComputingEngine(NodeType.Desktop);
+        engine.AddTaskToQueue(Methods.LEAST_SQUARE_ERROR, 2, id, TuneParameters());
+        execute("ALTER TABLE RESULT RENAME TO RESULT_OFF");
+        var serve = new Thread(engine.ServeQueue);
+        serve.Start();
+        try
+        {
+            Assert.True(WaitFor(() => File.Exists(Globals.logfilename) && File.ReadAllText(Globals.logfilename).Contains("Sucessfully write 0 results")));
+            execute("ALTER TABLE RESULT_OFF RENAME TO RESULT");
+            engine.WriteResults();
+            Assert.Single(db.GetResult(null, id, false, null, null));
+        }
+        finally
+        {
+            serve.Abort();
+        }
     }
 
     [Fact]
@@ -296,6 +323,13 @@ public class ComputingEngineTests
 
             send(new MessageValue { type = MessageType.GetConfig });
             Assert.True(WaitFor(() => received.OfType<MessageConfig>().Any(c => c.NumOfCachedRes == Globals.NumberOfCachedResults)));
+            // A config from another address than the manager's is ignored
+            using (var stranger = new TcpClient(new IPEndPoint(IPAddress.Parse("127.0.0.2"), 0)))
+            {
+                stranger.Connect("127.0.0.1", Globals.TaskPort);
+                new BinaryFormatter().Serialize(stranger.GetStream(), new MessageConfig { type = MessageType.Config, LogFile = Globals.logfilename, MasterIP = "127.0.0.2", NumOfCachedRes = 3 });
+            }
+            Assert.False(WaitFor(() => Globals.MasterIP != "127.0.0.1", 2));
             send(new MessageConfig { type = MessageType.Config, LogFile = Globals.logfilename, MasterIP = "127.0.0.1", NumOfCachedRes = 7, DBSource = "node-db", DBName = "Results" });
             Assert.True(WaitFor(() => Globals.NumberOfCachedResults == 7 && Globals.DBName == "Results"));
         }
