@@ -318,7 +318,8 @@ public class ComputingEngineTests
             send(addQueue());
             Assert.True(WaitFor(() => queued == "1 tasks in queue"));
             send(new MessageValue { type = MessageType.Run });
-            Assert.True(WaitFor(() => db.GetResult(null, id, false, null, null).Count == 1));
+            // The result row is written before its biclusters: wait for both biclusters
+            Assert.True(WaitFor(() => db.GetResult(null, id, false, null, null).Sum(r => r.FoundedBiclusters.Count) == 2));
             Assert.Equal(2, db.GetResult(null, id, false, null, null).Single().FoundedBiclusters.Count);
 
             send(new MessageValue { type = MessageType.GetConfig });
