@@ -415,6 +415,8 @@ namespace BiClusteringCommon
                     this.Vmatrix[x - a_, y - a_] = Utils.ParseDouble(matrix[x][y]);
                 }
             }
+            dim1 -= a_;
+            dim2 -= a_;
             #endregion
             #region Init biclusters
             if (NBiclusters != null)
