@@ -382,12 +382,13 @@ namespace BiClusteringCommon
                     string[] auxLine = sr.ReadLine().Split(new char[] { '\t' });
                     if (NameLine)
                     {
-                        name = auxLine[1];
-                        group = auxLine[2];
                         int a = 0;
-                        int.TryParse(auxLine[0], out a);
-                        if (a > 0)
+                        double d;
+                        // The header of SaveMatrixinTextFile (bicluster count, name, group), not three numbers of a data row
+                        if (auxLine.Length == 3 && int.TryParse(auxLine[0], out a) && !(double.TryParse(auxLine[1], out d) && double.TryParse(auxLine[2], out d)))
                         {
+                            name = auxLine[1];
+                            group = auxLine[2];
                             NBiclusters = a;
                         }
                     }
