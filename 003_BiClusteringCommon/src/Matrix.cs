@@ -5,6 +5,7 @@ namespace BiClusteringCommon
     using System.Collections.Generic;
     using System.Drawing;
     using System.IO;
+    using System.Linq;
 
     /// <summary>
     /// A Matrix contains the data and biclusters if the data is synthetic else (in case of experimental data) not contain anything specific beside the name, group and the dimensions(dim1 and dim2)
@@ -373,6 +374,7 @@ namespace BiClusteringCommon
             Noise = new List<Point>();
             noise = 0;
             List<string[]> matrix = new List<string[]>();
+            List<string[]> biclusterLines = new List<string[]>();
             int? NBiclusters = null;
             using (StreamReader sr = new StreamReader(filename))
             {
@@ -398,7 +400,10 @@ namespace BiClusteringCommon
                         continue;
                     }
                     string[] line = auxLine;
-                    matrix.Add(line);
+                    if (biclusterLines.Count < NBiclusters)
+                        biclusterLines.Add(line);
+                    else
+                        matrix.Add(line);
                     NameLine = false;
                 }
             }
@@ -424,7 +429,9 @@ namespace BiClusteringCommon
             {
                 for (int k = 0; k < NBiclusters; ++k)
                 {
-                    Bicluster temp = new Bicluster(null, new int[0], new int[0], null, null);
+                    // A bicluster line: the count of rows, the rows, the count of columns, the columns
+                    int[] bic = Array.ConvertAll(biclusterLines[k], int.Parse);
+                    Bicluster temp = new Bicluster(null, bic.Skip(1).Take(bic[0]).ToArray(), bic.Skip(bic[0] + 2).Take(bic[bic[0] + 1]).ToArray(), null, null);
                     ExpectedBiclusters.Add(temp);
                 }
             }
