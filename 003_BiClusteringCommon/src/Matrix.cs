@@ -182,17 +182,18 @@ namespace BiClusteringCommon
         {
             Bitmap bmp = new Bitmap(dim1, dim2);
             double min = DataMatrixMin();
+            double shift = 0;
             if (min < 0)
             {
-                AddValueToDataMatrix(Math.Abs(min));
+                shift = Math.Abs(min);
             }
-            double max = DataMatrixMax();
+            double max = DataMatrixMax() + shift;
             if (max > 0)
                 for (int i = 0; i < dim1; ++i)
                 {
                     for (int j = 0; j < dim2; ++j)
                     {
-                        int color = (255 - (int)Math.Truncate((this.Vmatrix[i, j] * 255) / max));
+                        int color = (255 - (int)Math.Truncate(((this.Vmatrix[i, j] + shift) * 255) / max));
                         bmp.SetPixel(i, j, Color.FromArgb(color, color, color));
                     }
                 }
