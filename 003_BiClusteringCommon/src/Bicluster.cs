@@ -414,6 +414,7 @@ namespace BiClusteringCommon
             {
                 FoundedBiclusters.Add(new Bicluster(item));
             });
+            ExpectedBiclusters.Clear();
             Copy.ExpectedBiclusters.ForEach(item =>
             {
                 ExpectedBiclusters.Add(new Bicluster(item));
