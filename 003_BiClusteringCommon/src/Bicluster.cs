@@ -584,7 +584,7 @@ namespace BiClusteringCommon
                     
                 }
 
-                Features.Add(new FeatureResult(FetureType.AverageSimilarity, (double)AverageSimilarity));
+                Features.Add(new FeatureResult(FetureType.AverageSimilarity, AverageSimilarity ?? double.NaN));
             }
 
             if(FoundedBiclusters.Count > 0)
@@ -598,7 +598,8 @@ namespace BiClusteringCommon
                 });
             }
 
-            double AverageACV = FoundedBiclusters.Average(s => s.ACV.Value);
+            // Over the biclusters that have an ACV; NaN (stored as NULL) when none has one
+            double AverageACV = FoundedBiclusters.Average(s => s.ACV) ?? double.NaN;
 
             this.Features.Add(new FeatureResult(FetureType.AverageACV, AverageACV));
         }
