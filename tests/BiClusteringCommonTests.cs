@@ -14,7 +14,7 @@ public class BiClusteringCommonTests
     [InlineData(SimilarityMethods.JaccardIndex, (0.5 + 1.0 / 3) / 2, 0)]
     [InlineData(SimilarityMethods.JaccardWeighted, (6 * 0.5 + 4.0 / 3) / 10, 0)]
     [InlineData(SimilarityMethods.BothAsOne, 3.0 / 7, 0)]
-    [InlineData(SimilarityMethods.LevenshteinDistance, 2, 2)]
+    [InlineData(SimilarityMethods.LevenshteinDistance, 2, 2.5)]
     public void CompareScoresOverlappingAndDisjointBiclusters(SimilarityMethods method, double overlapping, double disjoint)
     {
         Assert.Equal(overlapping, A.Compare(B, method), 9);

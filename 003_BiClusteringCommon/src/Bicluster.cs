@@ -106,7 +106,7 @@ namespace BiClusteringCommon
                     return (LevenshteinDistance(CompareTo.cluster1.ToArray(),
                                                 this.cluster1.ToArray()) +
                             LevenshteinDistance(CompareTo.cluster2.ToArray(),
-                                                this.cluster2.ToArray())) / 2;
+                                                this.cluster2.ToArray())) / 2.0;
                 case SimilarityMethods.JaccardIndex:
                     return (JaccardIndex(CompareTo.cluster1.ToArray(),
                                                 this.cluster1.ToArray()) +
