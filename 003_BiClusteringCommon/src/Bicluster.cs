@@ -302,11 +302,16 @@ namespace BiClusteringCommon
                 {
                     Intersection2.Add(item);
                 }
-                else
+                else if (!UnionSet.Contains(item))
                     UnionSet.Add(item);
             }
 
-            return (((double)Intersection.Count) / ((double)UnionSet.Count));
+            double d = (((double)Intersection2.Count) / ((double)UnionSet.Count));
+
+            if (Double.IsNaN(d))
+                d = 0;
+
+            return d;
         }
         /// <summary>
         /// Levenshtein distance
