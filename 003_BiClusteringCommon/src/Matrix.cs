@@ -143,6 +143,8 @@ namespace BiClusteringCommon
             this.group = Copy.group;
             this.dim1 = Copy.dim1;
             this.dim2 = Copy.dim2;
+            this.noise = Copy.noise;
+            this.procent = Copy.procent;
             ExpectedBiclusters = new List<Bicluster>();
             ExpectedBiclusters.AddRange(Copy.ExpectedBiclusters);
             this.ID = Copy.ID;
