@@ -75,7 +75,9 @@ public class DatabaseTests
         DBTools db = NewDB();
         int id = SaveMatrix(db);
         NMF nmf = ComputeResult(db, id);
-        Assert.Null(Custom.GetBiclusters(NMF.GetNMFByMethod(Methods.PLSA, db.GetMatrix(id))));
+        NMF uncomputed = NMF.GetNMFByMethod(Methods.PLSA, db.GetMatrix(id));
+        uncomputed.ParseParameters(new List<Tuple<MethodsParameters, object>> { Tuple.Create(MethodsParameters.NumberOfBiClusters, (object)2) });
+        Assert.Null(Custom.GetBiclusters(uncomputed));
 
         int result = db.SaveResult(nmf).Value;
 
