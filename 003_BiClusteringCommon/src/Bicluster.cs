@@ -106,7 +106,7 @@ namespace BiClusteringCommon
                     return (LevenshteinDistance(CompareTo.cluster1.ToArray(),
                                                 this.cluster1.ToArray()) +
                             LevenshteinDistance(CompareTo.cluster2.ToArray(),
-                                                this.cluster2.ToArray())) / 2;
+                                                this.cluster2.ToArray())) / 2.0;
                 case SimilarityMethods.JaccardIndex:
                     return (JaccardIndex(CompareTo.cluster1.ToArray(),
                                                 this.cluster1.ToArray()) +
@@ -302,11 +302,16 @@ namespace BiClusteringCommon
                 {
                     Intersection2.Add(item);
                 }
-                else
+                else if (!UnionSet.Contains(item))
                     UnionSet.Add(item);
             }
 
-            return (((double)Intersection.Count) / ((double)UnionSet.Count));
+            double d = (((double)Intersection2.Count) / ((double)UnionSet.Count));
+
+            if (Double.IsNaN(d))
+                d = 0;
+
+            return d;
         }
         /// <summary>
         /// Levenshtein distance
@@ -414,6 +419,7 @@ namespace BiClusteringCommon
             {
                 FoundedBiclusters.Add(new Bicluster(item));
             });
+            ExpectedBiclusters.Clear();
             Copy.ExpectedBiclusters.ForEach(item =>
             {
                 ExpectedBiclusters.Add(new Bicluster(item));
@@ -583,7 +589,7 @@ namespace BiClusteringCommon
                     
                 }
 
-                Features.Add(new FeatureResult(FetureType.AverageSimilarity, (double)AverageSimilarity));
+                Features.Add(new FeatureResult(FetureType.AverageSimilarity, AverageSimilarity ?? double.NaN));
             }
 
             if(FoundedBiclusters.Count > 0)
@@ -597,7 +603,8 @@ namespace BiClusteringCommon
                 });
             }
 
-            double AverageACV = FoundedBiclusters.Average(s => s.ACV.Value);
+            // Over the biclusters that have an ACV; NaN (stored as NULL) when none has one
+            double AverageACV = FoundedBiclusters.Average(s => s.ACV) ?? double.NaN;
 
             this.Features.Add(new FeatureResult(FetureType.AverageACV, AverageACV));
         }

@@ -5,6 +5,7 @@ namespace BiClusteringCommon
     using System.Collections.Generic;
     using System.Drawing;
     using System.IO;
+    using System.Linq;
 
     /// <summary>
     /// A Matrix contains the data and biclusters if the data is synthetic else (in case of experimental data) not contain anything specific beside the name, group and the dimensions(dim1 and dim2)
@@ -142,6 +143,8 @@ namespace BiClusteringCommon
             this.group = Copy.group;
             this.dim1 = Copy.dim1;
             this.dim2 = Copy.dim2;
+            this.noise = Copy.noise;
+            this.procent = Copy.procent;
             ExpectedBiclusters = new List<Bicluster>();
             ExpectedBiclusters.AddRange(Copy.ExpectedBiclusters);
             this.ID = Copy.ID;
@@ -181,17 +184,18 @@ namespace BiClusteringCommon
         {
             Bitmap bmp = new Bitmap(dim1, dim2);
             double min = DataMatrixMin();
+            double shift = 0;
             if (min < 0)
             {
-                AddValueToDataMatrix(Math.Abs(min));
+                shift = Math.Abs(min);
             }
-            double max = DataMatrixMax();
+            double max = DataMatrixMax() + shift;
             if (max > 0)
                 for (int i = 0; i < dim1; ++i)
                 {
                     for (int j = 0; j < dim2; ++j)
                     {
-                        int color = (255 - (int)Math.Truncate((this.Vmatrix[i, j] * 255) / max));
+                        int color = (255 - (int)Math.Truncate(((this.Vmatrix[i, j] + shift) * 255) / max));
                         bmp.SetPixel(i, j, Color.FromArgb(color, color, color));
                     }
                 }
@@ -373,6 +377,7 @@ namespace BiClusteringCommon
             Noise = new List<Point>();
             noise = 0;
             List<string[]> matrix = new List<string[]>();
+            List<string[]> biclusterLines = new List<string[]>();
             int? NBiclusters = null;
             using (StreamReader sr = new StreamReader(filename))
             {
@@ -382,12 +387,13 @@ namespace BiClusteringCommon
                     string[] auxLine = sr.ReadLine().Split(new char[] { '\t' });
                     if (NameLine)
                     {
-                        name = auxLine[1];
-                        group = auxLine[2];
                         int a = 0;
-                        int.TryParse(auxLine[0], out a);
-                        if (a > 0)
+                        double d;
+                        // The header of SaveMatrixinTextFile (bicluster count, name, group), not three numbers of a data row
+                        if (auxLine.Length == 3 && int.TryParse(auxLine[0], out a) && !(double.TryParse(auxLine[1], out d) && double.TryParse(auxLine[2], out d)))
                         {
+                            name = auxLine[1];
+                            group = auxLine[2];
                             NBiclusters = a;
                         }
                     }
@@ -397,7 +403,10 @@ namespace BiClusteringCommon
                         continue;
                     }
                     string[] line = auxLine;
-                    matrix.Add(line);
+                    if (biclusterLines.Count < NBiclusters)
+                        biclusterLines.Add(line);
+                    else
+                        matrix.Add(line);
                     NameLine = false;
                 }
             }
@@ -415,13 +424,17 @@ namespace BiClusteringCommon
                     this.Vmatrix[x - a_, y - a_] = Utils.ParseDouble(matrix[x][y]);
                 }
             }
+            dim1 -= a_;
+            dim2 -= a_;
             #endregion
             #region Init biclusters
             if (NBiclusters != null)
             {
                 for (int k = 0; k < NBiclusters; ++k)
                 {
-                    Bicluster temp = new Bicluster(null, new int[0], new int[0], null, null);
+                    // A bicluster line: the count of rows, the rows, the count of columns, the columns
+                    int[] bic = Array.ConvertAll(biclusterLines[k], int.Parse);
+                    Bicluster temp = new Bicluster(null, bic.Skip(1).Take(bic[0]).ToArray(), bic.Skip(bic[0] + 2).Take(bic[bic[0] + 1]).ToArray(), null, null);
                     ExpectedBiclusters.Add(temp);
                 }
             }
