@@ -97,4 +97,33 @@ public class EnsembleTests
             Assert.True(b.ACV.HasValue);
         });
     }
+
+    // Results of a 6x6 matrix that find the blocks A = rows 0-2 x columns 0-2 and B = rows 3-5 x columns 3-5:
+    // two results that agree, and a single one (its search ends with one layer left); the sequential search,
+    // whose loss the parallel one shares.
+    [Fact]
+    public void TriClusteringGivesBackTheBiclustersThatTheResultsAgreeOn()
+    {
+        var r = new Random(2);
+        var v = new double[6, 6];
+        for (int i = 0; i < 6; i++)
+            for (int j = 0; j < 6; j++)
+                v[i, j] = r.NextDouble();
+        var m = new Matrix(1, "blocks", "tests", v);
+        int[] a = { 0, 0, 3, 3 }, b = { 3, 3, 3, 3 };
+        foreach (var results in new[] { new List<BiclusteringTask> { Result(m, a, b), Result(m, b, a) }, new List<BiclusteringTask> { Result(m, a, b) } })
+        {
+            var tri = new TriClustering(m, null);
+            tri.SetEnsemble(results);
+            tri.ParseParameters(new List<Tuple<MethodsParameters, object>>
+            {
+                Tuple.Create(MethodsParameters.NumberOfBiClusters, (object)2),
+                Tuple.Create(MethodsParameters.Multithreading, (object)false),
+            });
+
+            var found = tri.Compute().FoundedBiclusters.Select(f => string.Join(",", f.cluster1) + " x " + string.Join(",", f.cluster2));
+
+            Assert.Equal(new[] { "0,1,2 x 0,1,2", "3,4,5 x 3,4,5" }, found.OrderBy(f => f));
+        }
+    }
 }

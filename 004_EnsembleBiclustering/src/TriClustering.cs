@@ -178,7 +178,7 @@ namespace EnsembleBiclustering
 
                         /* if more than 1 out there, try remove 1 and see what's happened :) */
                         int Bstar = B[0];
-                        double LossB = loss(F, E, B.Where(w => w != Bstar).ToList(), false);
+                        double LossB = B.Count > 1 ? loss(F, E, B.Where(w => w != Bstar).ToList(), false) : double.MaxValue;
                         if (B.Count > 1)
                         {
                             LossB = LossB / (F.Count * E.Count * (B.Count - 1));
@@ -625,12 +625,12 @@ namespace EnsembleBiclustering
             if (Log)
                 Common.Logger.Log(String.Format("Loss IEInd = {0}. IFInd = {1}, OEInd = {2}. OFInd = {3}", IEInd, IFInd, OEInd, OFInd), Common.LogTypes.Info, "Log.txt");
 
-            if (!IEInd.Equals(":") || !IFInd.Equals(":"))
+            if (!IEInd.Equals(":") && !IFInd.Equals(":") && !BInd.Equals(":"))
             {
                 ILLogical ArrOnes1 = (ILLogical)Cube[$"{IFInd};{IEInd};{BInd}"];
                 Sum += ArrOnes1.Size[0] * ArrOnes1.Size[1] * ArrOnes1.Size[2] - ArrOnes1.NumberNonZero;
             }
-            if (!OEInd.Equals(":") || !OFInd.Equals(":"))
+            if (!OEInd.Equals(":") && !OFInd.Equals(":") && !BInd.Equals(":"))
             {
                 ILLogical ArrOnes2 = (ILLogical)Cube[$"{OFInd};{OEInd};{BInd}"];
                 Sum += ArrOnes2.NumberNonZero;
