@@ -142,7 +142,7 @@ namespace EnsembleBiclustering
                     {
                         /* if more than 1 out there, try remove 1 and see what's happened :) */
                         int Fstar = F[0];
-                        double LossF = loss(F.Where(w => w != Fstar).ToList(), E, B, true);
+                        double LossF = F.Count > 1 ? loss(F.Where(w => w != Fstar).ToList(), E, B, true) : double.MaxValue;
                         if (F.Count > 1)
                         {
                             LossF = LossF / ((F.Count - 1) * E.Count * B.Count);
@@ -160,7 +160,7 @@ namespace EnsembleBiclustering
 
                         /* if more than 1 out there, try remove 1 and see what's happened :) */
                         int Estar = E[0];
-                        double LossE = loss(F, E.Where(w => w != Estar).ToList(), B, false);
+                        double LossE = E.Count > 1 ? loss(F, E.Where(w => w != Estar).ToList(), B, false) : double.MaxValue;
                         if (E.Count > 1)
                         {
                             LossE = LossE / (F.Count * (E.Count - 1) * B.Count);
