@@ -60,6 +60,19 @@ public class EnsembleTests
     }
 
     [Fact]
+    public void ConsensusLimitedToOneBiclusterKeepsTheOneWithTheHighestCorrelation()
+    {
+        Matrix m = Planted();
+        var consensus = new Consensus(m, null);
+        var all = consensus.CreateGenericBiclusters(ThreeResults(m), 100, 10);
+        Bicluster best = all.OrderByDescending(b => consensus.AverageCorrelationValue(b.cluster1.ToArray(), b.cluster2.ToArray())).First();
+
+        var kept = consensus.CreateGenericBiclusters(ThreeResults(m), 100, 10, 1);
+
+        Assert.Equal(best.cluster1, Assert.Single(kept).cluster1);
+    }
+
+    [Fact]
     public void ConsensusOfResultsWithDifferentBiclusterCountsIsNull()
     {
         Matrix m = Planted();

@@ -399,18 +399,18 @@ namespace EnsembleBiclustering
                 }
                 while (FinalRetVal.Count > MaxBiclusterNum)
                 {
-                    double MaxVal = ConsValues[0];
-                    int MaxIndex = 0;
+                    double MinVal = ConsValues[0];
+                    int MinIndex = 0;
                     for (int i = 0; i < ConsValues.Count; i++)
                     {
-                        if (ConsValues[i] > MaxVal)
+                        if (ConsValues[i] < MinVal)
                         {
-                            MaxVal = ConsValues[i];
-                            MaxIndex = i;
+                            MinVal = ConsValues[i];
+                            MinIndex = i;
                         }
                     }
-                    FinalRetVal.RemoveAt(MaxIndex);
-                    ConsValues.RemoveAt(MaxIndex);
+                    FinalRetVal.RemoveAt(MinIndex);
+                    ConsValues.RemoveAt(MinIndex);
                 }
             }
             return FinalRetVal;
