@@ -60,6 +60,16 @@ public class EnsembleTests
     }
 
     [Fact]
+    public void TwoDimensionalMunkresGroupsTheMatchingBiclusters()
+    {
+        Matrix m = Planted();
+        var groups = new Consensus(m, null).GenerateTwoDimensionalMunkres(ThreeResults(m).Select(t => t.FoundedBiclusters).ToList());
+
+        Assert.Equal(2, groups.Length);
+        Assert.All(groups, g => Assert.All(g, b => Assert.Equal(g[0].cluster1.Min(), b.cluster1.Min())));
+    }
+
+    [Fact]
     public void ConsensusLimitedToOneBiclusterKeepsTheOneWithTheHighestCorrelation()
     {
         Matrix m = Planted();

@@ -57,7 +57,7 @@ namespace EnsembleBiclustering
                 for (int j = 0; j < Results.Count - 1; j++)
                 {
                     double[,] c1 = BiClusteringCommon.BiClusteringUtils.GetCostMatrixForBiclusters(Results[j], Results[j + 1], BiclusterCompareMode.Both, SimilarityMethods.JaccardIndex);
-                    hungarian.SetCostMatrix(c1, Function.Min);
+                    hungarian.SetCostMatrix(c1, Function.Max);
                     hungarian.RunMunkres();
                     HMs.Add((int[,])hungarian.M.Clone());
                 }
