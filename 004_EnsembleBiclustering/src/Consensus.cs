@@ -249,7 +249,7 @@ namespace EnsembleBiclustering
                         }
                     }
                     //Greff check
-                    double Percentage1 = Results.Count;
+                    double Percentage1 = (int)Math.Round(Results.Count * Percentage);
                     List<int> FinalCluster1 = new List<int>();
                     List<int> FinalCluster2 = new List<int>();
                     while (true)
