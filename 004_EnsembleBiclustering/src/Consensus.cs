@@ -49,7 +49,7 @@ namespace EnsembleBiclustering
                     throw new Exception("Results inconsistent");
                 //If have one result, only return item
                 if (Results.Count == 1)
-                    return Results.ToArray();
+                    return Results[0].Select(q => new List<Bicluster> { q }).ToArray();
                 //Computing
                 //CostMatrices
                 ClassicalHungarian hungarian = new ClassicalHungarian();
