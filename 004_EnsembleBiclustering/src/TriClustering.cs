@@ -250,6 +250,7 @@ namespace EnsembleBiclustering
             catch (Exception ex)
             {
                 Common.Logger.Log($"Error Message: {ex.Message}, StackTrace: {ex.StackTrace}", Common.LogTypes.Error, "Log.txt");
+                throw;
             }
             return MiddleResult;
         }
@@ -410,6 +411,7 @@ namespace EnsembleBiclustering
             catch (Exception ex)
             {
                 Common.Logger.Log($"Error Message: {ex.Message}, StackTrace: {ex.StackTrace}", Common.LogTypes.Error, "Log.txt");
+                throw;
             }
             return MiddleResult;
         }
