@@ -60,6 +60,29 @@ public class EnsembleTests
     }
 
     [Fact]
+    public void TwoDimensionalMunkresGroupsTheMatchingBiclusters()
+    {
+        Matrix m = Planted();
+        var groups = new Consensus(m, null).GenerateTwoDimensionalMunkres(ThreeResults(m).Select(t => t.FoundedBiclusters).ToList());
+
+        Assert.Equal(2, groups.Length);
+        Assert.All(groups, g => Assert.All(g, b => Assert.Equal(g[0].cluster1.Min(), b.cluster1.Min())));
+    }
+
+    [Fact]
+    public void ConsensusLimitedToOneBiclusterKeepsTheOneWithTheHighestCorrelation()
+    {
+        Matrix m = Planted();
+        var consensus = new Consensus(m, null);
+        var all = consensus.CreateGenericBiclusters(ThreeResults(m), 100, 10);
+        Bicluster best = all.OrderByDescending(b => consensus.AverageCorrelationValue(b.cluster1.ToArray(), b.cluster2.ToArray())).First();
+
+        var kept = consensus.CreateGenericBiclusters(ThreeResults(m), 100, 10, 1);
+
+        Assert.Equal(best.cluster1, Assert.Single(kept).cluster1);
+    }
+
+    [Fact]
     public void ConsensusOfResultsWithDifferentBiclusterCountsIsNull()
     {
         Matrix m = Planted();
@@ -96,5 +119,34 @@ public class EnsembleTests
             Assert.All(b.cluster2, j => Assert.InRange(j, 0, 9));
             Assert.True(b.ACV.HasValue);
         });
+    }
+
+    // Results of a 6x6 matrix that find the blocks A = rows 0-2 x columns 0-2 and B = rows 3-5 x columns 3-5:
+    // two results that agree, and a single one (its search ends with one layer left); the sequential search,
+    // whose loss the parallel one shares.
+    [Fact]
+    public void TriClusteringGivesBackTheBiclustersThatTheResultsAgreeOn()
+    {
+        var r = new Random(2);
+        var v = new double[6, 6];
+        for (int i = 0; i < 6; i++)
+            for (int j = 0; j < 6; j++)
+                v[i, j] = r.NextDouble();
+        var m = new Matrix(1, "blocks", "tests", v);
+        int[] a = { 0, 0, 3, 3 }, b = { 3, 3, 3, 3 };
+        foreach (var results in new[] { new List<BiclusteringTask> { Result(m, a, b), Result(m, b, a) }, new List<BiclusteringTask> { Result(m, a, b) } })
+        {
+            var tri = new TriClustering(m, null);
+            tri.SetEnsemble(results);
+            tri.ParseParameters(new List<Tuple<MethodsParameters, object>>
+            {
+                Tuple.Create(MethodsParameters.NumberOfBiClusters, (object)2),
+                Tuple.Create(MethodsParameters.Multithreading, (object)false),
+            });
+
+            var found = tri.Compute().FoundedBiclusters.Select(f => string.Join(",", f.cluster1) + " x " + string.Join(",", f.cluster2));
+
+            Assert.Equal(new[] { "0,1,2 x 0,1,2", "3,4,5 x 3,4,5" }, found.OrderBy(f => f));
+        }
     }
 }

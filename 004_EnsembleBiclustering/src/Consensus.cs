@@ -49,7 +49,7 @@ namespace EnsembleBiclustering
                     throw new Exception("Results inconsistent");
                 //If have one result, only return item
                 if (Results.Count == 1)
-                    return Results.ToArray();
+                    return Results[0].Select(q => new List<Bicluster> { q }).ToArray();
                 //Computing
                 //CostMatrices
                 ClassicalHungarian hungarian = new ClassicalHungarian();
@@ -57,7 +57,7 @@ namespace EnsembleBiclustering
                 for (int j = 0; j < Results.Count - 1; j++)
                 {
                     double[,] c1 = BiClusteringCommon.BiClusteringUtils.GetCostMatrixForBiclusters(Results[j], Results[j + 1], BiclusterCompareMode.Both, SimilarityMethods.JaccardIndex);
-                    hungarian.SetCostMatrix(c1, Function.Min);
+                    hungarian.SetCostMatrix(c1, Function.Max);
                     hungarian.RunMunkres();
                     HMs.Add((int[,])hungarian.M.Clone());
                 }
@@ -249,7 +249,7 @@ namespace EnsembleBiclustering
                         }
                     }
                     //Greff check
-                    double Percentage1 = Results.Count;
+                    double Percentage1 = (int)Math.Round(Results.Count * Percentage);
                     List<int> FinalCluster1 = new List<int>();
                     List<int> FinalCluster2 = new List<int>();
                     while (true)
@@ -399,18 +399,18 @@ namespace EnsembleBiclustering
                 }
                 while (FinalRetVal.Count > MaxBiclusterNum)
                 {
-                    double MaxVal = ConsValues[0];
-                    int MaxIndex = 0;
+                    double MinVal = ConsValues[0];
+                    int MinIndex = 0;
                     for (int i = 0; i < ConsValues.Count; i++)
                     {
-                        if (ConsValues[i] > MaxVal)
+                        if (ConsValues[i] < MinVal)
                         {
-                            MaxVal = ConsValues[i];
-                            MaxIndex = i;
+                            MinVal = ConsValues[i];
+                            MinIndex = i;
                         }
                     }
-                    FinalRetVal.RemoveAt(MaxIndex);
-                    ConsValues.RemoveAt(MaxIndex);
+                    FinalRetVal.RemoveAt(MinIndex);
+                    ConsValues.RemoveAt(MinIndex);
                 }
             }
             return FinalRetVal;

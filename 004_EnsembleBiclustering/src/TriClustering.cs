@@ -142,7 +142,7 @@ namespace EnsembleBiclustering
                     {
                         /* if more than 1 out there, try remove 1 and see what's happened :) */
                         int Fstar = F[0];
-                        double LossF = loss(F.Where(w => w != Fstar).ToList(), E, B, true);
+                        double LossF = F.Count > 1 ? loss(F.Where(w => w != Fstar).ToList(), E, B, true) : double.MaxValue;
                         if (F.Count > 1)
                         {
                             LossF = LossF / ((F.Count - 1) * E.Count * B.Count);
@@ -160,7 +160,7 @@ namespace EnsembleBiclustering
 
                         /* if more than 1 out there, try remove 1 and see what's happened :) */
                         int Estar = E[0];
-                        double LossE = loss(F, E.Where(w => w != Estar).ToList(), B, false);
+                        double LossE = E.Count > 1 ? loss(F, E.Where(w => w != Estar).ToList(), B, false) : double.MaxValue;
                         if (E.Count > 1)
                         {
                             LossE = LossE / (F.Count * (E.Count - 1) * B.Count);
@@ -178,7 +178,7 @@ namespace EnsembleBiclustering
 
                         /* if more than 1 out there, try remove 1 and see what's happened :) */
                         int Bstar = B[0];
-                        double LossB = loss(F, E, B.Where(w => w != Bstar).ToList(), false);
+                        double LossB = B.Count > 1 ? loss(F, E, B.Where(w => w != Bstar).ToList(), false) : double.MaxValue;
                         if (B.Count > 1)
                         {
                             LossB = LossB / (F.Count * E.Count * (B.Count - 1));
@@ -250,6 +250,7 @@ namespace EnsembleBiclustering
             catch (Exception ex)
             {
                 Common.Logger.Log($"Error Message: {ex.Message}, StackTrace: {ex.StackTrace}", Common.LogTypes.Error, "Log.txt");
+                throw;
             }
             return MiddleResult;
         }
@@ -410,6 +411,7 @@ namespace EnsembleBiclustering
             catch (Exception ex)
             {
                 Common.Logger.Log($"Error Message: {ex.Message}, StackTrace: {ex.StackTrace}", Common.LogTypes.Error, "Log.txt");
+                throw;
             }
             return MiddleResult;
         }
@@ -625,12 +627,12 @@ namespace EnsembleBiclustering
             if (Log)
                 Common.Logger.Log(String.Format("Loss IEInd = {0}. IFInd = {1}, OEInd = {2}. OFInd = {3}", IEInd, IFInd, OEInd, OFInd), Common.LogTypes.Info, "Log.txt");
 
-            if (!IEInd.Equals(":") || !IFInd.Equals(":"))
+            if (!IEInd.Equals(":") && !IFInd.Equals(":") && !BInd.Equals(":"))
             {
                 ILLogical ArrOnes1 = (ILLogical)Cube[$"{IFInd};{IEInd};{BInd}"];
                 Sum += ArrOnes1.Size[0] * ArrOnes1.Size[1] * ArrOnes1.Size[2] - ArrOnes1.NumberNonZero;
             }
-            if (!OEInd.Equals(":") || !OFInd.Equals(":"))
+            if (!OEInd.Equals(":") && !OFInd.Equals(":") && !BInd.Equals(":"))
             {
                 ILLogical ArrOnes2 = (ILLogical)Cube[$"{OFInd};{OEInd};{BInd}"];
                 Sum += ArrOnes2.NumberNonZero;
