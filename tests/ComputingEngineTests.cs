@@ -199,7 +199,7 @@ public class ComputingEngineTests
     }
 
     [Fact]
-    public void TcpModuleReceivesEveryMessageSentBackToBack()
+    public void TcpModuleReceivesEveryMessageSentBackToBackOrWhileAnotherIsStillSending()
     {
         int port = DatabaseTests.FreePort();
         TCPModule.Exitpp = false;
@@ -213,25 +213,8 @@ public class ComputingEngineTests
                 BiClusteringUtils.SendTCPMessage(new MessageLog { type = MessageType.Log, Message = "message " + i }, "127.0.0.1", port);
             WaitFor(() => received.Count == 6, 10);
             Assert.Equal(Enumerable.Range(0, 6).Select(i => "message " + i), received.OrderBy(m => m));
-        }
-        finally
-        {
-            TCPModule.Exitpp = true;
-            module.StopListner();
-        }
-    }
 
-    [Fact]
-    public void TcpModuleServesAClientWhileAnotherIsStillSendingAndClosesEachConnection()
-    {
-        int port = DatabaseTests.FreePort();
-        TCPModule.Exitpp = false;
-        var received = new ConcurrentQueue<string>();
-        var module = new TCPModule();
-        module.StartReceive((data, address) => received.Enqueue(((MessageLog)new BinaryFormatter().Deserialize(new MemoryStream(data))).Message), port);
-        try
-        {
-            Thread.Sleep(500);
+            // A client that keeps its connection open does not hold up another, and each connection is closed once read
             var slowMessage = new MemoryStream();
             new BinaryFormatter().Serialize(slowMessage, new MessageLog { type = MessageType.Log, Message = "slow" });
             byte[] bytes = slowMessage.ToArray();
