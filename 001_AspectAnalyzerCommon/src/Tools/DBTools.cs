@@ -87,12 +87,12 @@ namespace AspectAnalyzerCommon.Tools
                         while (reader.Read())
                         {
                             int id_result = Convert.ToInt32(reader["id_result"]);
-                            double acv_avg = reader["average"] == DBNull.Value ? double.NaN : Convert.ToDouble(reader["average"]);
-                            double acv_min = reader["minimum"] == DBNull.Value ? double.NaN : Convert.ToDouble(reader["minimum"]);
-                            double acv_max = reader["maximium"] == DBNull.Value ? double.NaN : Convert.ToDouble(reader["maximium"]);
-                            double sim_avg = reader["saverage"] == DBNull.Value ? double.NaN : Convert.ToDouble(reader["saverage"]);
-                            double sim_min = reader["sminimum"] == DBNull.Value ? double.NaN : Convert.ToDouble(reader["sminimum"]);
-                            double sim_max = reader["smaximium"] == DBNull.Value ? double.NaN : Convert.ToDouble(reader["smaximium"]);
+                            double acv_avg = ToDoubleOrNaN(reader["average"]);
+                            double acv_min = ToDoubleOrNaN(reader["minimum"]);
+                            double acv_max = ToDoubleOrNaN(reader["maximium"]);
+                            double sim_avg = ToDoubleOrNaN(reader["saverage"]);
+                            double sim_min = ToDoubleOrNaN(reader["sminimum"]);
+                            double sim_max = ToDoubleOrNaN(reader["smaximium"]);
                             result.Add(new DataListItem(id_result, method,acv_avg, acv_min,acv_max,sim_avg,sim_min,sim_max));
                         }
                     }
@@ -139,9 +139,9 @@ namespace AspectAnalyzerCommon.Tools
                             using (DbDataReader IN = GetCommand(command2, INconn).ExecuteReader())
                             {
                                 IN.Read();
-                                double avg = IN["average"] == DBNull.Value ? double.NaN : Convert.ToDouble(IN["average"]);
-                                double min = IN["minimum"] == DBNull.Value ? double.NaN : Convert.ToDouble(IN["minimum"]);
-                                double max = IN["maximium"] == DBNull.Value ? double.NaN : Convert.ToDouble(IN["maximium"]);
+                                double avg = ToDoubleOrNaN(IN["average"]);
+                                double min = ToDoubleOrNaN(IN["minimum"]);
+                                double max = ToDoubleOrNaN(IN["maximium"]);
                                 result.Add(new DataListItem(id_method, k, count, avg, min,max));
                             }
                         }
@@ -1375,6 +1375,14 @@ namespace AspectAnalyzerCommon.Tools
         }
 
         // Private Methods
+
+        /// <summary>
+        /// Reads a NULL aggregate (a result without biclusters or values) as NaN, as SaveFeatures stores NaN as NULL.
+        /// </summary>
+        private static double ToDoubleOrNaN(object value)
+        {
+            return value == DBNull.Value ? double.NaN : Convert.ToDouble(value);
+        }
 
         /// <summary>
         /// Checks whether the given text is a known SQL aggregate function name.
