@@ -293,7 +293,10 @@ public class ComputingEngineTests
             engine.InitializeQueues();
             Assert.True(WaitFor(() => received.OfType<MessageStatus>().Any(s => s.Node == NodeType.Service)));
 
-            send(addQueue());
+            Matrix matrix = db.GetMatrix(id);
+            var tri = new TriClustering(matrix, null);
+            tri.SetEnsemble(new List<BiclusteringTask> { Result(matrix, new Bicluster(0, 0, 15, 10)), Result(matrix, new Bicluster(0, 0, 14, 10)) });
+            send(new MessageTask { type = MessageType.AddQueue, taskToCompute = tri, TaskType = ComputeItemsTypes.BiClustering, Method = Methods.TRICLUSTERING });
             Assert.True(WaitFor(() => queued == "1 tasks in queue"));
             send(new MessageValue { type = MessageType.Clear });
             Assert.True(WaitFor(() => queued == "0 tasks in queue"));

@@ -33,7 +33,7 @@ namespace Common
                 return IsPermitted(type.GetGenericTypeDefinition()) && type.GetGenericArguments().All(IsPermitted);
             if (AllowedAssemblies.Contains(type.Assembly.GetName().Name))
                 return true;
-            if (type.IsPrimitive || type.IsEnum || type == typeof(string) || type == typeof(decimal) || type == typeof(DateTime)
+            if (type.IsPrimitive || type.IsEnum || type == typeof(object) || type == typeof(string) || type == typeof(decimal) || type == typeof(DateTime)
                 || type == typeof(DateTimeOffset) || type == typeof(TimeSpan) || type == typeof(Guid) || type.FullName == "System.Drawing.Point")
                 return true;
             return type.Namespace == "System.Collections.Generic" || type == typeof(Nullable<>);
