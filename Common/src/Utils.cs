@@ -33,7 +33,7 @@ namespace Common
             bool val;
             if (Boolean.TryParse(System.Configuration.ConfigurationManager.AppSettings[Name], out val))
             {
-                return Convert.ToBoolean(val);
+                return val;
             }
             else
                 return Default;
@@ -49,7 +49,7 @@ namespace Common
             int val;
             if (Int32.TryParse(System.Configuration.ConfigurationManager.AppSettings[Name], out val))
             {
-                return Convert.ToInt32(val);
+                return val;
             }
             else
                 return Default;
@@ -60,7 +60,7 @@ namespace Common
             double val;
             if (Double.TryParse(System.Configuration.ConfigurationManager.AppSettings[Name], out val))
             {
-                return Convert.ToDouble(ParseDouble(System.Configuration.ConfigurationManager.AppSettings[Name]));
+                return ParseDouble(System.Configuration.ConfigurationManager.AppSettings[Name]);
             }
             else
                 return Default;
