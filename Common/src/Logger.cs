@@ -39,8 +39,7 @@ namespace Common
                 }
 
                 FileInfo f1info = new FileInfo(Filename);
-                long filesize = f1info.Length;
-                if (filesize >= MaxFileSize)
+                if (f1info.Length >= MaxFileSize)
                 {
                     if (!Directory.Exists("Archive"))
                     {
