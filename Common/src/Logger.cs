@@ -38,8 +38,8 @@ namespace Common
                         DateTime.Now, type.ToString(), msg));
                 }
 
-                FileInfo f1info = new FileInfo(Filename);
-                if (f1info.Length >= MaxFileSize)
+                FileInfo fileInfo = new FileInfo(Filename);
+                if (fileInfo.Length >= MaxFileSize)
                 {
                     if (!Directory.Exists("Archive"))
                     {
