@@ -36,16 +36,16 @@ namespace MAPCommon
 
         public MAP(List<double[,]> CostMatrixes)
         {
-            int max = CostMatrixes.Max(s => s.GetLength(0));
-            int max1 = CostMatrixes.Max(s => s.GetLength(1));
+            int maxRows = CostMatrixes.Max(s => s.GetLength(0));
+            int maxCols = CostMatrixes.Max(s => s.GetLength(1));
 
             NumOfDimensions = CostMatrixes.Count + 1;
             TwoDimCostMatrixes = CostMatrixes;
 
-            int size = max;
-            if(size < max1)
+            int size = maxRows;
+            if(size < maxCols)
             {
-                size = max1;
+                size = maxCols;
             }
 
             CreateEmptyCostMatrix(ref CostMatrix, NumOfDimensions, size); //pravimo praznu tabelu
