@@ -30,7 +30,7 @@ namespace Pierskalla
             {
                 if (Cur != null)
                 {
-                    if (Func == Function.Min && BestCost != null && CheckCostGrad(Func, (double)CurCost, (double)BestCost))
+                    if (Func == Function.Min && BestCost != null && CheckCostGrad(Func, CurCost, (double)BestCost))
                     {
                         Cur = GoUpAndRight(Cur, ref Root);
                         if (Cur == null)
