@@ -387,14 +387,14 @@ namespace BiClusteringCommon
                     string[] auxLine = sr.ReadLine().Split(new char[] { '\t' });
                     if (NameLine)
                     {
-                        int a = 0;
+                        int biclusterCount = 0;
                         double d;
                         // The header of SaveMatrixinTextFile (bicluster count, name, group), not three numbers of a data row
-                        if (auxLine.Length == 3 && int.TryParse(auxLine[0], out a) && !(double.TryParse(auxLine[1], out d) && double.TryParse(auxLine[2], out d)))
+                        if (auxLine.Length == 3 && int.TryParse(auxLine[0], out biclusterCount) && !(double.TryParse(auxLine[1], out d) && double.TryParse(auxLine[2], out d)))
                         {
                             name = auxLine[1];
                             group = auxLine[2];
-                            NBiclusters = a;
+                            NBiclusters = biclusterCount;
                         }
                     }
                     if (NameLine && NBiclusters != null)
@@ -411,21 +411,21 @@ namespace BiClusteringCommon
                 }
             }
             #region Load values
-            int a_ = 0;
+            int labelOffset = 0;
             if (WithLabels)
-                a_ = 1;
+                labelOffset = 1;
             dim1 = matrix.Count;
             dim2 = matrix[0].Length;
-            this.Vmatrix = new double[dim1 - a_, dim2 - a_];
-            for (int x = a_; x < dim1; ++x)
+            this.Vmatrix = new double[dim1 - labelOffset, dim2 - labelOffset];
+            for (int x = labelOffset; x < dim1; ++x)
             {
-                for (int y = a_; y < dim2; ++y)
+                for (int y = labelOffset; y < dim2; ++y)
                 {
-                    this.Vmatrix[x - a_, y - a_] = Utils.ParseDouble(matrix[x][y]);
+                    this.Vmatrix[x - labelOffset, y - labelOffset] = Utils.ParseDouble(matrix[x][y]);
                 }
             }
-            dim1 -= a_;
-            dim2 -= a_;
+            dim1 -= labelOffset;
+            dim2 -= labelOffset;
             #endregion
             #region Init biclusters
             if (NBiclusters != null)
