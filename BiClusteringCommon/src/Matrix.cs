@@ -357,7 +357,6 @@ namespace BiClusteringCommon
         /// <returns> It returns true if the point is contained in any bicluster, false otherwise </returns>
         public bool PointInBicluster(Point point)
         {
-            bool send = false;
             foreach (var bicluster in ExpectedBiclusters)
             {
                 if (bicluster.cluster1.Contains(point.X) && bicluster.cluster2.Contains(point.Y))
@@ -365,7 +364,7 @@ namespace BiClusteringCommon
                     return true;
                 }
             }
-            return send;
+            return false;
         }
 
         /// <summary>
@@ -402,11 +401,10 @@ namespace BiClusteringCommon
                         NameLine = false;
                         continue;
                     }
-                    string[] line = auxLine;
                     if (biclusterLines.Count < NBiclusters)
-                        biclusterLines.Add(line);
+                        biclusterLines.Add(auxLine);
                     else
-                        matrix.Add(line);
+                        matrix.Add(auxLine);
                     NameLine = false;
                 }
             }
@@ -434,8 +432,7 @@ namespace BiClusteringCommon
                 {
                     // A bicluster line: the count of rows, the rows, the count of columns, the columns
                     int[] bic = Array.ConvertAll(biclusterLines[k], int.Parse);
-                    Bicluster temp = new Bicluster(null, bic.Skip(1).Take(bic[0]).ToArray(), bic.Skip(bic[0] + 2).Take(bic[bic[0] + 1]).ToArray(), null, null);
-                    ExpectedBiclusters.Add(temp);
+                    ExpectedBiclusters.Add(new Bicluster(null, bic.Skip(1).Take(bic[0]).ToArray(), bic.Skip(bic[0] + 2).Take(bic[bic[0] + 1]).ToArray(), null, null));
                 }
             }
             #endregion
