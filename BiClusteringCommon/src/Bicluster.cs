@@ -132,26 +132,26 @@ namespace BiClusteringCommon
                     else
                         return 0;
                 case SimilarityMethods.BothAsOne:
-                    List<string> o = new List<string>();
-                    List<string> l = new List<string>();
+                    List<string> thisLabels = new List<string>();
+                    List<string> otherLabels = new List<string>();
 
                     foreach (int item in this.cluster2)
                     {
-                        o.Add(String.Format("H{0}", item));
+                        thisLabels.Add(String.Format("H{0}", item));
                     }
                     foreach (int item in this.cluster1)
                     {
-                        o.Add(String.Format("W{0}", item));
+                        thisLabels.Add(String.Format("W{0}", item));
                     }
                     foreach (int item in CompareTo.cluster2)
                     {
-                        l.Add(String.Format("H{0}", item));
+                        otherLabels.Add(String.Format("H{0}", item));
                     }
                     foreach (int item in CompareTo.cluster1)
                     {
-                        l.Add(String.Format("W{0}", item));
+                        otherLabels.Add(String.Format("W{0}", item));
                     }
-                    return JaccardIndex(o.ToArray(), l.ToArray());
+                    return JaccardIndex(thisLabels.ToArray(), otherLabels.ToArray());
                 default:
                     return (JaccardIndex(CompareTo.cluster1.ToArray(),
                                                 this.cluster1.ToArray()) +
