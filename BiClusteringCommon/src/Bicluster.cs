@@ -169,10 +169,10 @@ namespace BiClusteringCommon
         {
             switch(type)
             {
-                case 0:
+                case (int)SimilarityMethods.LevenshteinDistance:
                     return LevenshteinDistance(CompareTo.cluster1.ToArray(),
                                             this.cluster1.ToArray());
-                case 1:
+                case (int)SimilarityMethods.JaccardIndex:
                     return JaccardIndex(CompareTo.cluster1.ToArray(),
                                             this.cluster1.ToArray());
                 default:
@@ -190,10 +190,10 @@ namespace BiClusteringCommon
         {
             switch (type)
             {
-                case 0:
+                case (int)SimilarityMethods.LevenshteinDistance:
                     return LevenshteinDistance(CompareTo.cluster2.ToArray(),
                                       this.cluster2.ToArray());
-                case 1:
+                case (int)SimilarityMethods.JaccardIndex:
                     return JaccardIndex(CompareTo.cluster2.ToArray(),
                                        this.cluster2.ToArray());
                 default:
