@@ -25,13 +25,13 @@ namespace NMFs
         {
             // Adding 1e-15 keeps every denominator nonzero. Entries that start non-negative stay
             // non-negative.
-            Hmatrix = (multiplyElem((ILArray<double>)Hmatrix, (divide(multiply((ILArray<double>)Wmatrix.T, (ILArray<double>)Vmatrix), (multiply((ILArray<double>)Wmatrix.T, Wmatrix, Hmatrix)) + 1e-15))));
-            Wmatrix = (multiplyElem((ILArray<double>)Wmatrix,(divide(multiply((ILArray<double>)Vmatrix,(ILArray<double>)Hmatrix.T), (multiply((ILArray<double>)Wmatrix, Hmatrix, (ILArray<double>)Hmatrix.T)) + 1e-15))));
+            Hmatrix = (multiplyElem(Hmatrix, (divide(multiply(Wmatrix.T, Vmatrix), (multiply(Wmatrix.T, Wmatrix, Hmatrix)) + 1e-15))));
+            Wmatrix = (multiplyElem(Wmatrix,(divide(multiply(Vmatrix,Hmatrix.T), (multiply(Wmatrix, Hmatrix, Hmatrix.T)) + 1e-15))));
         }
 
         protected override double DivernegceValue()
         {
-           return pow((ILArray<double>)((ILArray<double>)Vmatrix - multiply((ILArray<double>)Wmatrix, (ILArray<double>)Hmatrix)), 2).Sum();
+           return pow((Vmatrix - multiply(Wmatrix, Hmatrix)), 2).Sum();
         }
 
         protected override void PreProcessing()
