@@ -48,7 +48,7 @@ namespace NMFs
 
             ILArray<double> GOldComponents = ILMath.sumall(ILMath.multiplyElem(Vmatrix, ILMath.log(ILMath.divide(Vmatrix, (WHMatrix + 1e-15)) + 1e-15)) - Vmatrix + WHMatrix);
 
-            return ((System.Collections.Generic.IEnumerable<double>)GOldComponents).Sum();
+            return GOldComponents.Sum();
         }
 
         private void InitializeSmatrix()
@@ -73,7 +73,6 @@ namespace NMFs
         public nsKullbackLeibler(Matrix MatrixData)
             : base(MatrixData, Methods.NonSmooth_KULLBACK_LIEBER)
         {   
-            this.theta = this.theta;
             this.Method = Methods.NonSmooth_KULLBACK_LIEBER;
         }
     }
