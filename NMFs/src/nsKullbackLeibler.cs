@@ -19,8 +19,8 @@ namespace NMFs
 
             for (int iteratorPosition = 0; iteratorPosition < this.ExpectedBiClusterCount; iteratorPosition++)
             {
-                ILArray<double> denumenator = ILMath.multiply(ILMath.multiply(Wmatrix, Smatrix)[$":;{iteratorPosition}"].T, Vmatrix / (WSHMatrix + 1e-15));
-                Hmatrix[$"{iteratorPosition};:"] = ILMath.multiplyElem(Hmatrix[$"{iteratorPosition};:"], denumenator / (ILMath.sum(ILMath.multiply(Wmatrix, Smatrix)[$":;{iteratorPosition}"], -1) + 1e-15));
+                ILArray<double> numerator = ILMath.multiply(ILMath.multiply(Wmatrix, Smatrix)[$":;{iteratorPosition}"].T, Vmatrix / (WSHMatrix + 1e-15));
+                Hmatrix[$"{iteratorPosition};:"] = ILMath.multiplyElem(Hmatrix[$"{iteratorPosition};:"], numerator / (ILMath.sum(ILMath.multiply(Wmatrix, Smatrix)[$":;{iteratorPosition}"], -1) + 1e-15));
             }
             #endregion
 
@@ -42,28 +42,28 @@ namespace NMFs
 
         protected override double DivernegceValue()
         {
-            ILArray<double> WHMatrix;
+            ILArray<double> WSHMatrix;
 
-            WHMatrix = ILMath.multiply(ILMath.multiply(Wmatrix, Smatrix), Hmatrix);
+            WSHMatrix = ILMath.multiply(ILMath.multiply(Wmatrix, Smatrix), Hmatrix);
 
-            ILArray<double> GOldComponents = ILMath.sumall(ILMath.multiplyElem(Vmatrix, ILMath.log(ILMath.divide(Vmatrix, (WHMatrix + 1e-15)) + 1e-15)) - Vmatrix + WHMatrix);
+            ILArray<double> divergence = ILMath.sumall(ILMath.multiplyElem(Vmatrix, ILMath.log(ILMath.divide(Vmatrix, (WSHMatrix + 1e-15)) + 1e-15)) - Vmatrix + WSHMatrix);
 
-            return GOldComponents.Sum();
+            return divergence.Sum();
         }
 
         private void InitializeSmatrix()
         {
             Smatrix = new double[this.ExpectedBiClusterCount,this.ExpectedBiClusterCount];
 
-            var second_theta = 1 - theta;
-            var third_theta = theta/this.ExpectedBiClusterCount;
+            var one_minus_theta = 1 - theta;
+            var theta_per_cluster = theta/this.ExpectedBiClusterCount;
 
             for (int row = 0; row < this.ExpectedBiClusterCount; row++)
                 for (int col = 0; col < this.ExpectedBiClusterCount; col++)
                     if(row == col)
-                        Smatrix[row, col] = second_theta + third_theta;
+                        Smatrix[row, col] = one_minus_theta + theta_per_cluster;
                     else
-                        Smatrix[row, col] = third_theta;
+                        Smatrix[row, col] = theta_per_cluster;
         }
         protected override void PreProcessing()
         {
