@@ -52,17 +52,17 @@ namespace NMFs
 
         void M_step()
         {
-            ILArray<Double> TempArray1 = ILMath.zeros(p, n);
-            ILArray<Double> TempArray2 = ILMath.zeros(1);
+            ILArray<Double> AspectShare = ILMath.zeros(p, n);
+            ILArray<Double> WeightedTotal = ILMath.zeros(1);
 
             for (int k = 0; k < ExpectedBiClusterCount; k++)
             {
-                TempArray1 = AspectDocWord[k + ";:;:"].Reshape(p, n);
-                TempArray2 = ILMath.sumall(Vmatrix * TempArray1) + 1e-15;
+                AspectShare = AspectDocWord[k + ";:;:"].Reshape(p, n);
+                WeightedTotal = ILMath.sumall(Vmatrix * AspectShare) + 1e-15;
                 // Row sums of the weighted data divided by their total, so the column sums to
                 // about one; for example, row sums of 2 and 6 give 0.25 and 0.75.
-                Wmatrix[":;" + k] = ILMath.sum(Vmatrix * TempArray1, 1) / TempArray2;
-                Hmatrix[k + ";:"] = ILMath.sum(Vmatrix * TempArray1, 0) / (NumberWords.T + 1e-15);
+                Wmatrix[":;" + k] = ILMath.sum(Vmatrix * AspectShare, 1) / WeightedTotal;
+                Hmatrix[k + ";:"] = ILMath.sum(Vmatrix * AspectShare, 0) / (NumberWords.T + 1e-15);
             }
         }
 
