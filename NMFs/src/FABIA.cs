@@ -686,11 +686,11 @@ namespace NMFs
             // The 2-D arrays convert implicitly to ILArray with their dimensions reversed, so .T
             // makes Wmatrix the X_rows-by-L loadings and Hmatrix the L-by-X_cols factor values,
             // and their product has the data's shape. Both are assigned only when fabic completes.
-            ILArray<double> VV = lambda;
-            Wmatrix = VV.T;
+            ILArray<double> lambdaArray = lambda;
+            Wmatrix = lambdaArray.T;
 
-            ILArray<double> VVV = Z;
-            Hmatrix = VVV.T;
+            ILArray<double> ZArray = Z;
+            Hmatrix = ZArray.T;
 
         }
 
