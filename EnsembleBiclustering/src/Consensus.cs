@@ -175,10 +175,8 @@ namespace EnsembleBiclustering
                 double[,] c1 = BiClusteringCommon.BiClusteringUtils.GetCostMatrixForBiclusters(Results[j-1], Results[j], BiclusterCompareMode.Both, SimilarityMethods.JaccardIndex);
                 hungarian.SetCostMatrix(c1, Function.Max);
                 hungarian.RunMunkres();
-                int[,] Matrix = hungarian.M;
-                double[,] OrgCMatrix = hungarian.C_orig;
-                HMs.Add((int[,])Matrix);
-                CMs.Add(OrgCMatrix);
+                HMs.Add(hungarian.M);
+                CMs.Add(hungarian.C_orig);
             }
             
             int BiclusterCount = Results[0].Count;
