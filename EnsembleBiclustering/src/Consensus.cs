@@ -56,8 +56,8 @@ namespace EnsembleBiclustering
                 List<int[,]> HMs = new List<int[,]>();
                 for (int j = 0; j < Results.Count - 1; j++)
                 {
-                    double[,] c1 = BiClusteringCommon.BiClusteringUtils.GetCostMatrixForBiclusters(Results[j], Results[j + 1], BiclusterCompareMode.Both, SimilarityMethods.JaccardIndex);
-                    hungarian.SetCostMatrix(c1, Function.Max);
+                    double[,] CostMatrix = BiClusteringCommon.BiClusteringUtils.GetCostMatrixForBiclusters(Results[j], Results[j + 1], BiclusterCompareMode.Both, SimilarityMethods.JaccardIndex);
+                    hungarian.SetCostMatrix(CostMatrix, Function.Max);
                     hungarian.RunMunkres();
                     HMs.Add((int[,])hungarian.M.Clone());
                 }
@@ -172,8 +172,8 @@ namespace EnsembleBiclustering
             HungarianAlgorithm.ClassicalHungarian hungarian = new HungarianAlgorithm.ClassicalHungarian();
             for (int j = 1; j < Results.Count; j++)
             {
-                double[,] c1 = BiClusteringCommon.BiClusteringUtils.GetCostMatrixForBiclusters(Results[j-1], Results[j], BiclusterCompareMode.Both, SimilarityMethods.JaccardIndex);
-                hungarian.SetCostMatrix(c1, Function.Max);
+                double[,] CostMatrix = BiClusteringCommon.BiClusteringUtils.GetCostMatrixForBiclusters(Results[j-1], Results[j], BiclusterCompareMode.Both, SimilarityMethods.JaccardIndex);
+                hungarian.SetCostMatrix(CostMatrix, Function.Max);
                 hungarian.RunMunkres();
                 HMs.Add(hungarian.M);
                 CMs.Add(hungarian.C_orig);
