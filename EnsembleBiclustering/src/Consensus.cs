@@ -310,9 +310,9 @@ namespace EnsembleBiclustering
 
                     List<int> FinalCluster1 = new List<int>();
                     List<int> FinalCluster2 = new List<int>();
-                    bool first;
+                    bool finished;
                     //Create first item
-                    first = false;
+                    finished = false;
                     FinalCluster1.Clear();
                     while (FinalCluster1.Count < MinClusterSize && Collector1.Count > 0)
                     {
@@ -330,9 +330,9 @@ namespace EnsembleBiclustering
                         Collector2.RemoveAll(q => q.Index == Index);
                     }
 
-                    first = false;
+                    finished = false;
                     Bicluster Best = new Bicluster(null, FinalCluster1.ToArray(), FinalCluster2.ToArray(), AverageCorrelationValue(FinalCluster1.ToArray(), FinalCluster2.ToArray()));
-                    while (!first)
+                    while (!finished)
                     {
                         FinalCluster1.Clear();
                         FinalCluster2.Clear();
@@ -375,7 +375,7 @@ namespace EnsembleBiclustering
                         
                         if (Collector1.Count==0 && Collector2.Count==0)
                         {
-                            first = true;
+                            finished = true;
                         }
                     }
                     FinalRetVal.Add(Best);
