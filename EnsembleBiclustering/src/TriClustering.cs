@@ -479,7 +479,7 @@ namespace EnsembleBiclustering
         public void ServeQueue()
         {
             int ProcessCount = Environment.ProcessorCount;
-            Thread[] t = null;
+            Thread[] threads = null;
             int ArrayPos = 0;
             try
             {
@@ -489,30 +489,30 @@ namespace EnsembleBiclustering
                 }
 
                 ArrayPos = 0;
-                t = new Thread[ProcessCount];
-                bool finish = true;
-                while (queue.Count > 0 || finish)
+                threads = new Thread[ProcessCount];
+                bool waiting = true;
+                while (queue.Count > 0 || waiting)
                 {
                     if (ArrayPos < ProcessCount && queue.Count > 0)
                     {
                         ComputeItem Item = queue.Dequeue();
-                        this.StartSingleThread(ref t[ArrayPos++], Item);
+                        this.StartSingleThread(ref threads[ArrayPos++], Item);
                     }
                     else
                     {
                         int stillrunning = 0;
-                        finish = false;
+                        waiting = false;
                         for (int i = 0; i < ProcessCount && i < ArrayPos; i++)
                         {
-                            if (queue.Count > 0 && !t[i].IsAlive)
+                            if (queue.Count > 0 && !threads[i].IsAlive)
                             {
                                 ComputeItem Item = queue.Dequeue();
-                                this.StartSingleThread(ref t[i], Item);
+                                this.StartSingleThread(ref threads[i], Item);
                                 stillrunning++;
                             }
-                            else if (t[i].IsAlive)
+                            else if (threads[i].IsAlive)
                             {
-                                finish = true;
+                                waiting = true;
                                 stillrunning++;
                             }
                         }
@@ -524,17 +524,17 @@ namespace EnsembleBiclustering
             {
                 Common.Logger.Log($"Error in Serve Queue. Message: {ex.Message}, Stack Trace: {ex.StackTrace}", Common.LogTypes.Error, "Log.txt");
             }
-            bool SingleBoolSure = false;
-            while (!SingleBoolSure)
+            bool AllStopped = false;
+            while (!AllStopped)
             {
-                SingleBoolSure = true;
+                AllStopped = true;
                 ArrayPos = 0;
                 for (int i = 0; i < ProcessCount; i++)
                 {
-                    if (t[i] != null && t[i].IsAlive)
+                    if (threads[i] != null && threads[i].IsAlive)
                     {
                         ArrayPos++;
-                        SingleBoolSure = false;
+                        AllStopped = false;
                     }
                 }
                 Thread.Sleep(1000);
