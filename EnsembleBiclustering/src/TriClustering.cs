@@ -601,28 +601,28 @@ namespace EnsembleBiclustering
         private double loss(List<int> F, List<int> E, List<int> B, bool Log)
         {
             long Sum = 0;
-            List<int> OnlyDigitE = new List<int>();
-            List<int> OnlyDigitF = new List<int>();
+            List<int> OutsideE = new List<int>();
+            List<int> OutsideF = new List<int>();
             for (int I = 0; I < Cube.Size[0]; I++)
             {
                 if (!F.Contains(I))
                 {
-                    OnlyDigitF.Add(I);
+                    OutsideF.Add(I);
                 }
             }
             for (int I = 0; I < Cube.Size[1]; I++)
             {
                 if (!E.Contains(I))
                 {
-                    OnlyDigitE.Add(I);
+                    OutsideE.Add(I);
                 }
             }
 
             string IEInd = ComputeInd(E);
             string IFInd = ComputeInd(F);
             string BInd = ComputeInd(B);
-            string OEInd = ComputeInd(OnlyDigitE);
-            string OFInd = ComputeInd(OnlyDigitF);
+            string OEInd = ComputeInd(OutsideE);
+            string OFInd = ComputeInd(OutsideF);
 
             if (Log)
                 Common.Logger.Log(String.Format("Loss IEInd = {0}. IFInd = {1}, OEInd = {2}. OFInd = {3}", IEInd, IFInd, OEInd, OFInd), Common.LogTypes.Info, "Log.txt");
