@@ -56,8 +56,8 @@ namespace EnsembleBiclustering
                 List<int[,]> HMs = new List<int[,]>();
                 for (int j = 0; j < Results.Count - 1; j++)
                 {
-                    double[,] c1 = BiClusteringCommon.BiClusteringUtils.GetCostMatrixForBiclusters(Results[j], Results[j + 1], BiclusterCompareMode.Both, SimilarityMethods.JaccardIndex);
-                    hungarian.SetCostMatrix(c1, Function.Max);
+                    double[,] CostMatrix = BiClusteringCommon.BiClusteringUtils.GetCostMatrixForBiclusters(Results[j], Results[j + 1], BiclusterCompareMode.Both, SimilarityMethods.JaccardIndex);
+                    hungarian.SetCostMatrix(CostMatrix, Function.Max);
                     hungarian.RunMunkres();
                     HMs.Add((int[,])hungarian.M.Clone());
                 }
@@ -172,13 +172,11 @@ namespace EnsembleBiclustering
             HungarianAlgorithm.ClassicalHungarian hungarian = new HungarianAlgorithm.ClassicalHungarian();
             for (int j = 1; j < Results.Count; j++)
             {
-                double[,] c1 = BiClusteringCommon.BiClusteringUtils.GetCostMatrixForBiclusters(Results[j-1], Results[j], BiclusterCompareMode.Both, SimilarityMethods.JaccardIndex);
-                hungarian.SetCostMatrix(c1, Function.Max);
+                double[,] CostMatrix = BiClusteringCommon.BiClusteringUtils.GetCostMatrixForBiclusters(Results[j-1], Results[j], BiclusterCompareMode.Both, SimilarityMethods.JaccardIndex);
+                hungarian.SetCostMatrix(CostMatrix, Function.Max);
                 hungarian.RunMunkres();
-                int[,] Matrix = hungarian.M;
-                double[,] OrgCMatrix = hungarian.C_orig;
-                HMs.Add((int[,])Matrix);
-                CMs.Add(OrgCMatrix);
+                HMs.Add(hungarian.M);
+                CMs.Add(hungarian.C_orig);
             }
             
             int BiclusterCount = Results[0].Count;
@@ -312,9 +310,9 @@ namespace EnsembleBiclustering
 
                     List<int> FinalCluster1 = new List<int>();
                     List<int> FinalCluster2 = new List<int>();
-                    bool first;
+                    bool finished;
                     //Create first item
-                    first = false;
+                    finished = false;
                     FinalCluster1.Clear();
                     while (FinalCluster1.Count < MinClusterSize && Collector1.Count > 0)
                     {
@@ -332,9 +330,9 @@ namespace EnsembleBiclustering
                         Collector2.RemoveAll(q => q.Index == Index);
                     }
 
-                    first = false;
+                    finished = false;
                     Bicluster Best = new Bicluster(null, FinalCluster1.ToArray(), FinalCluster2.ToArray(), AverageCorrelationValue(FinalCluster1.ToArray(), FinalCluster2.ToArray()));
-                    while (!first)
+                    while (!finished)
                     {
                         FinalCluster1.Clear();
                         FinalCluster2.Clear();
@@ -377,7 +375,7 @@ namespace EnsembleBiclustering
                         
                         if (Collector1.Count==0 && Collector2.Count==0)
                         {
-                            first = true;
+                            finished = true;
                         }
                     }
                     FinalRetVal.Add(Best);

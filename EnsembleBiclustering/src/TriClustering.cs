@@ -479,7 +479,7 @@ namespace EnsembleBiclustering
         public void ServeQueue()
         {
             int ProcessCount = Environment.ProcessorCount;
-            Thread[] t = null;
+            Thread[] threads = null;
             int ArrayPos = 0;
             try
             {
@@ -489,30 +489,30 @@ namespace EnsembleBiclustering
                 }
 
                 ArrayPos = 0;
-                t = new Thread[ProcessCount];
-                bool finish = true;
-                while (queue.Count > 0 || finish)
+                threads = new Thread[ProcessCount];
+                bool waiting = true;
+                while (queue.Count > 0 || waiting)
                 {
                     if (ArrayPos < ProcessCount && queue.Count > 0)
                     {
                         ComputeItem Item = queue.Dequeue();
-                        this.StartSingleThread(ref t[ArrayPos++], Item);
+                        this.StartSingleThread(ref threads[ArrayPos++], Item);
                     }
                     else
                     {
                         int stillrunning = 0;
-                        finish = false;
+                        waiting = false;
                         for (int i = 0; i < ProcessCount && i < ArrayPos; i++)
                         {
-                            if (queue.Count > 0 && !t[i].IsAlive)
+                            if (queue.Count > 0 && !threads[i].IsAlive)
                             {
                                 ComputeItem Item = queue.Dequeue();
-                                this.StartSingleThread(ref t[i], Item);
+                                this.StartSingleThread(ref threads[i], Item);
                                 stillrunning++;
                             }
-                            else if (t[i].IsAlive)
+                            else if (threads[i].IsAlive)
                             {
-                                finish = true;
+                                waiting = true;
                                 stillrunning++;
                             }
                         }
@@ -524,17 +524,17 @@ namespace EnsembleBiclustering
             {
                 Common.Logger.Log($"Error in Serve Queue. Message: {ex.Message}, Stack Trace: {ex.StackTrace}", Common.LogTypes.Error, "Log.txt");
             }
-            bool SingleBoolSure = false;
-            while (!SingleBoolSure)
+            bool AllStopped = false;
+            while (!AllStopped)
             {
-                SingleBoolSure = true;
+                AllStopped = true;
                 ArrayPos = 0;
                 for (int i = 0; i < ProcessCount; i++)
                 {
-                    if (t[i] != null && t[i].IsAlive)
+                    if (threads[i] != null && threads[i].IsAlive)
                     {
                         ArrayPos++;
-                        SingleBoolSure = false;
+                        AllStopped = false;
                     }
                 }
                 Thread.Sleep(1000);
@@ -601,28 +601,28 @@ namespace EnsembleBiclustering
         private double loss(List<int> F, List<int> E, List<int> B, bool Log)
         {
             long Sum = 0;
-            List<int> OnlyDigitE = new List<int>();
-            List<int> OnlyDigitF = new List<int>();
+            List<int> OutsideE = new List<int>();
+            List<int> OutsideF = new List<int>();
             for (int I = 0; I < Cube.Size[0]; I++)
             {
                 if (!F.Contains(I))
                 {
-                    OnlyDigitF.Add(I);
+                    OutsideF.Add(I);
                 }
             }
             for (int I = 0; I < Cube.Size[1]; I++)
             {
                 if (!E.Contains(I))
                 {
-                    OnlyDigitE.Add(I);
+                    OutsideE.Add(I);
                 }
             }
 
             string IEInd = ComputeInd(E);
             string IFInd = ComputeInd(F);
             string BInd = ComputeInd(B);
-            string OEInd = ComputeInd(OnlyDigitE);
-            string OFInd = ComputeInd(OnlyDigitF);
+            string OEInd = ComputeInd(OutsideE);
+            string OFInd = ComputeInd(OutsideF);
 
             if (Log)
                 Common.Logger.Log(String.Format("Loss IEInd = {0}. IFInd = {1}, OEInd = {2}. OFInd = {3}", IEInd, IFInd, OEInd, OFInd), Common.LogTypes.Info, "Log.txt");
