@@ -96,8 +96,8 @@ namespace AspectAnalyzerCommon
         }
         public bool WriteResults()
         { 
-            bool b = true;
-            int c = 0;
+            bool connected = true;
+            int written = 0;
             int count = 0;
 
             if (DB.ISConnectionProper())
@@ -112,7 +112,7 @@ namespace AspectAnalyzerCommon
                             res = ResultsToWrite.Dequeue();
                         if (DB.SaveResult(res) != null)
                         {
-                            c++;
+                            written++;
                         }
                         else
                         {
@@ -122,14 +122,14 @@ namespace AspectAnalyzerCommon
                         }
                     }
 
-                    Logger.Log(String.Format("{0} results - Sucessfully write {1} results", count, c), LogTypes.Info, Globals.logfilename);
+                    Logger.Log(String.Format("{0} results - Sucessfully write {1} results", count, written), LogTypes.Info, Globals.logfilename);
                 }
             }
             else
             {
-                b = false;
+                connected = false;
             }
-            return b;
+            return connected;
         }
 
         private void AddResult(BiclusteringTask item)
