@@ -244,7 +244,7 @@ namespace AspectAnalyzerCommon
                     }
                     else
                     {
-                        int s = 0;
+                        int aliveCount = 0;
                         iterate = false;
 
                         for (int k = 0; k < NumThreads && k < running; ++k)
@@ -255,15 +255,15 @@ namespace AspectAnalyzerCommon
                                 lock (QueueLock)
                                     task = queue.Dequeue();
                                 StartSingleThread(ref ThreadArray[k], task, k);
-                                ++s;
+                                ++aliveCount;
                             }
                             else if (ThreadArray[k] != null && ThreadArray[k].IsAlive && !ExitApp)
                             {
                                 iterate = true;
-                                ++s;
+                                ++aliveCount;
                             }
                         }
-                        alive = s;
+                        alive = aliveCount;
                         Thread.Sleep(Globals.MilisecondsOfWait);
                     }
 
