@@ -171,8 +171,7 @@ namespace AspectAnalyzerCommon
                     WriteResults();
                     if(ResultsToWrite.Count > 0)//trzeba poczekać aż wróci połączenie
                     {
-                        int mm = 60;
-                        for (int k = 0; k < mm; ++k)
+                        for (int k = 0; k < 60; ++k)
                         {
                             Thread.Sleep(1000);
                         }
@@ -552,8 +551,6 @@ namespace AspectAnalyzerCommon
 
         private void StatusSender()
         {
-            MSMQ SlaveManagerq = new MSMQ();
-
             while (!ExitApp)
             {
                 BiClusteringUtils.SendTCPMessage(new MessageStatus() { Timestamp = DateTime.Now, NodeName = Globals.NodeName, type = MessageType.Status, CalculationInProgress = getCalculationsInProgress(), InQueue = inqueue, Running = alive, Percentage = Percentage, Node = Node }, Globals.MasterIP, Globals.SlaveManagerPort);
