@@ -355,7 +355,7 @@ namespace AspectAnalyzerCommon
                             else
                             {
                                 NMF taskObject = (NMF)task.taskObject;
-                                item = new Thread(() => AddResult(Custom.GetBiclusters(taskObject.Compute((List<Tuple<MethodsParameters, object>>)null))));
+                                item = new Thread(() => AddResult(Custom.GetBiclusters(taskObject.Compute(null))));
 
                                 item.Priority = ThreadPriority.BelowNormal;
                                 item.Start();
