@@ -134,14 +134,14 @@ namespace AspectAnalyzerCommon.Tools
                             int id_method = Convert.ToInt32(reader["id_method"]);
                             int k = Convert.ToInt32(reader["k"]);
                             int count = Convert.ToInt32(reader["num"]);
-                            string command2 = string.Format("select AVG(ACV) as average, MIN(ACV) as minimum, MAX(ACV) as maximium from BICLUSTER where id_result in (select id_result from RESULT where id_method = {0} and id_matrix = {1} and BicNum = {2})", id_method, Vmatrix, k);
+                            string INcommand = string.Format("select AVG(ACV) as average, MIN(ACV) as minimum, MAX(ACV) as maximium from BICLUSTER where id_result in (select id_result from RESULT where id_method = {0} and id_matrix = {1} and BicNum = {2})", id_method, Vmatrix, k);
                             using (DbConnection INconn = GetConnection())
-                            using (DbDataReader IN = GetCommand(command2, INconn).ExecuteReader())
+                            using (DbDataReader INreader = GetCommand(INcommand, INconn).ExecuteReader())
                             {
-                                IN.Read();
-                                double avg = ToDoubleOrNaN(IN["average"]);
-                                double min = ToDoubleOrNaN(IN["minimum"]);
-                                double max = ToDoubleOrNaN(IN["maximium"]);
+                                INreader.Read();
+                                double avg = ToDoubleOrNaN(INreader["average"]);
+                                double min = ToDoubleOrNaN(INreader["minimum"]);
+                                double max = ToDoubleOrNaN(INreader["maximium"]);
                                 result.Add(new DataListItem(id_method, k, count, avg, min,max));
                             }
                         }
