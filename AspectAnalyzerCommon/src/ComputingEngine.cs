@@ -96,8 +96,8 @@ namespace AspectAnalyzerCommon
         }
         public bool WriteResults()
         { 
-            bool b = true;
-            int c = 0;
+            bool connected = true;
+            int written = 0;
             int count = 0;
 
             if (DB.ISConnectionProper())
@@ -112,7 +112,7 @@ namespace AspectAnalyzerCommon
                             res = ResultsToWrite.Dequeue();
                         if (DB.SaveResult(res) != null)
                         {
-                            c++;
+                            written++;
                         }
                         else
                         {
@@ -122,14 +122,14 @@ namespace AspectAnalyzerCommon
                         }
                     }
 
-                    Logger.Log(String.Format("{0} results - Sucessfully write {1} results", count, c), LogTypes.Info, Globals.logfilename);
+                    Logger.Log(String.Format("{0} results - Sucessfully write {1} results", count, written), LogTypes.Info, Globals.logfilename);
                 }
             }
             else
             {
-                b = false;
+                connected = false;
             }
-            return b;
+            return connected;
         }
 
         private void AddResult(BiclusteringTask item)
@@ -171,8 +171,7 @@ namespace AspectAnalyzerCommon
                     WriteResults();
                     if(ResultsToWrite.Count > 0)//trzeba poczekać aż wróci połączenie
                     {
-                        int mm = 60;
-                        for (int k = 0; k < mm; ++k)
+                        for (int k = 0; k < 60; ++k)
                         {
                             Thread.Sleep(1000);
                         }
@@ -244,7 +243,7 @@ namespace AspectAnalyzerCommon
                     }
                     else
                     {
-                        int s = 0;
+                        int aliveCount = 0;
                         iterate = false;
 
                         for (int k = 0; k < NumThreads && k < running; ++k)
@@ -255,15 +254,15 @@ namespace AspectAnalyzerCommon
                                 lock (QueueLock)
                                     task = queue.Dequeue();
                                 StartSingleThread(ref ThreadArray[k], task, k);
-                                ++s;
+                                ++aliveCount;
                             }
                             else if (ThreadArray[k] != null && ThreadArray[k].IsAlive && !ExitApp)
                             {
                                 iterate = true;
-                                ++s;
+                                ++aliveCount;
                             }
                         }
-                        alive = s;
+                        alive = aliveCount;
                         Thread.Sleep(Globals.MilisecondsOfWait);
                     }
 
@@ -356,7 +355,7 @@ namespace AspectAnalyzerCommon
                             else
                             {
                                 NMF taskObject = (NMF)task.taskObject;
-                                item = new Thread(() => AddResult(Custom.GetBiclusters(taskObject.Compute((List<Tuple<MethodsParameters, object>>)null))));
+                                item = new Thread(() => AddResult(Custom.GetBiclusters(taskObject.Compute(null))));
 
                                 item.Priority = ThreadPriority.BelowNormal;
                                 item.Start();
@@ -552,8 +551,6 @@ namespace AspectAnalyzerCommon
 
         private void StatusSender()
         {
-            MSMQ SlaveManagerq = new MSMQ();
-
             while (!ExitApp)
             {
                 BiClusteringUtils.SendTCPMessage(new MessageStatus() { Timestamp = DateTime.Now, NodeName = Globals.NodeName, type = MessageType.Status, CalculationInProgress = getCalculationsInProgress(), InQueue = inqueue, Running = alive, Percentage = Percentage, Node = Node }, Globals.MasterIP, Globals.SlaveManagerPort);
