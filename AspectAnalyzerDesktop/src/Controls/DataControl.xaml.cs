@@ -108,7 +108,7 @@ namespace AspectAnalyzerDesktop.Controls
         /// </summary>
         private List<DataListItem> LoadData(int mode)//mode 1 - vmatrix, 2 - results groupped, 3 - detailed results
         {
-            if (!((Common.DBCommon)ComputingEngine.DB).TestConnection())
+            if (!ComputingEngine.DB.TestConnection())
             {
                 return null;
             }
@@ -138,7 +138,7 @@ namespace AspectAnalyzerDesktop.Controls
         /// </summary>
         private void UpdateUI(List<DataListItem> list, int mode)
         {
-            if (!((Common.DBCommon)ComputingEngine.DB).TestConnection())
+            if (!ComputingEngine.DB.TestConnection())
             {
                 return;
             }

@@ -124,7 +124,7 @@ namespace AspectAnalyzerDesktop.Controls
             if (!CachedParameters.ContainsKey(method))
             {
                 CachedParameters[method] = new List<Tuple<MethodsParameters, object>>();
-                CachedParameters[method].Add(new Tuple<MethodsParameters, object>(MethodsParameters.NumberOfBiClusters, (Object)K));
+                CachedParameters[method].Add(new Tuple<MethodsParameters, object>(MethodsParameters.NumberOfBiClusters, K));
             }
 
             List<Tuple<MethodsParameters, object>> Params = CachedParameters[method];
@@ -166,7 +166,7 @@ namespace AspectAnalyzerDesktop.Controls
                 if (!CachedParameters.ContainsKey(method))
                 {
                     CachedParameters[method] = new List<Tuple<MethodsParameters, object>>();
-                    CachedParameters[method].Add(new Tuple<MethodsParameters, object>(MethodsParameters.NumberOfBiClusters, (Object)rows));
+                    CachedParameters[method].Add(new Tuple<MethodsParameters, object>(MethodsParameters.NumberOfBiClusters, rows));
                 }
 
                 // The matrix must already be in the database; one loaded from a file and not yet
