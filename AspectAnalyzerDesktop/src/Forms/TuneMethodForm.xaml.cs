@@ -148,23 +148,23 @@ namespace AspectAnalyzerDesktop.Forms
 
             switch (ExtractionMethod)
             { 
-                case 3: //MaximalField
+                case (int)ExtractingMethod.Zero: //MaximalField
                     res = 0;
                     break;
 
-                case 0://Basic
+                case (int)ExtractingMethod.Average://Basic
                     res = 1;
                     break;
-                case 4://BasicWithConstantPermittedErrors
+                case (int)ExtractingMethod.Avg_plus_1_STD://BasicWithConstantPermittedErrors
                     res = 2;
                     break;
-                case 5://BasicWithPermittedRowandColErrors
+                case (int)ExtractingMethod.Avg_plus_2_STD://BasicWithPermittedRowandColErrors
                     res = 3;
                     break;
-                case 6://CalculateAverageForEachColumnAndRow
+                case (int)ExtractingMethod.Avg_plus_3_STD://CalculateAverageForEachColumnAndRow
                     res = 4;
                     break;
-                case 7://PermittedErrorsFactor
+                case (int)ExtractingMethod.Quadrille://PermittedErrorsFactor
                     res = 5;
                     break;
             }
