@@ -272,7 +272,7 @@ namespace AspectAnalyzerDesktop.Controls
         /// <summary>
         /// Refresh button: reloads the current level without changing Mode.
         /// </summary>
-        private void btnData_Click(object sender, RoutedEventArgs e)
+        private void btnRefresh_Click(object sender, RoutedEventArgs e)
         {
             SetMode(Mode);
         }
@@ -340,7 +340,7 @@ namespace AspectAnalyzerDesktop.Controls
         /// mode 2 those of Vmatrix with the row's method and K. Mode 3 adds the single result
         /// whose ID is in the row.
         /// </summary>
-        private void Button_Click(object sender, RoutedEventArgs e)
+        private void btnLoad_Click(object sender, RoutedEventArgs e)
         {
             DataListItem item = (sender as FrameworkElement).DataContext as DataListItem;
             int id = 0;
