@@ -35,7 +35,7 @@ namespace AspectAnalyzerDesktop.Controls
         /// Sets the square's top-left corner 30 units left of and above the press point. For
         /// example, a press at (100, 80) puts the corner at (70, 50).
         /// </summary>
-        private void Canvas_MouseDown_1(object sender, MouseButtonEventArgs e)
+        private void paintSurface_MouseDown(object sender, MouseButtonEventArgs e)
         {
             if (e.ButtonState == MouseButtonState.Pressed)
             {
@@ -54,7 +54,7 @@ namespace AspectAnalyzerDesktop.Controls
 
         }
 
-        private void Canvas_MouseMove_1(object sender, MouseEventArgs e)
+        private void paintSurface_MouseMove(object sender, MouseEventArgs e)
         {
 
         }
