@@ -27,7 +27,7 @@ namespace AspectAnalyzerDesktop.Controls
     public partial class HomeControl : UserControl
     {
         /// <summary>
-        /// Row count shown in lblK, starting at 8 to match the label's XAML content; the up and
+        /// Aspect count shown in lblK, starting at 8 to match the label's XAML content; the up and
         /// down buttons keep the two in step and never let it fall below 1.
         /// </summary>
         int K = 8;
@@ -158,7 +158,7 @@ namespace AspectAnalyzerDesktop.Controls
 
         private void btnAddTask_Click(object sender, RoutedEventArgs e)
         {
-            int rows = Convert.ToInt32(lblK.Content);
+            int aspects = Convert.ToInt32(lblK.Content);
             if (MainWindow.CE.CurrentVmatrix != null)
             {
                 Methods method = (Methods)cmbxMethod.SelectedIndex;
@@ -166,14 +166,14 @@ namespace AspectAnalyzerDesktop.Controls
                 if (!CachedParameters.ContainsKey(method))
                 {
                     CachedParameters[method] = new List<Tuple<MethodsParameters, object>>();
-                    CachedParameters[method].Add(new Tuple<MethodsParameters, object>(MethodsParameters.NumberOfBiClusters, rows));
+                    CachedParameters[method].Add(new Tuple<MethodsParameters, object>(MethodsParameters.NumberOfBiClusters, aspects));
                 }
 
                 // The matrix must already be in the database; one loaded from a file and not yet
                 // saved has no ID and is not queued.
                 if (MainWindow.CE.CurrentVmatrix.ID.HasValue)
                 {
-                    MainWindow.CE.AddTaskToQueue(method, rows, (int)MainWindow.CE.CurrentVmatrix.ID, CachedParameters[method]);
+                    MainWindow.CE.AddTaskToQueue(method, aspects, (int)MainWindow.CE.CurrentVmatrix.ID, CachedParameters[method]);
                 }
                 else
                 {

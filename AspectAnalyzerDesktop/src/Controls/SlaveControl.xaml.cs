@@ -140,12 +140,12 @@ namespace AspectAnalyzerDesktop.Controls
                         SlaveConfiguration conf = new SlaveConfiguration(RemoteAddr);
                         if (!SlaveConfigList.Contains(conf))
                             SlaveConfigList.Add(conf);
-                        int in_ = SlaveConfigList.LastIndexOf(conf);
-                        SlaveConfigList[in_].LogFile = cfg.LogFile;
-                        SlaveConfigList[in_].MasterIP = cfg.MasterIP;
-                        SlaveConfigList[in_].NumOfCachedResults = cfg.NumOfCachedRes;
-                        SlaveConfigList[in_].DBSource = cfg.DBSource;
-                        SlaveConfigList[in_].DBName = cfg.DBName;
+                        int index = SlaveConfigList.LastIndexOf(conf);
+                        SlaveConfigList[index].LogFile = cfg.LogFile;
+                        SlaveConfigList[index].MasterIP = cfg.MasterIP;
+                        SlaveConfigList[index].NumOfCachedResults = cfg.NumOfCachedRes;
+                        SlaveConfigList[index].DBSource = cfg.DBSource;
+                        SlaveConfigList[index].DBName = cfg.DBName;
                     }
                 }
                 NeedsRefresh = true;
