@@ -379,7 +379,7 @@ namespace AspectAnalyzerDesktop.Controls
             }
             catch (Exception ex)
             {
-                // A failed select reaches here (it is no longer read as no rows).
+                // A failed select reaches here.
                 MessageBox.Show(ex.Message);
             }
             if (res != null && res.Count > 0)
