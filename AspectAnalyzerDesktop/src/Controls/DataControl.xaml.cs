@@ -108,7 +108,7 @@ namespace AspectAnalyzerDesktop.Controls
         /// </summary>
         private List<DataListItem> LoadData(int mode)//mode 1 - vmatrix, 2 - results groupped, 3 - detailed results
         {
-            if (!((Common.DBCommon)ComputingEngine.DB).TestConnection())
+            if (!ComputingEngine.DB.TestConnection())
             {
                 return null;
             }
@@ -138,7 +138,7 @@ namespace AspectAnalyzerDesktop.Controls
         /// </summary>
         private void UpdateUI(List<DataListItem> list, int mode)
         {
-            if (!((Common.DBCommon)ComputingEngine.DB).TestConnection())
+            if (!ComputingEngine.DB.TestConnection())
             {
                 return;
             }
@@ -272,7 +272,7 @@ namespace AspectAnalyzerDesktop.Controls
         /// <summary>
         /// Refresh button: reloads the current level without changing Mode.
         /// </summary>
-        private void btnData_Click(object sender, RoutedEventArgs e)
+        private void btnRefresh_Click(object sender, RoutedEventArgs e)
         {
             SetMode(Mode);
         }
@@ -340,7 +340,7 @@ namespace AspectAnalyzerDesktop.Controls
         /// mode 2 those of Vmatrix with the row's method and K. Mode 3 adds the single result
         /// whose ID is in the row.
         /// </summary>
-        private void Button_Click(object sender, RoutedEventArgs e)
+        private void btnLoad_Click(object sender, RoutedEventArgs e)
         {
             DataListItem item = (sender as FrameworkElement).DataContext as DataListItem;
             int id = 0;
@@ -379,7 +379,7 @@ namespace AspectAnalyzerDesktop.Controls
             }
             catch (Exception ex)
             {
-                // A failed select reaches here (it is no longer read as no rows).
+                // A failed select reaches here.
                 MessageBox.Show(ex.Message);
             }
             if (res != null && res.Count > 0)
