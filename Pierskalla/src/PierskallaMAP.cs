@@ -74,10 +74,10 @@ namespace Pierskalla
         /// </summary>
         /// <param name="func">Function what you are trying to find</param>
         /// <returns>True for GoUpAndRight, False for keep going down</returns>
-        public bool CheckCostGrad(Function func, double OldCost, double NewCost)
+        public bool CheckCostGrad(Function func, double CurrentCost, double BestCost)
         {
             bool HigherCost = false;
-            if (NewCost < OldCost)
+            if (BestCost < CurrentCost)
             {
                 HigherCost = true;
             }
